@@ -623,7 +623,7 @@ namespace WinRansomProtect
 
                 try
                 {
-                    if (!IsWhitelisted(fullPath))
+                    if (!IsPathTrusted(fullPath))
                     {
                         // The scan runs on the thread pool so that a slow check does not block the
                         // watcher's callback.
@@ -806,7 +806,7 @@ namespace WinRansomProtect
 
                                 if (shouldKill)
                                 {
-                                    SafeKillProcess(p, forceQuarantineOnRestart: true);
+                                    SafeKillProcess(p, killTree: true);
                                     AddProtectLog($"Killed malicious process: {p.ProcessName} (PID:{p.Id})", LogLevel.Critical);
                                     killed++;
                                 }
@@ -859,7 +859,7 @@ namespace WinRansomProtect
                     {
                         if (p.ProcessName.Equals(processName, StringComparison.OrdinalIgnoreCase) && !p.HasExited)
                         {
-                            SafeKillProcess(p, forceQuarantineOnRestart: true);
+                            SafeKillProcess(p, killTree: true);
                         }
                     }
                     catch { }

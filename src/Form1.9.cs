@@ -542,7 +542,7 @@ namespace WinRansomProtect
             btnAddProcess = new Button { Text = "Add Process", Size = new Size(82, NETWORK_DRIVE_CHECK_INTERVAL_SECONDS), Font = new Font("Segoe UI", 9), Margin = new Padding(4) };
             btnAddProcess.Click += new EventHandler(BtnAddProcess_Click);
             btnDeleteWhitelist = new Button { Text = "Delete Selected", Size = new Size(95, NETWORK_DRIVE_CHECK_INTERVAL_SECONDS), Font = new Font("Segoe UI", 9), Margin = new Padding(4) };
-            btnDeleteWhitelist.Click += new EventHandler(BtnDeleteWhitelist_Click);
+            btnDeleteWhitelist.Click += (s, e) => DeleteSelectedWhitelistItems();
 
             Panel panelButtons = new Panel
             {

@@ -14,7 +14,7 @@ namespace WinRansomProtect
         /// This handler is async void, so an exception leaving it cannot be awaited by the caller
         /// and would end the process. The outer catch below keeps every failure inside.
         /// </summary>
-        private async void OnFileEvent(object sender, FileSystemEventArgs e)
+        private async void ArchiveFileEvent(object sender, FileSystemEventArgs e)
         {
             try
             {

@@ -542,12 +542,6 @@ namespace WinRansomProtect
 
         #region Windows version detection
 
-        private enum WindowsVersion
-        {
-            Windows10,
-            Windows11,
-            Unknown
-        }
 
         private WindowsVersion GetWindowsVersion()
         {

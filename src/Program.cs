@@ -655,3 +655,16 @@ namespace WinRansomProtect
         }
     }
 }
+
+namespace WinRansomProtect
+{
+    static class Program
+    {
+        [STAThread]
+        static void Main()
+        {
+            Application.EnableVisualStyles();
+            Application.Run(new Form1());
+        }
+    }
+}

@@ -1,0 +1,469 @@
+// Stand-in for the Windows tools on Linux (cmd.exe, sc, net, netsh, icacls, auditpol, reg, bcdedit, powershell, wmic, shutdown, taskkill, explorer).
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using Microsoft.Win32;
+
+namespace WrpTools
+{
+    // One program, started under each tool's name; state lives in $WRP_STUB_STATE (default ~/.wrp-stubs).
+    internal static class Program
+    {
+        private const StringComparison Nocase = StringComparison.OrdinalIgnoreCase;
+
+        // services.txt rows: name, start type (auto|demand|disabled), state (RUNNING|STOPPED).
+        private static readonly string[] DefaultServices =
+        {
+            "W32Time\tauto\tRUNNING", "RemoteRegistry\tdemand\tSTOPPED", "upnphost\tdemand\tRUNNING",
+            "DiagTrack\tauto\tRUNNING", "dmwappushservice\tdemand\tRUNNING", "LanmanWorkstation\tauto\tRUNNING",
+            "RemoteAccess\tdisabled\tSTOPPED", "VSS\tdemand\tSTOPPED",
+        };
+
+        // ACL of a path icacls has not changed yet.
+        private static readonly string[] DefaultAcl = { @"NT AUTHORITY\SYSTEM:(I)(F)", @"BUILTIN\Administrators:(I)(F)", @"BUILTIN\Users:(I)(RX)" };
+
+        private static readonly Dictionary<string, string> Trustees = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            ["Everyone"] = "Everyone", ["SYSTEM"] = @"NT AUTHORITY\SYSTEM", ["Administrators"] = @"BUILTIN\Administrators", ["Users"] = @"BUILTIN\Users",
+        };
+
+        private static int Main(string[] args)
+        {
+            try
+            {
+                return Run(Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location), args);
+            }
+            catch (Exception ex)
+            {
+                return Fail("ERROR: " + ex.Message, 1);
+            }
+        }
+
+        private static int Run(string tool, string[] a)
+        {
+            switch (tool.ToLowerInvariant())
+            {
+                case "cmd": return Cmd(a);
+                case "del": return Del(a);
+                case "sc": return Sc(a);
+                case "net": return Net(a);
+                case "netsh": return Netsh(a);
+                case "icacls": return Icacls(a);
+                case "auditpol": return Auditpol(a);
+                case "reg": return Reg(a);
+                case "bcdedit": return Bcdedit(a);
+                case "powershell": return Powershell(a);
+                case "wmic": return Wmic(a);
+                case "shutdown": return Shutdown(a);
+                case "taskkill": return Taskkill(a);
+                case "explorer": return Explorer(a);
+                default: return Fail($"'{tool}' is not recognized as an internal or external command,\noperable program or batch file.", 1);
+            }
+        }
+
+        // cmd.exe /c <command line>: %VAR% expanded, "2>nul" / ">nul" honoured, the command run in-process.
+        private static int Cmd(string[] a)
+        {
+            if (a.Length < 2 || !a[0].Equals("/c", Nocase))
+                return Fail("cmd stand-in: only /c <command line> is supported", 1);
+            var words = new List<string>();
+            foreach (string w in a.Skip(1))
+            {
+                if (w.EndsWith(">nul", Nocase))
+                {
+                    if (w.StartsWith("2"))
+                        Console.SetError(TextWriter.Null);
+                    else
+                        Console.SetOut(TextWriter.Null);
+                }
+                else
+                {
+                    words.Add(Environment.ExpandEnvironmentVariables(w));
+                }
+            }
+            return Run(Path.GetFileNameWithoutExtension(words[0].Split('\\').Last()), words.Skip(1).ToArray());
+        }
+
+        private static int Del(string[] a)
+        {
+            int rc = 0;
+            foreach (string file in a.Where(w => !Regex.IsMatch(w, "^/[a-z]$", RegexOptions.IgnoreCase)))
+            {
+                if (File.Exists(file))
+                {
+                    File.SetAttributes(file, FileAttributes.Normal);
+                    File.Delete(file);
+                }
+                else
+                {
+                    rc = Fail("Could Not Find " + file, 1);
+                }
+            }
+            return rc;
+        }
+
+        // sc query|qc|config <service> [start= auto|demand|manual|disabled]
+        private static int Sc(string[] a)
+        {
+            var rows = Load("services.txt", DefaultServices);
+            string[] s = a.Length > 1 ? rows.FirstOrDefault(r => r[0].Equals(a[1], Nocase)) : null;
+            if (s == null)
+            {
+                Console.WriteLine("[SC] OpenService FAILED 1060:\n\nThe specified service does not exist as an installed service.\n");
+                return 1;
+            }
+            switch (a[0].ToLowerInvariant())
+            {
+                case "query":
+                    Console.WriteLine($"\nSERVICE_NAME: {s[0]}\n        TYPE               : 20  WIN32_SHARE_PROCESS\n" +
+                        $"        STATE              : {(s[2] == "RUNNING" ? 4 : 1)}  {s[2]}\n");
+                    return 0;
+                case "qc":
+                    string type = s[1] == "auto" ? "2   AUTO_START" : s[1] == "demand" ? "3   DEMAND_START" : "4   DISABLED";
+                    Console.WriteLine($"[SC] QueryServiceConfig SUCCESS\n\nSERVICE_NAME: {s[0]}\n        TYPE               : 20  WIN32_SHARE_PROCESS\n" +
+                        $"        START_TYPE         : {type}\n");
+                    return 0;
+                case "config":
+                    string start = Arg(a, "start=")?.ToLowerInvariant();
+                    if (start == "manual")
+                        start = "demand";
+                    if (start != "auto" && start != "demand" && start != "disabled")
+                        return Fail("[SC] ChangeServiceConfig FAILED 87:\n\nThe parameter is incorrect.", 87);
+                    s[1] = start;
+                    Save("services.txt", rows);
+                    Console.WriteLine("[SC] ChangeServiceConfig SUCCESS");
+                    return 0;
+                default:
+                    return Fail("sc stand-in: unsupported command " + a[0], 1);
+            }
+        }
+
+        // net stop <service> [/y] | net start <service> | net user Guest [/active:yes|no]
+        private static int Net(string[] a)
+        {
+            string verb = a.Length > 1 ? a[0].ToLowerInvariant() : "";
+            if (verb == "user")
+                return NetUser(a);
+            if (verb != "start" && verb != "stop")
+                return Fail("The syntax of this command is:\n\nNET\n    [ START | STOP | USER ]", 1);
+            var rows = Load("services.txt", DefaultServices);
+            string[] s = rows.FirstOrDefault(r => r[0].Equals(a[1], Nocase));
+            bool start = verb == "start";
+            if (s == null)
+                return Fail("The service name is invalid.\n\nMore help is available by typing NET HELPMSG 2185.", 2);
+            if (start && s[1] == "disabled")
+                return Fail("System error 1058 has occurred.\n\nThe service cannot be started, either because it is disabled or because it has no enabled devices associated with it.", 2);
+            if (s[2] == (start ? "RUNNING" : "STOPPED"))
+                return Fail(start ? "The requested service has already been started.\n\nMore help is available by typing NET HELPMSG 2182."
+                    : $"The {s[0]} service is not started.\n\nMore help is available by typing NET HELPMSG 3521.", 2);
+            s[2] = start ? "RUNNING" : "STOPPED";
+            Save("services.txt", rows);
+            Console.WriteLine($"The {s[0]} service is {verb}{(start ? "ing" : "ping")}.\nThe {s[0]} service was {verb}{(start ? "ed" : "ped")} successfully.\n");
+            return 0;
+        }
+
+        // guest.txt: Yes or No.
+        private static int NetUser(string[] a)
+        {
+            if (!a[1].Equals("Guest", Nocase))
+                return Fail("The user name could not be found.\n\nMore help is available by typing NET HELPMSG 2221.", 2);
+            if (a.Length > 2)
+            {
+                string active = a[2].ToLowerInvariant();
+                if (active != "/active:no" && active != "/active:yes" && active != "/active")
+                    return Fail("The syntax of this command is:\n\nNET USER\n[username [password | *] [options]]", 1);
+                Save("guest.txt", new[] { new[] { active == "/active:no" ? "No" : "Yes" } });
+            }
+            else
+            {
+                Console.WriteLine($"User name                    Guest\nAccount active               {Load("guest.txt", "Yes")[0][0]}\nLocal Group Memberships      *Guests");
+            }
+            Console.WriteLine("The command completed successfully.\n");
+            return 0;
+        }
+
+        // netsh advfirewall firewall add|delete|show rule name=<name> [key=value ...]; firewall.txt: one rule a line, its key=value words.
+        private static int Netsh(string[] a)
+        {
+            if (a.Length < 5 || !string.Join(" ", a[0], a[1], a[3]).Equals("advfirewall firewall rule", Nocase) || Arg(a, "name=") == null)
+            {
+                Console.WriteLine("The following command was not found: " + string.Join(" ", a) + ".");
+                return 1;
+            }
+            var rules = Load("firewall.txt");
+            var matches = rules.Where(r => Arg(r, "name=").Equals(Arg(a, "name="), Nocase)).ToList();
+            string verb = a[2].ToLowerInvariant();
+            if (verb == "add")
+            {
+                rules.Add(a.Skip(4).ToArray());
+                Save("firewall.txt", rules);
+            }
+            else if (matches.Count == 0)
+            {
+                Console.WriteLine("\nNo rules match the specified criteria.\n");
+                return 1;
+            }
+            else if (verb == "delete")
+            {
+                rules.RemoveAll(matches.Contains);
+                Save("firewall.txt", rules);
+                Console.WriteLine($"\nDeleted {matches.Count} rule(s).");
+            }
+            else if (verb == "show")
+            {
+                foreach (string[] r in matches)
+                {
+                    Console.WriteLine($"\nRule Name:                            {Arg(r, "name=")}\n{new string('-', 70)}\n" +
+                        $"Enabled:                              {Title(Arg(r, "enable=") ?? "yes")}\n" +
+                        $"Direction:                            {Title(Arg(r, "dir=") ?? "in")}\n" +
+                        $"Protocol:                             {(Arg(r, "protocol=") ?? "any").ToUpperInvariant()}\n" +
+                        $"LocalPort:                            {Arg(r, "localport=") ?? "Any"}\n" +
+                        $"Action:                               {Title(Arg(r, "action=") ?? "")}");
+                }
+            }
+            else
+            {
+                return Fail("netsh stand-in: unsupported command " + a[2], 1);
+            }
+            Console.WriteLine("Ok.\n");
+            return 0;
+        }
+
+        // icacls <path> [/inheritance:r|e] [/grant[:r] who:(perm) ...] [/deny who:(perm) ...] [/remove who ...]
+        // acl.txt: the path, then its entries; real file permissions are never changed.
+        private static int Icacls(string[] a)
+        {
+            if (a.Length == 0)
+                return Fail("ERROR: Invalid parameter.", 87);
+            var rows = Load("acl.txt");
+            string[] row = rows.FirstOrDefault(r => r[0] == a[0]);
+            var acl = row == null ? DefaultAcl.ToList() : row.Skip(1).ToList();
+            if (a.Length == 1)
+            {
+                Console.WriteLine(a[0] + " " + string.Join("\n" + new string(' ', a[0].Length + 1), acl) +
+                    "\n\nSuccessfully processed 1 files; Failed processing 0 files");
+                return 0;
+            }
+            string option = "";
+            foreach (string w in a.Skip(1))
+            {
+                string[] p = w.Split(new[] { ':' }, 2);
+                string who = Trustees.TryGetValue(p[0], out string name) ? name : p[0];
+                if (w.StartsWith("/"))
+                {
+                    option = w.ToLowerInvariant();
+                    if (option == "/inheritance:r")
+                        acl.RemoveAll(e => e.Contains("(I)"));
+                    else if (option == "/inheritance:e")
+                        acl.AddRange(DefaultAcl.Except(acl));
+                    else if (option != "/grant" && option != "/grant:r" && option != "/deny" && option != "/remove")
+                        return Fail("Invalid parameter \"" + w + "\"", 87);
+                }
+                else if (option == "/remove")
+                {
+                    acl.RemoveAll(e => e.StartsWith(who + ":", Nocase) && !e.Contains("(I)"));
+                }
+                else if (option == "/deny" && p.Length == 2 && !acl.Contains(who + ":(DENY)" + p[1]))
+                {
+                    acl.Add(who + ":(DENY)" + p[1]);
+                }
+                else if (option.StartsWith("/grant") && p.Length == 2)
+                {
+                    acl.RemoveAll(e => e.StartsWith(who + ":", Nocase) && !e.Contains("(I)") && !e.Contains("(DENY)"));
+                    acl.Add(who + ":" + p[1]);
+                }
+            }
+            rows.Remove(row);
+            rows.Add(new[] { a[0] }.Concat(acl.OrderBy(e => e.Contains("(DENY)") ? 0 : e.Contains("(I)") ? 2 : 1)).ToArray());
+            Save("acl.txt", rows);
+            Console.WriteLine($"processed file: {a[0]}\nSuccessfully processed 1 files; Failed processing 0 files");
+            return 0;
+        }
+
+        // auditpol /set /subcategory:{guid} [/success:enable|disable] [/failure:enable|disable]; auditpol.txt: guid, success, failure.
+        private static int Auditpol(string[] a)
+        {
+            string guid = Arg(a, "/subcategory:");
+            if (a.Length == 0 || !a[0].Equals("/set", Nocase) || guid == null)
+                return Fail("Error 0x00000057 occurred:\nThe parameter is incorrect.", 87);
+            var rows = Load("auditpol.txt");
+            string[] row = rows.FirstOrDefault(r => r[0].Equals(guid, Nocase));
+            if (row == null)
+                rows.Add(row = new[] { guid, "disable", "disable" });
+            row[1] = Arg(a, "/success:") ?? row[1];
+            row[2] = Arg(a, "/failure:") ?? row[2];
+            Save("auditpol.txt", rows);
+            Console.WriteLine("The command was successfully executed.");
+            return 0;
+        }
+
+        // reg add <HKLM|HKCU\key> /v name /t REG_DWORD|REG_QWORD|REG_SZ /d data /f, written into Mono's registry store.
+        private static int Reg(string[] a)
+        {
+            if (a.Length < 2 || !a[0].Equals("add", Nocase))
+                return Fail("ERROR: Invalid syntax.\nType \"REG /?\" for usage.", 1);
+            string root = a[1].Split('\\')[0].ToUpperInvariant();
+            RegistryKey hive = root == "HKLM" || root == "HKEY_LOCAL_MACHINE" ? Registry.LocalMachine
+                : root == "HKCU" || root == "HKEY_CURRENT_USER" ? Registry.CurrentUser : null;
+            if (hive == null)
+                return Fail("ERROR: Invalid key name.\nType \"REG ADD /?\" for usage.", 1);
+            string data = Arg(a, "/d") ?? "";
+            object value;
+            RegistryValueKind kind;
+            switch ((Arg(a, "/t") ?? "REG_SZ").ToUpperInvariant())
+            {
+                case "REG_DWORD": value = unchecked((int)Number(data)); kind = RegistryValueKind.DWord; break;
+                case "REG_QWORD": value = Number(data); kind = RegistryValueKind.QWord; break;
+                case "REG_SZ": value = data; kind = RegistryValueKind.String; break;
+                default: return Fail("ERROR: Invalid syntax.\nType \"REG ADD /?\" for usage.", 1);
+            }
+            using (RegistryKey key = hive.CreateSubKey(a[1].Substring(a[1].IndexOf('\\') + 1)))
+            {
+                key.SetValue(Arg(a, "/v") ?? "", value, kind);
+            }
+            Console.WriteLine("The operation completed successfully.\n");
+            return 0;
+        }
+
+        // bcdedit /set <option> <value> | /enum; bcd.txt: option, value of the current boot entry.
+        private static int Bcdedit(string[] a)
+        {
+            var rows = Load("bcd.txt", "nx\tOptIn");
+            if (a.Length == 3 && a[0].Equals("/set", Nocase))
+            {
+                rows.RemoveAll(r => r[0].Equals(a[1], Nocase));
+                rows.Add(new[] { a[1], a[2] });
+                Save("bcd.txt", rows);
+                Console.WriteLine("The operation completed successfully.");
+                return 0;
+            }
+            if (a.Length != 1 || !a[0].Equals("/enum", Nocase))
+                return Fail("The parameter is incorrect.\nRun \"bcdedit /?\" for command line assistance.", 1);
+            Console.WriteLine("\nWindows Boot Loader\n-------------------\nidentifier              {current}\ndescription             Windows 10");
+            foreach (string[] r in rows)
+                Console.WriteLine(r[0].PadRight(24) + r[1]);
+            return 0;
+        }
+
+        // powershell [-NoProfile] -Command "Get-ExecutionPolicy" | "Get-CimInstance ... 'ProcessId=N' | Select-Object -ExpandProperty CommandLine"
+        private static int Powershell(string[] a)
+        {
+            int i = Array.FindIndex(a, w => w.Equals("-command", Nocase));
+            string script = string.Join(" ", a.Skip(i + 1)).Trim();
+            if (i >= 0 && script.Equals("Get-ExecutionPolicy", Nocase))
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\PowerShell\1\ShellIds\Microsoft.PowerShell"))
+                {
+                    Console.WriteLine(key?.GetValue("ExecutionPolicy") as string ?? "Restricted");
+                }
+                return 0;
+            }
+            var m = Regex.Match(script, @"^Get-CimInstance -ClassName Win32_Process -Filter 'ProcessId=(\d+)' \| Select-Object -ExpandProperty CommandLine$", RegexOptions.IgnoreCase);
+            if (i < 0 || !m.Success)
+                return Fail("powershell stand-in: unsupported command: " + string.Join(" ", a), 1);
+            string line = CommandLineOf(m.Groups[1].Value);
+            if (!string.IsNullOrEmpty(line))
+                Console.WriteLine(line);
+            return 0;
+        }
+
+        // wmic process where processid=N get commandline /format:list
+        private static int Wmic(string[] a)
+        {
+            var m = Regex.Match(string.Join(" ", a), @"^process where processid=(\d+) get commandline /format:list$", RegexOptions.IgnoreCase);
+            if (!m.Success)
+                return Fail("ERROR:\nDescription = Invalid query", 1);
+            string line = CommandLineOf(m.Groups[1].Value);
+            if (line == null)
+                return Fail("No Instance(s) Available.", 0);
+            Console.Write($"\r\n\r\nCommandLine={line}\r\n\r\n\r\n");
+            return 0;
+        }
+
+        // shutdown /r /t N /c "...": logged in shutdown.log; boot.txt gets the new boot time. Nothing is shut down.
+        private static int Shutdown(string[] a)
+        {
+            File.AppendAllText(StatePath("shutdown.log"), DateTime.Now.ToString("o") + " shutdown " + string.Join(" ", a) + "\n");
+            if (a.Any(w => w.Equals("/r", Nocase)))
+                File.WriteAllText(StatePath("boot.txt"), DateTime.Now.AddSeconds(int.Parse(Arg(a, "/t") ?? "30")).ToString("o"));
+            return 0;
+        }
+
+        // taskkill [/f] /pid N | /im name[.exe]: kills the Linux process (by /proc/<pid>/comm for /im).
+        private static int Taskkill(string[] a)
+        {
+            string pid = Arg(a, "/pid"), image = Arg(a, "/im");
+            if (pid == null && image == null)
+                return Fail("ERROR: Invalid syntax. Neither /FI nor /PID nor /IM were specified.", 1);
+            var pids = pid != null ? new List<string> { pid } : Directory.GetDirectories("/proc").Select(Path.GetFileName)
+                .Where(p => p.All(char.IsDigit) && Comm(p) is string c && (c.Equals(image, Nocase) || (c + ".exe").Equals(image, Nocase))).ToList();
+            if (pids.Count == 0)
+                return Fail($"ERROR: The process \"{image}\" not found.", 128);
+            int rc = 0;
+            foreach (string p in pids)
+            {
+                try
+                {
+                    Process.GetProcessById(int.Parse(p)).Kill();
+                    Console.WriteLine(image == null ? $"SUCCESS: The process with PID {p} has been terminated." : $"SUCCESS: The process \"{image}\" with PID {p} has been terminated.");
+                }
+                catch (ArgumentException)
+                {
+                    rc = Fail($"ERROR: The process \"{p}\" not found.", 128);
+                }
+            }
+            return rc;
+        }
+
+        // explorer <folder>: the folder is logged in explorer.log.
+        private static int Explorer(string[] a)
+        {
+            File.AppendAllText(StatePath("explorer.log"), string.Join(" ", a) + "\n");
+            return 0;
+        }
+
+        private static int Fail(string message, int code)
+        {
+            Console.Error.WriteLine(message);
+            return code;
+        }
+
+        // The word after a flag ("/v"), or the rest of a word that starts with a prefix ("name=").
+        private static string Arg(string[] a, string flag)
+        {
+            int i = Array.FindIndex(a, w => w.StartsWith(flag, Nocase));
+            if (i < 0)
+                return null;
+            return a[i].Length > flag.Length ? a[i].Substring(flag.Length) : i + 1 < a.Length ? a[i + 1] : null;
+        }
+
+        private static long Number(string s) => s.StartsWith("0x", Nocase) ? Convert.ToInt64(s.Substring(2), 16) : long.Parse(s);
+
+        private static string Title(string s) => s.Length == 0 ? s : char.ToUpperInvariant(s[0]) + s.Substring(1).ToLowerInvariant();
+
+        private static string Comm(string pid) => File.Exists($"/proc/{pid}/comm") ? File.ReadAllText($"/proc/{pid}/comm").Trim() : null;
+
+        private static string CommandLineOf(string pid) =>
+            File.Exists($"/proc/{pid}/cmdline") ? File.ReadAllText($"/proc/{pid}/cmdline").Replace('\0', ' ').Trim() : null;
+
+        private static string StatePath(string file)
+        {
+            string dir = Environment.GetEnvironmentVariable("WRP_STUB_STATE");
+            if (string.IsNullOrEmpty(dir))
+                dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".wrp-stubs");
+            Directory.CreateDirectory(dir);
+            return Path.Combine(dir, file);
+        }
+
+        // A state file: one row a line, fields split by tabs; the defaults stand while the file is missing.
+        private static List<string[]> Load(string file, params string[] defaults) =>
+            (File.Exists(StatePath(file)) ? File.ReadAllLines(StatePath(file)) : defaults).Where(l => l.Length > 0).Select(l => l.Split('\t')).ToList();
+
+        private static void Save(string file, IEnumerable<string[]> rows) =>
+            File.WriteAllLines(StatePath(file), rows.Select(r => string.Join("\t", r)));
+    }
+}

@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using WinRansomProtect;
+
+namespace WinRansomProtect.Tests
+{
+    // Test helper: starts Form1 as Program.Main does, reaches its private members and answers its message boxes
+    public static class App
+    {
+        public static string DataDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WinRansomProtect");
+        public static string StubState => Environment.GetEnvironmentVariable("WRP_STUB_STATE");
+        public static readonly List<string> Dialogs = new List<string>();
+        public static DialogResult Answer = DialogResult.Yes;
+        private static System.Windows.Forms.Timer _answerer;
+
+        public static Form1 Start(bool fresh = true)
+        {
+            if (fresh && Directory.Exists(DataDir)) Directory.Delete(DataDir, true);
+            Dialogs.Clear();
+            Answer = DialogResult.Yes;
+            if (_answerer == null)
+            {
+                _answerer = new System.Windows.Forms.Timer { Interval = 50 };
+                _answerer.Tick += (s, e) => AnswerDialogs();
+                _answerer.Start();
+            }
+            var form = new Form1();
+            form.Show();
+            Pump(300);
+            return form;
+        }
+
+        public static void Close(Form1 form)
+        {
+            if (Get<bool>(form, "_isRunning")) Call(form, "btnStopProtect_Click", null, null);
+            Answer = DialogResult.Yes;
+            form.Close();
+            form.Dispose();
+            Pump(100);
+        }
+
+        // Message boxes are modal; their loop pumps this timer, which records and answers them
+        private static void AnswerDialogs()
+        {
+            foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToList())
+            {
+                var text = box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(box) as string;
+                Dialogs.Add(box.Text + ": " + text);
+                var buttons = Controls(box).OfType<Button>().ToList();
+                (buttons.FirstOrDefault(b => b.DialogResult == Answer) ?? buttons.First()).PerformClick();
+            }
+        }
+
+        public static IEnumerable<Control> Controls(Control root) =>
+            root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
+
+        public static void Pump(int ms = 100)
+        {
+            var end = DateTime.Now.AddMilliseconds(ms);
+            do { Application.DoEvents(); Thread.Sleep(10); } while (DateTime.Now < end);
+        }
+
+        public static bool WaitFor(Func<bool> condition, int ms = 10000)
+        {
+            var end = DateTime.Now.AddMilliseconds(ms);
+            while (!condition()) { if (DateTime.Now > end) return false; Pump(50); }
+            return true;
+        }
+
+        private static MemberInfo Member(object o, string name) =>
+            o.GetType().GetMember(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static).First();
+
+        public static T Get<T>(object o, string name)
+        {
+            var m = Member(o, name);
+            return (T)(m is FieldInfo f ? f.GetValue(o) : ((PropertyInfo)m).GetValue(o));
+        }
+
+        public static void Set(object o, string name, object value)
+        {
+            var m = Member(o, name);
+            if (m is FieldInfo f) f.SetValue(o, value); else ((PropertyInfo)m).SetValue(o, value);
+        }
+
+        public static object Call(object o, string name, params object[] args) =>
+            o.GetType().GetMethods(BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)
+                .First(m => m.Name == name && m.GetParameters().Length == (args?.Length ?? 0)).Invoke(o, args);
+    }
+}
