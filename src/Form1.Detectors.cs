@@ -26,9 +26,10 @@ namespace WinRansomProtect
         }
 
         /// <summary>
-        /// Only powershell, pwsh and cmd are judged. Running hidden or encoded code scores 2,
-        /// stealth switches and downloads 1 each; a score of 2 ends the process, so
-        /// "-nop -w hidden -ep bypass" or "-enc &lt;base64&gt;" is blocked, "-ep bypass -file x.ps1" is not.
+        /// Only command lines naming powershell, pwsh or cmd are judged. Running hidden or encoded
+        /// code scores 2, stealth switches and downloads 1 each; a score of 2 ends the process, so
+        /// "-nop -w hidden -ep bypass" or "-enc &lt;base64&gt;" is blocked, "-ep bypass -file x.ps1"
+        /// is not.
         /// </summary>
         private bool DetectPowerShellMaliciousParameter(string cmdLine, int processId)
         {
@@ -37,12 +38,13 @@ namespace WinRansomProtect
                 return false;
             try
             {
-                using var proc = Process.GetProcessById(processId);
-                string name = proc.ProcessName.ToLower().Replace(".exe", "");
-                if (proc.HasExited || !new[] { "powershell", "pwsh", "cmd" }.Contains(name) || IsProcessTrusted(name))
-                    return false;
-
+                // The shell is named in the command line (Mono's ProcessName of a script is its
+                // interpreter), which also covers a shell started through cmd /c or wmic.
                 string c = cmdLine.ToLower();
+                var shell = Regex.Match(c, @"\b(powershell|pwsh|cmd)(\.exe)?\b");
+                string name = shell.Groups[1].Value;
+                if (!shell.Success || IsProcessTrusted(name)) return false;
+
                 int score = new[] { "frombase64string", "invoke-expression", "reflection.assembly]::load", "disablerealtimemonitoring",
                                     "add-mppreference", "win32_shadowcopy" }.Count(c.Contains) * 2
                           + new[] { "bypass", "hidden", "-noni", "downloadstring", "downloadfile", "net.webclient",
@@ -51,6 +53,7 @@ namespace WinRansomProtect
                 if (Regex.IsMatch(c, @"(^|[\s;|(&])iex\b|\s[-/]e(c|n\w*)?\s+[a-z0-9+/=]{20,}")) score += 2;
                 if (score < 2) return false;
 
+                using var proc = Process.GetProcessById(processId);
                 SafeKillProcess(proc, true);
                 ReportProcessBlock($"Blocked PowerShell/CMD malicious parameters | Process: {name} (PID:{processId}) | Score: {score} | Command: {cmdLine}",
                     $"PowerShell/CMD malicious command blocked: {name}");
@@ -79,7 +82,9 @@ namespace WinRansomProtect
                     new[] { @"microsoft\windows\updateorchestrator", @"microsoft\windows\windowsupdate", @"microsoft\office", "googleupdate" }.Any(c.Contains))
                     return false;
 
+                // The action is judged, not a wrapping shell: from /tr or -Execute, else from schtasks.
                 int at = Math.Max(c.IndexOf("/tr "), c.IndexOf("-execute"));
+                if (at < 0) at = c.IndexOf("schtasks");
                 string action = at >= 0 ? c.Substring(at) : c;
                 bool badAction = new[] { "powershell", "pwsh", "cmd.exe", "cmd /c", "mshta", "wscript", "cscript", "rundll32", "regsvr32",
                                          "certutil", "bitsadmin", "vssadmin", "wbadmin", "bcdedit", "http:", "https:", ".vbs", ".hta", ".ps1", ".bat",
