@@ -158,7 +158,7 @@ namespace WinRansomProtect
                         foreach (Control navCtrl in panelNav.Controls)
                         {
                             if (navCtrl is Button btn)
-                                btn.BackColor = (btn.Text == "Log Center") ? COLOR_NAV_ACTIVE : Color.Transparent;
+                                btn.BackColor = btn.Text.Contains("Log Center") ? COLOR_NAV_ACTIVE : Color.Transparent;
                         }
                         this.Invalidate();
                         this.Update();
