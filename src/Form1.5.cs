@@ -58,6 +58,8 @@ namespace WinRansomProtect
                 // Cleared so the next StartFileWatcher call is not rejected as a duplicate.
                 _fileWatcherStarted = false;
 
+                StopProcessCreationMonitor();
+
                 // 停止进程监视线程
                 Interlocked.Exchange(ref _serviceStartLock, 0);
                 // The process-check thread polls _serviceStartLock; this pause gives it a chance

@@ -369,7 +369,7 @@ namespace WinRansomProtect
                                     // The prefix test uses Environment.SystemDirectory, so on
                                     // 64-bit Windows only the System32 copy qualifies, not the
                                     // SysWOW64 one.
-                                    if (!string.IsNullOrEmpty(exePath) && exePath.StartsWith(Environment.SystemDirectory.ToLower()))
+                                    if (!string.IsNullOrEmpty(exePath) && Environment.SystemDirectory.Length > 0 && exePath.StartsWith(Environment.SystemDirectory.ToLower()))
                                     {
                                         isSystemPath = true;
                                     }
@@ -633,8 +633,8 @@ namespace WinRansomProtect
                                         // 检测远程注入和进程寄生
                                         if (ProtectItems != null &&
                                             ProtectItems.ContainsKey("Malicious Process Behavior Blocking") &&
-                                            ProtectItems["Malicious Process Behavior Blocking"].ContainsKey("Block remote injection and process parasitism") &&
-                                            ProtectItems["Malicious Process Behavior Blocking"]["Block remote injection and process parasitism"])
+                                            ProtectItems["Malicious Process Behavior Blocking"].ContainsKey("Block remote injection and process parasitism (may cause false positives, enable cautiously)") &&
+                                            ProtectItems["Malicious Process Behavior Blocking"]["Block remote injection and process parasitism (may cause false positives, enable cautiously)"])
                                         {
                                             try
                                             {

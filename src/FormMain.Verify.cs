@@ -210,9 +210,9 @@ namespace WinRansomProtect
             try
             {
                 // 锁定系统盘盘符
-                string systemDrive = Path.GetPathRoot(Environment.SystemDirectory);
                 try
                 {
+                    string systemDrive = Path.GetPathRoot(Environment.SystemDirectory);
                     string driveStr = systemDrive.TrimEnd('\\');
                     RunCmd($@"icacls ""{driveStr}"" /deny Everyone:(W)", 60, true);
                     RunCmd($@"icacls ""{driveStr}"" /remove Everyone", 60, true);
@@ -508,7 +508,7 @@ namespace WinRansomProtect
                 {
                     string path = process.MainModule?.FileName?.ToLower() ?? "";
                     string sysDir = Environment.SystemDirectory.ToLower();
-                    if (!string.IsNullOrEmpty(path) && path.StartsWith(sysDir))
+                    if (!string.IsNullOrEmpty(path) && sysDir.Length > 0 && path.StartsWith(sysDir))
                     {
                         AddProtectLog($"Skipped system process: {processName} (PID:{pid})", LogLevel.Debug);
                         return;
@@ -609,7 +609,7 @@ namespace WinRansomProtect
                     string path = process.MainModule?.FileName ?? "";
                     if (string.IsNullOrEmpty(path)) return false;
                     string sysDir = Environment.SystemDirectory;
-                    if (path.StartsWith(sysDir, StringComparison.OrdinalIgnoreCase)) return true;
+                    if (sysDir.Length > 0 && path.StartsWith(sysDir, StringComparison.OrdinalIgnoreCase)) return true;
                     string name = Path.GetFileNameWithoutExtension(path).ToLower();
                     string[] criticalSystemProcesses = {
                 "svchost", "explorer", "powershell", "cmd", "wscript", "cscript",
@@ -626,7 +626,7 @@ namespace WinRansomProtect
                         }
                         catch
                         {
-                            return path.StartsWith(sysDir, StringComparison.OrdinalIgnoreCase);
+                            return sysDir.Length > 0 && path.StartsWith(sysDir, StringComparison.OrdinalIgnoreCase);
                         }
                     }
                     return false;

@@ -221,7 +221,9 @@ namespace System.Management
             switch (m.Groups[1].Value.ToLowerInvariant())
             {
                 case "win32_process":
-                    rows = Pids().Select(Process).Where(p => p != null);
+                    // WHERE ProcessId=N reads only that process
+                    rows = (m.Groups[2].Value.Equals("ProcessId", StringComparison.OrdinalIgnoreCase) && uint.TryParse(m.Groups[3].Value, out uint pid)
+                        ? new[] { pid } : Pids()).Select(Process).Where(p => p != null);
                     break;
                 case "win32_operatingsystem":
                     rows = new[] { Row("LastBootUpTime", ManagementDateTimeConverter.ToDmtf(BootTime())) };
@@ -255,7 +257,19 @@ namespace System.Management
             }
         }
 
-        internal static string Comm(uint pid) => Read($"/proc/{pid}/comm")?.TrimEnd('\n');
+        // The process name: a managed exe run by Mono shows under its own file name (as on Windows and in Mono's
+        // Process.ProcessName), any other process under /proc/<pid>/comm.
+        internal static string Comm(uint pid)
+        {
+            string comm = Read($"/proc/{pid}/comm")?.TrimEnd('\n');
+            if (comm == "mono" || comm?.StartsWith("mono-") == true)
+            {
+                string exe = Read($"/proc/{pid}/cmdline")?.Split('\0').Skip(1).FirstOrDefault(a => a.Length > 0 && a[0] != '-');
+                if (exe != null)
+                    return Path.GetFileName(exe);
+            }
+            return comm;
+        }
 
         private static ManagementObject Process(uint pid)
         {
@@ -265,6 +279,10 @@ namespace System.Management
                 return null;
             string cmd = Read($"/proc/{pid}/cmdline")?.Replace('\0', ' ').Trim();
             uint parent = uint.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1], CultureInfo.InvariantCulture);
+            // A kernel thread (kthreadd and its children) has no command line; as ps does, it shows its name in brackets.
+            // On Windows these are threads of the System process, not processes whose command line is looked up elsewhere.
+            if (string.IsNullOrEmpty(cmd) && (pid == 2 || parent == 2))
+                cmd = $"[{name}]";
             return Row("ProcessId", pid, "Name", name, "CommandLine", string.IsNullOrEmpty(cmd) ? null : cmd, "ParentProcessId", parent);
         }
 
