@@ -295,7 +295,7 @@ namespace WinRansomProtect
                                     // missing value never reads as hardened. If the key itself is
                                     // missing, GetValue returns null and the comparison with 0 is
                                     // false.
-                                    try { int? val = Registry.GetValue("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\LanmanServer\\Parameters", "SMB1", 1) as int?; if (val == 0) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters"" /v SMB1 /t REG_DWORD /d 1 /f", "1"); handled = true; } } catch { }
+                                    try { int? val; using (var key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\LanmanServer\\Parameters")) val = key?.GetValue("SMB1", 1) as int?; if (val == 0) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters"" /v SMB1 /t REG_DWORD /d 1 /f", "1"); handled = true; } } catch { }
                                 }
                                 else if (itemKey == "Disable LLMNR protocol (prevent internal network hijacking)")
                                 {
@@ -303,7 +303,7 @@ namespace WinRansomProtect
                                 }
                                 else if (itemKey == "Disable anonymous access to network shared folders")
                                 {
-                                    try { int? val = Registry.GetValue("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\LanmanServer\\Parameters", "RestrictAnonymous", 0) as int?; if (val == 1) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters"" /v RestrictAnonymous /t REG_DWORD /d 0 /f", "0"); handled = true; } } catch { }
+                                    try { int? val; using (var key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\LanmanServer\\Parameters")) val = key?.GetValue("RestrictAnonymous", 0) as int?; if (val == 1) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters"" /v RestrictAnonymous /t REG_DWORD /d 0 /f", "0"); handled = true; } } catch { }
                                 }
                                 else if (itemKey == "Disable NetBIOS over TCP/IP")
                                 {
@@ -311,7 +311,7 @@ namespace WinRansomProtect
                                 }
                                 else if (itemKey == "Disable default system shares C$/ADMIN$")
                                 {
-                                    try { int? val = Registry.GetValue("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Services\\LanmanServer\\Parameters", "AutoShareServer", 1) as int?; if (val == 0) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters"" /v AutoShareServer /t REG_DWORD /d 1 /f", "1"); handled = true; } } catch { }
+                                    try { int? val; using (var key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\LanmanServer\\Parameters")) val = key?.GetValue("AutoShareServer", 1) as int?; if (val == 0) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters"" /v AutoShareServer /t REG_DWORD /d 1 /f", "1"); handled = true; } } catch { }
                                 }
                                 else if (itemKey == "Disable Remote Registry (prevent remote tampering)")
                                 {
@@ -415,19 +415,19 @@ namespace WinRansomProtect
                                 }
                                 else if (itemKey == "Enable Control Flow Guard (CFG)")
                                 {
-                                    try { int? val = Registry.GetValue("HKLM\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Image File Execution Options", "DisableExceptionChainValidation", 1) as int?; if (val == 0) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options"" /v DisableExceptionChainValidation /t REG_DWORD /d 1 /f", "1"); handled = true; } } catch { }
+                                    try { int? val = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Image File Execution Options", "DisableExceptionChainValidation", 1) as int?; if (val == 0) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SOFTWARE\Microsoft\Windows NT\CurrentVersion\Image File Execution Options"" /v DisableExceptionChainValidation /t REG_DWORD /d 1 /f", "1"); handled = true; } } catch { }
                                 }
                                 else if (itemKey == "Enable SEHOP structured exception handling protection")
                                 {
-                                    try { int? val = Registry.GetValue("HKLM\\SYSTEM\\CurrentControlSet\\Control\\Session Manager\\kernel", "DisableExceptionChainValidation", 1) as int?; if (val == 0) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SYSTEM\CurrentControlSet\Control\Session Manager\kernel"" /v DisableExceptionChainValidation /t REG_DWORD /d 1 /f", "1"); handled = true; } } catch { }
+                                    try { int? val; using (var key = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Control\\Session Manager\\kernel")) val = key?.GetValue("DisableExceptionChainValidation", 1) as int?; if (val == 0) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SYSTEM\CurrentControlSet\Control\Session Manager\kernel"" /v DisableExceptionChainValidation /t REG_DWORD /d 1 /f", "1"); handled = true; } } catch { }
                                 }
                                 else if (itemKey == "Disable anonymous SAM account enumeration")
                                 {
-                                    try { int? val = Registry.GetValue("HKLM\\SYSTEM\\CurrentControlSet\\Control\\Lsa", "restrictanonymoussam", 0) as int?; if (val == 1) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SYSTEM\CurrentControlSet\Control\Lsa"" /v restrictanonymoussam /t REG_DWORD /d 0 /f", "0"); handled = true; } } catch { }
+                                    try { int? val = Registry.GetValue("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Control\\Lsa", "restrictanonymoussam", 0) as int?; if (val == 1) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SYSTEM\CurrentControlSet\Control\Lsa"" /v restrictanonymoussam /t REG_DWORD /d 0 /f", "0"); handled = true; } } catch { }
                                 }
                                 else if (itemKey == "Enable UAC (prevent privilege escalation)")
                                 {
-                                    try { int? val = Registry.GetValue("HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "EnableLUA", 0) as int?; if (val == 1) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System"" /v EnableLUA /t REG_DWORD /d 0 /f", "0"); handled = true; } } catch { }
+                                    try { int? val = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "EnableLUA", 0) as int?; if (val == 1) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System"" /v EnableLUA /t REG_DWORD /d 0 /f", "0"); handled = true; } } catch { }
                                 }
                                 else if (itemKey == "Restrict PowerShell execution policy (RemoteSigned)")
                                 {
@@ -444,15 +444,15 @@ namespace WinRansomProtect
                                 }
                                 else if (itemKey == "Restrict anonymous CMD command line invocation")
                                 {
-                                    try { int? val = Registry.GetValue("HKLM\\SYSTEM\\CurrentControlSet\\Control\\Lsa", "restrictanonymous", 0) as int?; if (val == 1) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SYSTEM\CurrentControlSet\Control\Lsa"" /v restrictanonymous /t REG_DWORD /d 0 /f", "0"); handled = true; } } catch { }
+                                    try { int? val = Registry.GetValue("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Control\\Lsa", "restrictanonymous", 0) as int?; if (val == 1) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SYSTEM\CurrentControlSet\Control\Lsa"" /v restrictanonymous /t REG_DWORD /d 0 /f", "0"); handled = true; } } catch { }
                                 }
                                 else if (itemKey == "Enable password complexity security policy")
                                 {
-                                    try { int? val = Registry.GetValue("HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "PasswordComplexity", 0) as int?; if (val == 1) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System"" /v PasswordComplexity /t REG_DWORD /d 0 /f", "0"); handled = true; } } catch { }
+                                    try { int? val = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "PasswordComplexity", 0) as int?; if (val == 1) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System"" /v PasswordComplexity /t REG_DWORD /d 0 /f", "0"); handled = true; } } catch { }
                                 }
                                 else if (itemKey == "Enable 5-minute auto lock screen (prevent unattended access)")
                                 {
-                                    try { int? val = Registry.GetValue("HKLM\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "InactivityTimeoutSecs", 0) as int?; if (val == 300) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System"" /v InactivityTimeoutSecs /t REG_DWORD /d 0 /f", "0"); handled = true; } } catch { }
+                                    try { int? val = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\System", "InactivityTimeoutSecs", 0) as int?; if (val == 300) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System"" /v InactivityTimeoutSecs /t REG_DWORD /d 0 /f", "0"); handled = true; } } catch { }
                                 }
                                 else if (itemKey == "Prevent regular users from modifying Hosts file")
                                 {
