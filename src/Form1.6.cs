@@ -702,21 +702,22 @@ namespace WinRansomProtect
                     int oldSmb1MrxSmb10 = 3;  // MrxSmb10 Original default value is 3 (Manual)
                     // GetValue returns null when the key is missing, and "as int?" turns a
                     // non-DWORD value into null. Both fall back to 1.
-                    try { oldSmb1 = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters", "SMB1", 1) as int? ?? 1; } catch { }
-                    try { oldSmb1MrxSmb10 = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\MrxSmb10", "Start", 3) as int? ?? 3; } catch { }
+                    try { using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters")) oldSmb1 = key?.GetValue("SMB1", 1) as int? ?? 1; } catch { }
+                    try { using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\MrxSmb10")) oldSmb1MrxSmb10 = key?.GetValue("Start", 3) as int? ?? 3; } catch { }
                     // Write to history
                     RunCmdWithHistory("sc config lanmanworkstation start= disabled",
                         "SMBv1_Service", "Disable high-risk SMBv1 protocol (prevent vulnerability attacks)", "ServiceConfig", "auto",
                         "sc config lanmanworkstation start= auto");
                     // The value is written directly and also recorded through reg add. The direct
-                    // write takes effect even if the history command fails.
-                    Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters", "SMB1", 0, Microsoft.Win32.RegistryValueKind.DWord);
+                    // write takes effect even if the history command fails. Closing the key writes
+                    // it out at once, so it cannot later overwrite what reg add wrote.
+                    using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters")) key.SetValue("SMB1", 0, Microsoft.Win32.RegistryValueKind.DWord);
                     RunCmdWithHistory("reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Services\\LanmanServer\\Parameters\" /v SMB1 /t REG_DWORD /d 0 /f",
                         "SMB1_Registry", "Disable high-risk SMBv1 protocol (prevent vulnerability attacks)", "RegistryValue", oldSmb1.ToString(),
-                        "reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Services\\LanmanServer\\Parameters\" /v SMB1 /t REG_DWORD /d 0 /f");
+                        $"reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Services\\LanmanServer\\Parameters\" /v SMB1 /t REG_DWORD /d {oldSmb1} /f");
 
                     // Disable MrxSmb10 driver (underlying implementation of SMBv1, must be disabled simultaneously)
-                    Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\MrxSmb10", "Start", 4, Microsoft.Win32.RegistryValueKind.DWord);
+                    using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\MrxSmb10")) key.SetValue("Start", 4, Microsoft.Win32.RegistryValueKind.DWord);
                     // The recorded undo command restores the captured Start value. For example, a
                     // prior value of 3 gives "/d 3".
                     RunCmdWithHistory("reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Services\\MrxSmb10\" /v Start /t REG_DWORD /d 4 /f",
@@ -733,15 +734,15 @@ namespace WinRansomProtect
                     // The value read here is recorded as the old value, while the undo command
                     // always writes 1.
                     try { oldLLMNR = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\DNSCache\Parameters", "EnableMulticast", 1) as int? ?? 1; } catch { }
-                    Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\DNSCache\Parameters", "EnableMulticast", 0, Microsoft.Win32.RegistryValueKind.DWord);
+                    using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\DNSCache\Parameters")) key.SetValue("EnableMulticast", 0, Microsoft.Win32.RegistryValueKind.DWord);
                     RunCmdWithHistory("reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Services\\DNSCache\\Parameters\" /v EnableMulticast /t REG_DWORD /d 0 /f",
-                        "LLMNR", "Disable LLMNR protocol", "RegistryValue", oldLLMNR.ToString(),
+                        "LLMNR", "Disable LLMNR protocol (prevent internal network hijacking)", "RegistryValue", oldLLMNR.ToString(),
                         "reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Services\\DNSCache\\Parameters\" /v EnableMulticast /t REG_DWORD /d 1 /f");
                     // The policy key is only written on Windows 11. Its recorded old value is
                     // always "1", not a value read from the machine.
                     if (IsWindows11())
                         RunCmdWithHistory("reg add \"HKLM\\SOFTWARE\\Policies\\Microsoft\\Windows NT\\DNSClient\" /v EnableMulticast /t REG_DWORD /d 0 /f",
-                            "LLMNR_Policy", "Disable LLMNR protocol", "RegistryValue", "1",
+                            "LLMNR_Policy", "Disable LLMNR protocol (prevent internal network hijacking)", "RegistryValue", "1",
                             "reg add \"HKLM\\SOFTWARE\\Policies\\Microsoft\\Windows NT\\DNSClient\" /v EnableMulticast /t REG_DWORD /d 1 /f");
                     AddHardenLog("Disabled LLMNR protocol");
                     break;
@@ -752,8 +753,8 @@ namespace WinRansomProtect
                     int oldRestrictAnon = 0;
                     // RestrictAnonymous defaults to 0 when absent, and the undo command restores 0
                     // regardless of the value read.
-                    try { oldRestrictAnon = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters", "RestrictAnonymous", 0) as int? ?? 0; } catch { }
-                    Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters", "RestrictAnonymous", 1, Microsoft.Win32.RegistryValueKind.DWord);
+                    try { using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters")) oldRestrictAnon = key?.GetValue("RestrictAnonymous", 0) as int? ?? 0; } catch { }
+                    using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters")) key.SetValue("RestrictAnonymous", 1, Microsoft.Win32.RegistryValueKind.DWord);
                     RunCmdWithHistory("reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Services\\LanmanServer\\Parameters\" /v RestrictAnonymous /t REG_DWORD /d 1 /f",
                         "RestrictAnonymous", "Disable anonymous access to network shared folders", "RegistryValue", oldRestrictAnon.ToString(),
                         "reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Services\\LanmanServer\\Parameters\" /v RestrictAnonymous /t REG_DWORD /d 0 /f");
@@ -767,7 +768,7 @@ namespace WinRansomProtect
                     // NetbiosOptions 2 disables NetBIOS, and the undo command writes 0, which
                     // means the DHCP-provided setting.
                     try { oldNetbios = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\NetBT\Parameters", "NetbiosOptions", 0) as int? ?? 0; } catch { }
-                    Microsoft.Win32.Registry.SetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Services\NetBT\Parameters", "NetbiosOptions", 2, Microsoft.Win32.RegistryValueKind.DWord);
+                    using (var key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@"SYSTEM\CurrentControlSet\Services\NetBT\Parameters")) key.SetValue("NetbiosOptions", 2, Microsoft.Win32.RegistryValueKind.DWord);
                     RunCmdWithHistory("reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Services\\NetBT\\Parameters\" /v NetbiosOptions /t REG_DWORD /d 2 /f",
                         "DisableNetBIOS", "Disable NetBIOS over TCP/IP", "RegistryValue", oldNetbios.ToString(),
                         "reg add \"HKLM\\SYSTEM\\CurrentControlSet\\Services\\NetBT\\Parameters\" /v NetbiosOptions /t REG_DWORD /d 0 /f");

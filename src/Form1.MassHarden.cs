@@ -24,9 +24,9 @@ namespace WinRansomProtect
                 case "Disable Remote Registry (prevent remote tampering)":
                     progressForm.UpdateStatus($"Processing {completedItems}/{totalItems}: Disabling Remote Registry...");
                     RunCmdWithHistory("sc config remoteregistry start= disabled", "remoteregistry", 
-                        "Disable Remote Registry", "ServiceConfig", "auto", "sc config remoteregistry start= auto");
+                        "Disable Remote Registry (prevent remote tampering)", "ServiceConfig", "auto", "sc config remoteregistry start= auto");
                     RunCmdWithHistory("net stop remoteregistry /y", "remoteregistry_stop", 
-                        "Disable Remote Registry", "ServiceStop", "", "net start remoteregistry");
+                        "Disable Remote Registry (prevent remote tampering)", "ServiceStop", "", "net start remoteregistry");
                     AddHardenLog("Disabled Remote Registry service", LogLevel.Info);
                     break;
 
@@ -59,7 +59,7 @@ namespace WinRansomProtect
                         // The recorded original value and the undo command both set the start type
                         // to disabled, so reverting this item leaves Telnet disabled.
                         RunCmdWithHistory("sc config tlntsvr start= disabled", "tlntsvr", 
-                            "Disable Telnet Service", "ServiceConfig", "disabled", "sc config tlntsvr start= disabled");
+                            "Disable Telnet Service (high-risk remote tool)", "ServiceConfig", "disabled", "sc config tlntsvr start= disabled");
                         AddHardenLog("Disabled Telnet service", LogLevel.Info);
                     }
                     else
@@ -149,7 +149,7 @@ namespace WinRansomProtect
                 case "Disable UPnP (prevent internal network scanning)":
                     progressForm.UpdateStatus($"Processing {completedItems}/{totalItems}: Disabling UPnP...");
                     RunCmdWithHistory("sc config upnphost start= disabled", "upnphost", 
-                        "Disable UPnP service", "ServiceConfig", "manual", "sc config upnphost start= manual");
+                        "Disable UPnP (prevent internal network scanning)", "ServiceConfig", "manual", "sc config upnphost start= manual");
                     AddHardenLog("Disabled UPnP service", LogLevel.Info);
                     break;
 
@@ -191,7 +191,7 @@ namespace WinRansomProtect
                     // The value is recorded as 1 and restored as 172800; the original value is
                     // this fixed number, not one read from the machine.
                     RunCmdWithHistory(@"reg add ""HKLM\SYSTEM\CurrentControlSet\Services\W32Time\Config"" /v MaxPosPhaseCorrection /t REG_DWORD /d 1 /f", 
-                        "LockSystemTime", "Lock system time", "RegistryValue", "172800", 
+                        "LockSystemTime", "Lock system time (prevent time tampering attacks)", "RegistryValue", "172800", 
                         @"reg add ""HKLM\SYSTEM\CurrentControlSet\Services\W32Time\Config"" /v MaxPosPhaseCorrection /t REG_DWORD /d 172800 /f");
                     AddHardenLog("Locked system time", LogLevel.Info);
                     break;
@@ -377,7 +377,7 @@ namespace WinRansomProtect
                     // 300 seconds gives the 5-minute timeout named in the label. Undo writes 0
                     // rather than deleting the value.
                     RunCmdWithHistory(@"reg add ""HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System"" /v InactivityTimeoutSecs /t REG_DWORD /d 300 /f", 
-                        "AutoLockScreen", "Enable 5-minute auto lock screen", "RegistryValue", "0", 
+                        "AutoLockScreen", "Enable 5-minute auto lock screen (prevent unattended access)", "RegistryValue", "0", 
                         @"reg add ""HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System"" /v InactivityTimeoutSecs /t REG_DWORD /d 0 /f");
                     AddHardenLog("Enabled 5-minute auto lock screen", LogLevel.Info);
                     break;
