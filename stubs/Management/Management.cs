@@ -205,7 +205,7 @@ namespace System.Management
     {
         private static readonly string[] DefaultServices =
         {
-            "W32Time\tauto\tRUNNING", "RemoteRegistry\tdemand\tSTOPPED", "upnphost\tdemand\tRUNNING",
+            "W32Time\tauto\tRUNNING", "RemoteRegistry\tauto\tRUNNING", "upnphost\tdemand\tRUNNING",
             "DiagTrack\tauto\tRUNNING", "dmwappushservice\tdemand\tRUNNING", "LanmanWorkstation\tauto\tRUNNING",
             "RemoteAccess\tdisabled\tSTOPPED", "VSS\tdemand\tSTOPPED",
         };

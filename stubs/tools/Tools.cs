@@ -18,7 +18,7 @@ namespace WrpTools
         // services.txt rows: name, start type (auto|demand|disabled), state (RUNNING|STOPPED).
         private static readonly string[] DefaultServices =
         {
-            "W32Time\tauto\tRUNNING", "RemoteRegistry\tdemand\tSTOPPED", "upnphost\tdemand\tRUNNING",
+            "W32Time\tauto\tRUNNING", "RemoteRegistry\tauto\tRUNNING", "upnphost\tdemand\tRUNNING",
             "DiagTrack\tauto\tRUNNING", "dmwappushservice\tdemand\tRUNNING", "LanmanWorkstation\tauto\tRUNNING",
             "RemoteAccess\tdisabled\tSTOPPED", "VSS\tdemand\tSTOPPED",
         };
