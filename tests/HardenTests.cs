@@ -149,6 +149,11 @@ namespace WinRansomProtect.Tests
                 Assert.Equal("1", Reg(LanmanServer, "SMB1"));
                 Assert.Equal(mrxBefore, Reg(MrxSmb10, "Start"));
                 Assert.All(History(), r => Assert.True(r.IsRolledBack, r.ItemName));
+
+                // A second round in the same session reads the SMB1 value afresh
+                Apply(form, Smb1);
+                Rollback(form, 0);
+                Assert.True(Reg(LanmanServer, "SMB1") == "1", "SMB1 after the second round");
             }
             finally { App.Close(form); }
         }
