@@ -340,7 +340,9 @@ namespace WinRansomProtect
             noteLeftBorder.Controls.Add(notelbl);
             pnlHarden.Controls.Add(noteLeftBorder);
 
-            pnlHarden.VerticalScroll.Value = savedScrollPos;
+            // A collapsed card can leave less to scroll than before, so the position is kept
+            // within the new range.
+            pnlHarden.VerticalScroll.Value = Math.Min(savedScrollPos, pnlHarden.VerticalScroll.Maximum);
             pnlHarden.PerformLayout();
 
             // The plan box is found by type, since it is a local variable in InitHardenPage. Each

@@ -46,12 +46,14 @@ namespace WinRansomProtect.Tests
             try
             {
                 SelectPlan(form, "Custom Hardening");
-                var name = App.Controls(App.Get<Panel>(form, "pnlHarden")).OfType<Label>().First(l => l.Text == "Service Hardening");
-                App.Call(name, "OnClick", EventArgs.Empty);
-                Assert.Equal(26, App.Get<List<CheckBox>>(form, "_hardenChecks").Count);
-                name = App.Controls(App.Get<Panel>(form, "pnlHarden")).OfType<Label>().First(l => l.Text == "Service Hardening");
-                App.Call(name, "OnClick", EventArgs.Empty);
-                Assert.Equal(32, App.Get<List<CheckBox>>(form, "_hardenChecks").Count);
+                var scroll = App.Get<Panel>(form, "pnlHarden").VerticalScroll;
+                scroll.Value = scroll.Maximum - scroll.LargeChange + 1;
+                foreach (var (group, shown) in new[] { ("Network Security", 25), ("Service Hardening", 19), ("Service Hardening", 25), ("Network Security", 32) })
+                {
+                    App.Call(App.Controls(App.Get<Panel>(form, "pnlHarden")).OfType<Label>().First(l => l.Text == group), "OnClick", EventArgs.Empty);
+                    Assert.Equal(shown, App.Get<List<CheckBox>>(form, "_hardenChecks").Count);
+                }
+                Assert.True(App.Get<Dictionary<string, bool>>(form, "_menuExpandState")["Service Hardening"]);
 
                 App.Get<List<CheckBox>>(form, "_hardenChecks").First(cb => cb.Text == "Disable Guest account").Checked = true;
                 Assert.True(Items(form)["System Hardening"]["Disable Guest account"]);
