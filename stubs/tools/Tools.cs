@@ -234,13 +234,13 @@ namespace WrpTools
         }
 
         // icacls <path> [/inheritance:r|e] [/grant[:r] who:(perm) ...] [/deny who:(perm) ...] [/remove who ...]
-        // acl.txt: the path, then its entries; real file permissions are never changed.
+        // acl.txt: the path (matched regardless of case, as on Windows), then its entries; real file permissions are never changed.
         private static int Icacls(string[] a)
         {
             if (a.Length == 0)
                 return Fail("ERROR: Invalid parameter.", 87);
             var rows = Load("acl.txt");
-            string[] row = rows.FirstOrDefault(r => r[0] == a[0]);
+            string[] row = rows.FirstOrDefault(r => r[0].Equals(a[0], Nocase));
             var acl = row == null ? DefaultAcl.ToList() : row.Skip(1).ToList();
             if (a.Length == 1)
             {
