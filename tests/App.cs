@@ -32,6 +32,11 @@ namespace WinRansomProtect.Tests
                 _answerer.Tick += (s, e) => AnswerDialogs();
                 _answerer.Start();
             }
+            // Each start stands for a new run of the program: drop Mono's per-process registry key cache,
+            // which a new process would not have (Windows has none)
+            if (typeof(Microsoft.Win32.Registry).Assembly.GetType("Microsoft.Win32.KeyHandler")?
+                .GetField("dir_to_handler", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null) is System.Collections.Hashtable cache)
+                lock (cache) cache.Clear();
             var form = new Form1();
             form.Show();
             Pump(300);
