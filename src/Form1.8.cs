@@ -330,8 +330,8 @@ namespace WinRansomProtect
                         _logAggregationCache[aggregateKey] = (cached.Count + 1, cached.FirstOccurrence, cached.Level);
                         return;
                     }
-                    // 超过5秒，创建聚合日志条目
-                    else if (cached.Count > 1)
+                    // 超过5秒，写出缓存的条目（单条也写出，否则在延迟写出前到来的重复会丢掉它）
+                    else
                     {
                         var aggLogEntry = new LogEntry
                         {
@@ -339,7 +339,7 @@ namespace WinRansomProtect
                             Level = cached.Level,
                             Category = category,
                             Message = sanitizedMessage,
-                            IsAggregated = true,
+                            IsAggregated = cached.Count > 1,
                             AggregateCount = cached.Count
                         };
                         AddLogEntry(aggLogEntry);
@@ -577,6 +577,9 @@ namespace WinRansomProtect
 
                 // 加载一键加固日志
                 LoadLogFile(_hardenLogFile, "Harden");
+
+                // Loaded entries are already in the files: the batch writer starts after them
+                lock (_logLock) _lastWrittenSequence = _logSequence;
             }
             catch (Exception)
             {
