@@ -52,7 +52,7 @@ namespace WinRansomProtect.Tests
                 var text = box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(box) as string;
                 Dialogs.Add(box.Text + ": " + text);
                 var buttons = Controls(box).OfType<Button>().ToList();
-                (buttons.FirstOrDefault(b => b.DialogResult == Answer || b.Text == Answer.ToString()) ?? buttons.First()).PerformClick();
+                (buttons.FirstOrDefault(b => b.DialogResult == Answer || b.Text.Replace("&", "") == Answer.ToString()) ?? buttons.First()).PerformClick();
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -95,6 +96,142 @@ namespace WinRansomProtect.Tests
                 form = OpenSettings(fresh: false);
                 Assert.Equal(value, Value(form.Config, setting));
                 Assert.Equal(shown, Box(form, text).Checked);
+            }
+            finally { App.Close(form); }
+        }
+
+        private static object RunValue() => Registry.CurrentUser.OpenSubKey(RunKey)?.GetValue("WinRansomProtect");
+
+        [Fact]
+        public void AutoStartRegistersTheRunValueAndTheNextStartProtectsHiddenInTheTray()
+        {
+            var form = OpenSettings();
+            try
+            {
+                Box(form, "Auto-start real-time").Checked = true;
+                Box(form, "Minimize to system tray").Checked = true;
+                Assert.Equal($"\"{Application.ExecutablePath}\"", RunValue());
+                App.Close(form);
+                form = App.Start(fresh: false);
+                Assert.True(App.WaitFor(() => App.Get<bool>(form, "_isRunning")));
+                Assert.False(form.Visible);
+                Assert.True(App.Get<NotifyIcon>(form, "_trayIcon").Visible);
+                Box(form, "Auto-start real-time").Checked = false;
+                Assert.Null(RunValue());
+            }
+            finally { App.Close(form); }
+        }
+
+        [Fact]
+        public void SelfProtectionSetsTheCriticalFlag()
+        {
+            var form = OpenSettings();
+            string flag = Path.Combine(App.StubState, $"critical-{Process.GetCurrentProcess().Id}");
+            try
+            {
+                var box = Box(form, "Enable self-protection");
+                box.Checked = true;
+                Assert.Equal("1", File.ReadAllText(flag).Trim());
+                box.Checked = false;
+                Assert.Equal("0", File.ReadAllText(flag).Trim());
+            }
+            finally { App.Close(form); }
+        }
+
+        [Fact]
+        public void DisablingFileMonitoringRestartsProtectionWithoutWatchers()
+        {
+            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
+            var form = OpenSettings();
+            Func<int> watchers = () => App.Get<System.Collections.Generic.List<FileSystemWatcher>>(form, "_fileWatchers").Count;
+            try
+            {
+                App.Get<Button>(form, "btnTopStart").PerformClick();
+                Assert.True(App.WaitFor(() => App.Get<bool>(form, "_isRunning") && watchers() > 0));
+                Box(form, "Disable file monitoring").Checked = true;
+                Assert.True(App.WaitFor(() => App.Get<bool>(form, "_isRunning") && watchers() == 0));
+                App.Pump(1000);
+                Assert.True(App.Get<bool>(form, "_isRunning"));
+                Box(form, "Disable file monitoring").Checked = false;
+                Assert.True(App.WaitFor(() => App.Get<bool>(form, "_isRunning") && watchers() > 0));
+            }
+            finally { App.Close(form); }
+        }
+
+        [Fact]
+        public void SubfolderTrustFollowsItsCheckbox()
+        {
+            var form = OpenSettings();
+            string dir = Path.Combine(App.DataDir, "trusted");
+            try
+            {
+                form.Config.TrustedDirs.Add(dir);
+                Assert.True((bool)App.Call(form, "IsPathTrusted", Path.Combine(dir, "a.doc")));
+                Assert.False((bool)App.Call(form, "IsPathTrusted", Path.Combine(dir, "sub", "a.doc")));
+                Box(form, "Auto-inherit trust").Checked = true;
+                Assert.True((bool)App.Call(form, "IsPathTrusted", Path.Combine(dir, "sub", "a.doc")));
+            }
+            finally { App.Close(form); }
+        }
+
+        private static string[] Items(Form1 form) => App.Get<ListBox>(form, "lstWhitelist").Items.Cast<string>().ToArray();
+
+        [Fact]
+        public void AddButtonsFillTheTrustedZoneAndItSurvivesARestart()
+        {
+            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "zone");
+            string file = Path.Combine(dir, "tool.bin");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(file, "x");
+            var form = OpenSettings();
+            try
+            {
+                Dialog.Answering(f => Dialog.File(f, file), () => App.Get<Button>(form, "btnAddFile").PerformClick());
+                Dialog.Answering(f => Dialog.File(f, dir), () => App.Get<Button>(form, "btnAddDir").PerformClick());
+                Dialog.Answering(f => Dialog.Input(f, "Add Process", " Tool.exe "), () => App.Get<Button>(form, "btnAddProcess").PerformClick());
+                Dialog.Answering(f => Dialog.Input(f, "Add Process", "tool"), () => App.Get<Button>(form, "btnAddProcess").PerformClick());
+                Assert.Contains(App.Dialogs, d => d.Contains("Process already in whitelist"));
+                App.Close(form);
+                form = OpenSettings(fresh: false);
+                Assert.Equal(new[] { file, dir, "Tool" }, Items(form));
+                Assert.True((bool)App.Call(form, "IsProcessTrusted", "tool"));
+            }
+            finally { App.Close(form); }
+        }
+
+        private static void Key(Control c, Keys keys) =>
+            typeof(Control).GetMethod("OnKeyDown", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { new KeyEventArgs(keys) });
+
+        [Theory]
+        [InlineData("ctrl+a", "key", 0)]
+        [InlineData("menu", "menu", 0)]
+        [InlineData("second", "button", 2)]
+        [InlineData("none", "button", 3)]
+        [InlineData("none", "clear", 0)]
+        public void SelectedEntriesAreDeletedAndSaved(string select, string delete, int remaining)
+        {
+            var form = OpenSettings();
+            try
+            {
+                form.Config.TrustedFiles.Add("/srv/a.doc");
+                form.Config.TrustedDirs.Add("/srv/docs");
+                form.Config.TrustedProcesses.Add("tool");
+                App.Call(form, "SaveConfig");
+                App.Call(form, "RefreshWhitelistUI");
+                var list = App.Get<ListBox>(form, "lstWhitelist");
+                var menu = list.ContextMenuStrip.Items.Cast<ToolStripItem>().ToDictionary(i => i.Text ?? "");
+                if (select == "ctrl+a") Key(list, Keys.Control | Keys.A);
+                if (select == "menu") menu["Select All"].PerformClick();
+                if (select == "second") list.SetSelected(1, true);
+                if (delete == "key") Key(list, Keys.Delete);
+                if (delete == "menu") menu["Delete Selected"].PerformClick();
+                if (delete == "button") App.Get<Button>(form, "btnDeleteWhitelist").PerformClick();
+                if (delete == "clear") menu["Clear All"].PerformClick();
+                var saved = Saved();
+                Assert.Equal(remaining, list.Items.Count);
+                Assert.Equal(remaining, saved.TrustedFiles.Count + saved.TrustedDirs.Count + saved.TrustedProcesses.Count);
+                if (select == "second") Assert.DoesNotContain("/srv/docs", saved.TrustedDirs);
+                Assert.Equal(select == "none" && delete != "clear", App.Dialogs.Any(d => d.Contains("Please select items first")));
             }
             finally { App.Close(form); }
         }
