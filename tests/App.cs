@@ -16,6 +16,8 @@ namespace WinRansomProtect.Tests
         public static string StubState => Environment.GetEnvironmentVariable("WRP_STUB_STATE");
         public static readonly List<string> Dialogs = new List<string>();
         public static DialogResult Answer = DialogResult.Yes;
+        // Answers for particular message box captions, before Answer
+        public static readonly Dictionary<string, DialogResult> Answers = new Dictionary<string, DialogResult>();
         private static System.Windows.Forms.Timer _answerer;
 
         public static Form1 Start(bool fresh = true)
@@ -23,6 +25,7 @@ namespace WinRansomProtect.Tests
             if (fresh && Directory.Exists(DataDir)) Directory.Delete(DataDir, true);
             Dialogs.Clear();
             Answer = DialogResult.Yes;
+            Answers.Clear();
             if (_answerer == null)
             {
                 _answerer = new System.Windows.Forms.Timer { Interval = 50 };
@@ -52,7 +55,9 @@ namespace WinRansomProtect.Tests
                 var text = box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(box) as string;
                 Dialogs.Add(box.Text + ": " + text);
                 var buttons = Controls(box).OfType<Button>().ToList();
-                (buttons.FirstOrDefault(b => b.DialogResult == Answer || b.Text.Replace("&", "") == Answer.ToString()) ?? buttons.First()).PerformClick();
+                var answer = Answers.TryGetValue(box.Text, out var a) ? a : Answer;
+                // Mono's message box buttons carry no DialogResult of their own: match their text too
+                (buttons.FirstOrDefault(b => b.DialogResult == answer || b.Text.Replace("&", "") == answer.ToString()) ?? buttons.First()).PerformClick();
             }
         }
 
