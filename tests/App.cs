@@ -22,7 +22,9 @@ namespace WinRansomProtect.Tests
 
         public static Form1 Start(bool fresh = true)
         {
-            if (fresh && Directory.Exists(DataDir)) Directory.Delete(DataDir, true);
+            // Background threads of the last form may still be writing there: try again for a while
+            for (int i = 0; fresh && Directory.Exists(DataDir); i++)
+                try { Directory.Delete(DataDir, true); } catch (IOException) when (i < 20) { Thread.Sleep(100); }
             Dialogs.Clear();
             Answer = DialogResult.Yes;
             Answers.Clear();

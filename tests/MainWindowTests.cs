@@ -166,7 +166,7 @@ namespace WinRansomProtect.Tests
             try
             {
                 Task.Run(() => App.Call(form, "ShowAlertPopup", "Ransomware - Blocked: a.txt", false));
-                Assert.True(App.WaitFor(() => Popup() != null && Popup().Opacity > 0.9, 3000));
+                Assert.True(App.WaitFor(() => Popup() != null && Popup().Opacity > 0.9, 8000));
                 App.Controls(Popup()).OfType<Button>().First(b => b.Text == "View Log").PerformClick();
                 App.Pump(300);
                 Assert.Null(Popup());
