@@ -34,11 +34,16 @@ namespace WinRansomProtect.Tests
                 _answerer.Tick += (s, e) => AnswerDialogs();
                 _answerer.Start();
             }
-            // Each start stands for a new run of the program: drop Mono's per-process registry key cache,
-            // which a new process would not have (Windows has none)
+            // Each start stands for a new run of the program: write out and drop Mono's per-process
+            // registry key cache, which a new process would not have (Windows has none)
             if (typeof(Microsoft.Win32.Registry).Assembly.GetType("Microsoft.Win32.KeyHandler")?
                 .GetField("dir_to_handler", BindingFlags.NonPublic | BindingFlags.Static)?.GetValue(null) is System.Collections.Hashtable cache)
-                lock (cache) cache.Clear();
+                lock (cache)
+                {
+                    foreach (var handler in cache.Values.Cast<object>().ToList())
+                        handler.GetType().GetMethod("Flush", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Invoke(handler, null);
+                    cache.Clear();
+                }
             var form = new Form1();
             form.Show();
             Pump(300);
