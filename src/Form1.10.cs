@@ -111,7 +111,7 @@ namespace WinRansomProtect
                 // Check if in system folder
                 foreach (var sysPath in systemPaths)
                 {
-                    if (pathLower.StartsWith(sysPath))
+                    if (sysPath != "" && pathLower.StartsWith(sysPath))
                         return false; // Allow system files
                 }
 
@@ -537,7 +537,7 @@ namespace WinRansomProtect
                 string pathLower = System.IO.Path.GetFullPath(path).ToLower();
 
                 string[] systemProgs = { "svchost.exe", "explorer.exe", "winlogon.exe", "services.exe", "lsass.exe" };
-                if (systemProgs.Any(s => fileName.Equals(s)) && !pathLower.StartsWith(systemPath))
+                if (systemProgs.Any(s => fileName.Equals(s)) && (systemPath == "" || !pathLower.StartsWith(systemPath)))
                 {
                     QuarantineFileAsync(path);
                     AddProtectLog($"Blocked malware disguised as system program | File: {path}", LogLevel.Info);

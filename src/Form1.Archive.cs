@@ -94,7 +94,7 @@ namespace WinRansomProtect
                     // Each safe folder is rooted at the system drive, for example "c:\" combined
                     // with "Program Files" gives "c:\program files", and the comparison is a
                     // prefix match.
-                    string systemDrive = Path.GetPathRoot(Environment.SystemDirectory).ToLower();
+                    string systemDrive = Environment.SystemDirectory == "" ? "" : Path.GetPathRoot(Environment.SystemDirectory).ToLower();
                     foreach (var dir in safeDirs)
                     {
                         string safeFullPath = Path.Combine(systemDrive, dir).ToLower();

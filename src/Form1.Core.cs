@@ -99,7 +99,7 @@ namespace WinRansomProtect
 
                 // This is a plain prefix match on lower-cased text, so any path that starts with
                 // the Windows folder string is skipped.
-                if (lowerPath.StartsWith(sysDir) || lowerPath.StartsWith(windowsDir))
+                if ((sysDir != "" && lowerPath.StartsWith(sysDir)) || (windowsDir != "" && lowerPath.StartsWith(windowsDir)))
                 {
                     AddProtectLog(
                         $"Skipped system script: {Path.GetFileName(path)}", 

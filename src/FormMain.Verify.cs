@@ -412,8 +412,7 @@ namespace WinRansomProtect
                 string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles).ToLower();
                 string pf86 = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86).ToLower();
                 string normalized = path.ToLower();
-                if (normalized.StartsWith(sysDir) || normalized.StartsWith(winDir)
-                    || normalized.StartsWith(pf) || normalized.StartsWith(pf86))
+                if (new[] { sysDir, winDir, pf, pf86 }.Any(d => d != "" && normalized.StartsWith(d)))
                 {
                     AddProtectLog($"[Quarantine-DEBUG] Skipped system file: {Path.GetFileName(path)}", LogLevel.Info);
                     return;
