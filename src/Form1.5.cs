@@ -577,8 +577,8 @@ namespace WinRansomProtect
             if (e.ChangeType == WatcherChangeTypes.Renamed)
             {
                 // Rename events are processed synchronously without the debounce below, and only
-                // when the new name still exists as a file.
-                if (File.Exists(fullPath))
+                // when the new name still exists as a file outside the trusted zone.
+                if (File.Exists(fullPath) && !IsPathTrusted(fullPath))
                 {
                     HandleRenameEventSync(fullPath);
                 }

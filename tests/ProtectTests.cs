@@ -302,6 +302,7 @@ namespace WinRansomProtect.Tests
         [Theory]
         [InlineData("file", false, false)]
         [InlineData("dir", false, false)]
+        [InlineData("rename", false, false)]
         [InlineData("sub", true, false)]
         [InlineData("sub", false, true)]
         public void TrustedPathIsNotQuarantined(string kind, bool inherit, bool quarantined)
@@ -314,8 +315,9 @@ namespace WinRansomProtect.Tests
                 string file = Path.Combine(kind == "sub" ? Folder("Desktop", "trusted", "sub") : trustedDir, "a.locky");
                 if (kind == "file") config.TrustedFiles.Add(file); else config.TrustedDirs.Add(trustedDir);
                 config.DirSubInheritTrust = inherit;
+                string renamed = Write(trustedDir, "a.txt", "x");
                 Start(form);
-                Write(Path.GetDirectoryName(file), "a.locky", "x");
+                if (kind == "rename") Mv(renamed, file); else Write(Path.GetDirectoryName(file), "a.locky", "x");
                 Write(Desktop, "b.locky", "x");
                 Assert.True(App.WaitFor(() => InQuarantine("b.locky")));
                 Assert.Equal(quarantined, App.WaitFor(() => InQuarantine("a.locky"), 1000));
