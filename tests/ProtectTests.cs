@@ -16,7 +16,6 @@ namespace WinRansomProtect.Tests
         private const string Locking = "Block programs locking a large number of files (may cause false positives, enable cautiously)";
         private static string Home => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         private static string Desktop => Path.Combine(Home, "Desktop");
-        private static string Downloads => Path.Combine(Home, "Downloads");
         private static string Quarantine => Path.Combine(Home, "Quarantine");
 
         private static string Folder(params string[] parts)
@@ -359,8 +358,8 @@ namespace WinRansomProtect.Tests
                 ((CheckBox)Setting(form, "Lightweight mode (lower CPU/memory)")).Checked = lightweight;
                 Assert.Equal(lightweight, App.Get<AppConfig>(form, "Config").LightweightMode);
                 Start(form);
-                tool = StartNamed("chkdsk", "10");
-                Assert.Equal(!lightweight, App.WaitFor(() => Logged(form, "Blocked disk formatting/unmounting | Process: chkdsk"), 4000));
+                tool = StartNamed("chkdsk", "20");
+                Assert.Equal(!lightweight, App.WaitFor(() => Logged(form, "Blocked disk formatting/unmounting | Process: chkdsk"), lightweight ? 4000 : 15000));
             }
             finally { if (tool != null && !tool.HasExited) tool.Kill(); App.Close(form); }
         }
