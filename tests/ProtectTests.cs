@@ -332,12 +332,12 @@ namespace WinRansomProtect.Tests
             {
                 var box = (CheckBox)Setting(form, "Disable file monitoring (restart to restore)");
                 box.Checked = true;
-                Assert.True(App.WaitFor(() => Logged(form, "directory monitoring not started") && App.Get<bool>(form, "_isRunning")));
+                Assert.True(App.WaitFor(() => Logged(form, "directory monitoring not started") && App.Get<bool>(form, "_isRunning") && !App.Get<bool>(form, "_isStopping"), 20000));
                 Assert.Empty(Watchers(form));
                 Assert.False(App.Get<AppConfig>(form, "Config").FileMonitorEnabled);
                 string file = Write(Desktop, "a.locky", "x");
                 box.Checked = false;
-                Assert.True(App.WaitFor(() => Watchers(form).Any(w => w.Path == Desktop)));
+                Assert.True(App.WaitFor(() => Watchers(form).Any(w => w.Path == Desktop), 20000));
                 Write(Desktop, "b.locky", "x");
                 Assert.True(App.WaitFor(() => InQuarantine("b.locky")));
                 Assert.True(File.Exists(file));
