@@ -333,7 +333,7 @@ namespace WinRansomProtect
         // Add trusted process: stored by name without ".exe", as IsProcessTrusted compares it
         private void BtnAddProcess_Click(object sender, EventArgs e)
         {
-            string name = Path.GetFileNameWithoutExtension(Microsoft.VisualBasic.Interaction.InputBox("Process name (e.g. notepad.exe):", "Add Process").Trim());
+            string name = WithoutExe(Microsoft.VisualBasic.Interaction.InputBox("Process name (e.g. notepad.exe):", "Add Process").Trim());
             if (name.Length == 0) return;
             if (IsProcessTrusted(name))
             {
@@ -348,9 +348,11 @@ namespace WinRansomProtect
 
         private bool IsProcessTrusted(string processName)
         {
-            string name = Path.GetFileNameWithoutExtension(processName ?? "");
-            return Config.TrustedProcesses.Any(p => string.Equals(Path.GetFileNameWithoutExtension(p), name, StringComparison.OrdinalIgnoreCase));
+            string name = WithoutExe(processName ?? "");
+            return Config.TrustedProcesses.Any(p => string.Equals(WithoutExe(p), name, StringComparison.OrdinalIgnoreCase));
         }
+
+        private static string WithoutExe(string name) => name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? name.Substring(0, name.Length - 4) : name;
         #endregion
 
         #region 文件事件
