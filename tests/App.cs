@@ -26,6 +26,8 @@ namespace WinRansomProtect.Tests
             for (int i = 0; fresh && Directory.Exists(DataDir); i++)
                 try { Directory.Delete(DataDir, true); } catch (IOException) when (i < 20) { Thread.Sleep(100); }
             Dialogs.Clear();
+            // Windows an earlier test left open, such as alert popups still sliding, belong to that run
+            foreach (var left in Application.OpenForms.Cast<Form>().ToList()) left.Dispose();
             Answer = DialogResult.Yes;
             Answers.Clear();
             if (_answerer == null)

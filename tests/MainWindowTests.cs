@@ -167,9 +167,10 @@ namespace WinRansomProtect.Tests
             {
                 Task.Run(() => App.Call(form, "ShowAlertPopup", "Ransomware - Blocked: a.txt", false));
                 Assert.True(App.WaitFor(() => Popup() != null && Popup().Opacity > 0.9, 8000));
-                App.Controls(Popup()).OfType<Button>().First(b => b.Text == "View Log").PerformClick();
+                var popup = Popup();
+                App.Controls(popup).OfType<Button>().First(b => b.Text == "View Log").PerformClick();
                 App.Pump(300);
-                Assert.Null(Popup());
+                Assert.True(popup.IsDisposed);
                 Assert.True(App.Get<Panel>(form, "pnlLog").Visible);
                 Assert.Equal(Active(form), App.Get<Button>(form, "btnLog").BackColor);
 
