@@ -11,4 +11,4 @@ export HOME=$ROOT/home MONO_REGISTRY_PATH=$ROOT/registry WRP_STUB_STATE=$ROOT/st
 export PATH="$PWD/stubs/tools/bin:$PATH" SystemRoot="$PWD/stubs/tools/bin"
 mkdir -p "$HOME"
 # openbox is the window manager that minimises and focuses windows, as a desktop does
-xvfb-run -a -s "-screen 0 1280x1024x24" bash -c 'openbox & sleep 1; exec mono "$0" tests/bin/Debug/net48/WinRansomProtect.Tests.dll -parallel none -noshadow "$@"' "$RUNNER" "$@"
+xvfb-run -a -s "-screen 0 1280x1024x24" bash -c 'openbox & sleep 1; exec mono "$0" tests/bin/Debug/net48/WinRansomProtect.Tests.dll -parallel none -noshadow -appdomains denied "$@"' "$RUNNER" "$@"
