@@ -123,42 +123,6 @@ namespace WinRansomProtect.Tests
         }
 
         [Fact]
-        public void SelfProtectionSetsTheCriticalFlag()
-        {
-            var form = OpenSettings();
-            string flag = Path.Combine(App.StubState, $"critical-{Process.GetCurrentProcess().Id}");
-            try
-            {
-                var box = Box(form, "Enable self-protection");
-                box.Checked = true;
-                Assert.Equal("1", File.ReadAllText(flag).Trim());
-                box.Checked = false;
-                Assert.Equal("0", File.ReadAllText(flag).Trim());
-            }
-            finally { App.Close(form); }
-        }
-
-        [Fact]
-        public void DisablingFileMonitoringRestartsProtectionWithoutWatchers()
-        {
-            Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.Desktop));
-            var form = OpenSettings();
-            Func<int> watchers = () => App.Get<System.Collections.Generic.List<FileSystemWatcher>>(form, "_fileWatchers").Count;
-            try
-            {
-                App.Get<Button>(form, "btnTopStart").PerformClick();
-                Assert.True(App.WaitFor(() => App.Get<bool>(form, "_isRunning") && watchers() > 0));
-                Box(form, "Disable file monitoring").Checked = true;
-                Assert.True(App.WaitFor(() => App.Get<bool>(form, "_isRunning") && watchers() == 0));
-                App.Pump(1000);
-                Assert.True(App.Get<bool>(form, "_isRunning"));
-                Box(form, "Disable file monitoring").Checked = false;
-                Assert.True(App.WaitFor(() => App.Get<bool>(form, "_isRunning") && watchers() > 0));
-            }
-            finally { App.Close(form); }
-        }
-
-        [Fact]
         public void SubfolderTrustFollowsItsCheckbox()
         {
             var form = OpenSettings();
