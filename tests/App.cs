@@ -75,6 +75,18 @@ namespace WinRansomProtect.Tests
             }
         }
 
+        // Whether the log holds the text, written or still waiting in the aggregation cache
+        public static bool Logged(Form1 form, string text)
+        {
+            lock (Get<object>(form, "_logLock"))
+                return Get<System.Collections.IDictionary>(form, "_logAggregationCache").Keys.Cast<string>().Any(k => k.Contains(text))
+                    || Get<List<LogEntry>>(form, "_logEntries").Any(e => e.Message.Contains(text));
+        }
+
+        // The alert popups ShowAlertPopup has open
+        public static IEnumerable<Form> Popups =>
+            Application.OpenForms.Cast<Form>().Where(f => f.TopMost && f.Size == new System.Drawing.Size(420, 130)).ToList();
+
         public static IEnumerable<Control> Controls(Control root) =>
             root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
 

@@ -157,7 +157,7 @@ namespace WinRansomProtect.Tests
             finally { if (!form.IsDisposed) App.Close(form); }
         }
 
-        private static Form Popup() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Size == new Size(420, 130) && f.TopMost);
+        private static Form Popup() => App.Popups.FirstOrDefault();
 
         [Fact]
         public void AlertPopupSlidesInAndViewLogOpensLogCenter()

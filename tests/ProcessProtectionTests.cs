@@ -44,16 +44,7 @@ namespace WinRansomProtect.Tests
             Started.Clear();
         }
 
-        private static bool Logged(Form1 form, string text)
-        {
-            lock (App.Get<object>(form, "_logLock"))
-                return App.Get<System.Collections.IDictionary>(form, "_logAggregationCache").Keys.Cast<string>().Any(k => k.Contains(text))
-                    || App.Get<List<LogEntry>>(form, "_logEntries").Any(e => e.Message.Contains(text));
-        }
-
-        private static bool Alerted(string text) =>
-            Application.OpenForms.Cast<Form>().Where(f => f.TopMost && f.Size == new System.Drawing.Size(420, 130))
-                .Any(f => App.Controls(f).Any(c => c.Text.StartsWith(text)));
+        private static bool Alerted(string text) => App.Popups.Any(f => App.Controls(f).Any(c => c.Text.StartsWith(text)));
 
         private static Form1 StartProtection(bool enhanced = false)
         {
@@ -113,7 +104,7 @@ namespace WinRansomProtect.Tests
             {
                 var offender = Tool(tool, args);
                 Assert.True(App.WaitFor(() => offender.HasExited, 30000), "still running");
-                Assert.True(App.WaitFor(() => Logged(form, log) && Alerted(alert), 5000), "no log or alert");
+                Assert.True(App.WaitFor(() => App.Logged(form, log) && Alerted(alert), 5000), "no log or alert");
                 Assert.True(App.Get<int>(form, "_todayBlockCount") >= 1);
                 Assert.True(App.Get<int>(form, "_totalBlockCount") >= 1);
             }
@@ -130,7 +121,7 @@ namespace WinRansomProtect.Tests
             {
                 Assert.True(App.WaitFor(() => 1.Equals(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\DiskQuota", "Enable", null))));
                 Assert.Equal(3, Registry.GetValue(services + "swprv", "Start", null));
-                Assert.True(Logged(form, "swprv service re-enabled (was disabled)"));
+                Assert.True(App.Logged(form, "swprv service re-enabled (was disabled)"));
                 Assert.Equal(2, Registry.GetValue(services + "VSS", "Start", null));
                 Assert.Equal(1, Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\Control\BackupRestore", "DisableDelete", null));
                 Assert.Equal(0, Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", "DisableTaskMgr", null));
@@ -140,7 +131,7 @@ namespace WinRansomProtect.Tests
                 Registry.SetValue(services + "VSS", "Start", 4, RegistryValueKind.DWord);
                 App.Set(form, "_registryCheckCounter", App.Get<int>(form, "REGISTRY_CHECK_INTERVAL") - 1); // the next pass is a registry check
                 Assert.True(App.WaitFor(() => 2.Equals(Registry.GetValue(services + "VSS", "Start", null)), 30000));
-                Assert.True(App.WaitFor(() => Logged(form, "VSS configuration restored (was 4)")));
+                Assert.True(App.WaitFor(() => App.Logged(form, "VSS configuration restored (was 4)")));
             }
             finally { Close(form); }
         }
@@ -162,8 +153,8 @@ namespace WinRansomProtect.Tests
             {
                 // The local clock jumps 15 minutes forward; the machine's clock is not touched
                 SetTimeZone("Asia/Kathmandu");
-                Assert.True(App.WaitFor(() => Logged(form, "Time restored to: ") && Alerted("Time tampering detected! Time has been restored."), 30000));
-                Assert.True(Logged(form, "Time tampering detected! Jumped 9"));
+                Assert.True(App.WaitFor(() => App.Logged(form, "Time restored to: ") && Alerted("Time tampering detected! Time has been restored."), 30000));
+                Assert.True(App.Logged(form, "Time tampering detected! Jumped 9"));
                 var restored = DateTime.Parse(File.ReadAllLines(setTimes).Last());
                 Assert.InRange((DateTime.Now - restored).TotalMinutes, 14, 16);
             }

@@ -39,7 +39,6 @@ namespace WinRansomProtect.Tests
             System.Threading.ThreadPool.SetMinThreads(64, 64);
             Folder("Desktop"); Folder("Downloads");
             Clean(Quarantine);
-            Clean(App.DataDir);
             var form = App.Start();
             App.Get<AppConfig>(form, "Config").QuarantinePath = Quarantine;
             return form;
@@ -58,20 +57,13 @@ namespace WinRansomProtect.Tests
         private static void Start(Form1 form)
         {
             App.Get<Button>(form, "btnStartProtect").PerformClick();
-            Assert.True(App.WaitFor(() => Logged(form, "File monitoring active") && !App.Get<bool>(form, "_isStartingProtect")));
+            Assert.True(App.WaitFor(() => App.Logged(form, "File monitoring active") && !App.Get<bool>(form, "_isStartingProtect")));
         }
 
         private static ComboBox Plan(Form1 form) => (ComboBox)App.Get<Panel>(form, "pnlProtectTopBar").Controls["cboProtectPlan"];
         private static CheckBox Rule(Form1 form, string text) => App.Get<List<CheckBox>>(form, "_protectChecks").First(c => c.Text == text);
         private static Control Setting(Form1 form, string text) => App.Controls(App.Get<Panel>(form, "pnlSetting")).First(c => c.Text == text);
         private static List<FileSystemWatcher> Watchers(Form1 form) => App.Get<List<FileSystemWatcher>>(form, "_fileWatchers");
-
-        private static bool Logged(Form1 form, string text)
-        {
-            lock (App.Get<object>(form, "_logLock"))
-                return App.Get<Dictionary<string, (int, DateTime, Form1.LogLevel)>>(form, "_logAggregationCache").Keys.Any(k => k.Contains(text))
-                    || App.Get<List<LogEntry>>(form, "_logEntries").Any(e => e.Message.Contains(text));
-        }
 
         private static bool InQuarantine(string name) =>
             Directory.Exists(Quarantine) && Directory.GetFiles(Quarantine, "*_" + name).Any();
@@ -124,7 +116,7 @@ namespace WinRansomProtect.Tests
                 Assert.Equal("⛔ Stop Protection", App.Get<Button>(form, "btnStartProtect").Text);
                 Assert.False(Plan(form).Enabled);
                 click();
-                Assert.True(App.WaitFor(() => Logged(form, "Protection stopped")));
+                Assert.True(App.WaitFor(() => App.Logged(form, "Protection stopped")));
                 Assert.False(App.Get<bool>(form, "_isRunning"));
                 Assert.Empty(Watchers(form));
                 Assert.Equal("Protection Status: Inactive", App.Get<Label>(form, "lblStatusGlobal").Text);
@@ -175,8 +167,8 @@ namespace WinRansomProtect.Tests
                 string file = Write(Desktop, "report.locky", "x");
                 Assert.True(App.WaitFor(() => InQuarantine("report.locky") && !File.Exists(file)));
                 Assert.Matches(@"^\d{17}_report\.locky$", Path.GetFileName(Directory.GetFiles(Quarantine).Single()));
-                Assert.True(App.WaitFor(() => Logged(form, "Ransomware - Blocked: report.locky (quarantined)")));
-                Assert.True(Logged(form, "Blocked ransomware encryption extension"));
+                Assert.True(App.WaitFor(() => App.Logged(form, "Ransomware - Blocked: report.locky (quarantined)")));
+                Assert.True(App.Logged(form, "Blocked ransomware encryption extension"));
                 Assert.Equal(1, App.Get<int>(form, "_todayBlockCount"));
                 Assert.Equal(1, App.Get<int>(form, "_totalBlockCount"));
                 Assert.True(App.WaitFor(() => App.Get<Label>(form, "lblTodayBlock").Text == "Today's Blocks: 1"));
@@ -202,7 +194,7 @@ namespace WinRansomProtect.Tests
             {
                 string file = Write(Path.Combine(Home, folder), name, content, size);
                 Assert.True(App.WaitFor(() => InQuarantine(name) && !File.Exists(file)));
-                Assert.True(Logged(form, log));
+                Assert.True(App.Logged(form, log));
             }
             finally { App.Close(form); }
         }
@@ -221,7 +213,7 @@ namespace WinRansomProtect.Tests
                 Start(form);
                 Mv(file, Path.Combine(Desktop, to));
                 Assert.True(App.WaitFor(() => InQuarantine(to) && !File.Exists(Path.Combine(Desktop, to))));
-                Assert.True(Logged(form, log));
+                Assert.True(App.Logged(form, log));
             }
             finally { App.Close(form); }
         }
@@ -235,8 +227,8 @@ namespace WinRansomProtect.Tests
                 var files = Enumerable.Range(0, 16).Select(i => Write(Desktop, $"doc{i}.txt", "text", 100)).ToList();
                 Start(form);
                 foreach (var f in files) Mv(f, f + ".bak");
-                Assert.True(App.WaitFor(() => Logged(form, "Blocked batch rename operation"), 30000));
-                Assert.True(Logged(form, "Blocked batch document rename/delete"));
+                Assert.True(App.WaitFor(() => App.Logged(form, "Blocked batch rename operation"), 30000));
+                Assert.True(App.Logged(form, "Blocked batch document rename/delete"));
                 Assert.True(App.WaitFor(() => InQuarantine("*.txt.bak")));
             }
             finally { App.Close(form); }
@@ -255,8 +247,8 @@ namespace WinRansomProtect.Tests
             var form = rule == null ? StartProtected(plan) : StartProtected(plan, rule);
             try
             {
-                for (int i = 0; i < 26 && !Logged(form, log); i++) Write(dir, string.Format(pattern, i), "data", size);
-                Assert.True(App.WaitFor(() => Logged(form, log), 30000));
+                for (int i = 0; i < 26 && !App.Logged(form, log); i++) Write(dir, string.Format(pattern, i), "data", size);
+                Assert.True(App.WaitFor(() => App.Logged(form, log), 30000));
             }
             finally { App.Close(form); }
         }
@@ -270,8 +262,8 @@ namespace WinRansomProtect.Tests
             try
             {
                 Write(shared, "budget.locky", "x");
-                Assert.True(App.WaitFor(() => Logged(form, "Ransomware extension on shared path")));
-                Assert.True(Logged(form, "(Local share: Docs)"));
+                Assert.True(App.WaitFor(() => App.Logged(form, "Ransomware extension on shared path")));
+                Assert.True(App.Logged(form, "(Local share: Docs)"));
                 Assert.True(App.WaitFor(() => InQuarantine("budget.locky")));
             }
             finally { App.Close(form); File.Delete(Path.Combine(App.StubState, "shares.txt")); }
@@ -292,7 +284,7 @@ namespace WinRansomProtect.Tests
                 Rule(form, Locking).Checked = true;
                 Start(form);
                 for (int i = 0; i < 26; i++) Write(Desktop, $"wps_{i}.txt", "data", 100);
-                Assert.Equal(blocked, App.WaitFor(() => Logged(form, "Blocked program locking many files | Process: wps"), blocked ? 30000 : 5000));
+                Assert.Equal(blocked, App.WaitFor(() => App.Logged(form, "Blocked program locking many files | Process: wps"), blocked ? 30000 : 5000));
             }
             finally { writer.Kill(); App.Close(form); }
         }
@@ -332,7 +324,7 @@ namespace WinRansomProtect.Tests
             {
                 var box = (CheckBox)Setting(form, "Disable file monitoring (restart to restore)");
                 box.Checked = true;
-                Assert.True(App.WaitFor(() => Logged(form, "directory monitoring not started") && App.Get<bool>(form, "_isRunning") && !App.Get<bool>(form, "_isStopping"), 20000));
+                Assert.True(App.WaitFor(() => App.Logged(form, "directory monitoring not started") && App.Get<bool>(form, "_isRunning") && !App.Get<bool>(form, "_isStopping"), 20000));
                 Assert.Empty(Watchers(form));
                 Assert.False(App.Get<AppConfig>(form, "Config").FileMonitorEnabled);
                 string file = Write(Desktop, "a.locky", "x");
@@ -359,7 +351,7 @@ namespace WinRansomProtect.Tests
                 Assert.Equal(lightweight, App.Get<AppConfig>(form, "Config").LightweightMode);
                 Start(form);
                 tool = StartNamed("chkdsk", "20");
-                Assert.Equal(!lightweight, App.WaitFor(() => Logged(form, "Blocked disk formatting/unmounting | Process: chkdsk"), lightweight ? 4000 : 15000));
+                Assert.Equal(!lightweight, App.WaitFor(() => App.Logged(form, "Blocked disk formatting/unmounting | Process: chkdsk"), lightweight ? 4000 : 15000));
             }
             finally { if (tool != null && !tool.HasExited) tool.Kill(); App.Close(form); }
         }
