@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
+using WrpStubs;
 
 namespace System.Management
 {
@@ -203,13 +204,6 @@ namespace System.Management
 
     internal static class Wmi
     {
-        private static readonly string[] DefaultServices =
-        {
-            "W32Time\tauto\tRUNNING", "RemoteRegistry\tauto\tRUNNING", "upnphost\tdemand\tRUNNING",
-            "DiagTrack\tauto\tRUNNING", "dmwappushservice\tdemand\tRUNNING", "LanmanWorkstation\tauto\tRUNNING",
-            "RemoteAccess\tdisabled\tSTOPPED", "VSS\tdemand\tSTOPPED",
-        };
-
         // The WQL the program sends: SELECT <props> FROM <class> [WHERE <prop>=<number or 'quoted text'>].
         internal static List<ManagementObject> Query(string wql)
         {
@@ -229,7 +223,7 @@ namespace System.Management
                     rows = new[] { Row("LastBootUpTime", ManagementDateTimeConverter.ToDmtf(BootTime())) };
                     break;
                 case "win32_service":
-                    rows = ReadState("services.txt", DefaultServices, 3).Select(f => Row("Name", f[0], "State", Title(f[2]), "StartMode",
+                    rows = ReadState("services.txt", StubState.DefaultServices, 3).Select(f => Row("Name", f[0], "State", Title(f[2]), "StartMode",
                         f[1] == "auto" ? "Auto" : f[1] == "demand" ? "Manual" : f[1] == "disabled" ? "Disabled" : Title(f[1])));
                     break;
                 case "win32_share":
@@ -289,7 +283,7 @@ namespace System.Management
         // The boot time a restart recorded by the shutdown stand-in, else the real one.
         private static DateTime BootTime()
         {
-            string file = Path.Combine(StateDir(), "boot.txt");
+            string file = StubState.PathOf("boot.txt");
             if (File.Exists(file))
                 return DateTimeOffset.Parse(File.ReadAllText(file).Trim(), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal).LocalDateTime;
             string btime = File.ReadLines("/proc/stat").First(l => l.StartsWith("btime ")).Substring(6);
@@ -298,17 +292,8 @@ namespace System.Management
 
         private static IEnumerable<string[]> ReadState(string name, string[] defaults, int fields)
         {
-            string file = Path.Combine(StateDir(), name);
+            string file = StubState.PathOf(name);
             return (File.Exists(file) ? File.ReadAllLines(file) : defaults).Select(l => l.Split('\t')).Where(f => f.Length >= fields);
-        }
-
-        private static string StateDir()
-        {
-            string dir = Environment.GetEnvironmentVariable("WRP_STUB_STATE");
-            if (string.IsNullOrEmpty(dir))
-                dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".wrp-stubs");
-            Directory.CreateDirectory(dir);
-            return dir;
         }
 
         private static string Read(string path)

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
+using WrpStubs;
 
 namespace WrpTools
 {
@@ -14,14 +15,6 @@ namespace WrpTools
     internal static class Program
     {
         private const StringComparison Nocase = StringComparison.OrdinalIgnoreCase;
-
-        // services.txt rows: name, start type (auto|demand|disabled), state (RUNNING|STOPPED).
-        private static readonly string[] DefaultServices =
-        {
-            "W32Time\tauto\tRUNNING", "RemoteRegistry\tauto\tRUNNING", "upnphost\tdemand\tRUNNING",
-            "DiagTrack\tauto\tRUNNING", "dmwappushservice\tdemand\tRUNNING", "LanmanWorkstation\tauto\tRUNNING",
-            "RemoteAccess\tdisabled\tSTOPPED", "VSS\tdemand\tSTOPPED",
-        };
 
         // ACL of a path icacls has not changed yet.
         private static readonly string[] DefaultAcl = { @"NT AUTHORITY\SYSTEM:(I)(F)", @"BUILTIN\Administrators:(I)(F)", @"BUILTIN\Users:(I)(RX)" };
@@ -109,7 +102,7 @@ namespace WrpTools
         // sc query|qc|config <service> [start= auto|demand|manual|disabled]
         private static int Sc(string[] a)
         {
-            var rows = Load("services.txt", DefaultServices);
+            var rows = Load("services.txt", StubState.DefaultServices);
             string[] s = a.Length > 1 ? rows.FirstOrDefault(r => r[0].Equals(a[1], Nocase)) : null;
             if (s == null)
             {
@@ -150,7 +143,7 @@ namespace WrpTools
                 return NetUser(a);
             if (verb != "start" && verb != "stop")
                 return Fail("The syntax of this command is:\n\nNET\n    [ START | STOP | USER ]", 1);
-            var rows = Load("services.txt", DefaultServices);
+            var rows = Load("services.txt", StubState.DefaultServices);
             string[] s = rows.FirstOrDefault(r => r[0].Equals(a[1], Nocase));
             bool start = verb == "start";
             if (s == null)
@@ -387,9 +380,9 @@ namespace WrpTools
         // shutdown /r /t N /c "...": logged in shutdown.log; boot.txt gets the new boot time. Nothing is shut down.
         private static int Shutdown(string[] a)
         {
-            File.AppendAllText(StatePath("shutdown.log"), DateTime.Now.ToString("o") + " shutdown " + string.Join(" ", a) + "\n");
+            File.AppendAllText(StubState.PathOf("shutdown.log"), DateTime.Now.ToString("o") + " shutdown " + string.Join(" ", a) + "\n");
             if (a.Any(w => w.Equals("/r", Nocase)))
-                File.WriteAllText(StatePath("boot.txt"), DateTime.Now.AddSeconds(int.Parse(Arg(a, "/t") ?? "30")).ToString("o"));
+                File.WriteAllText(StubState.PathOf("boot.txt"), DateTime.Now.AddSeconds(int.Parse(Arg(a, "/t") ?? "30")).ToString("o"));
             return 0;
         }
 
@@ -422,7 +415,7 @@ namespace WrpTools
         // explorer <folder>: the folder is logged in explorer.log.
         private static int Explorer(string[] a)
         {
-            File.AppendAllText(StatePath("explorer.log"), string.Join(" ", a) + "\n");
+            File.AppendAllText(StubState.PathOf("explorer.log"), string.Join(" ", a) + "\n");
             return 0;
         }
 
@@ -450,20 +443,11 @@ namespace WrpTools
         private static string CommandLineOf(string pid) =>
             File.Exists($"/proc/{pid}/cmdline") ? File.ReadAllText($"/proc/{pid}/cmdline").Replace('\0', ' ').Trim() : null;
 
-        private static string StatePath(string file)
-        {
-            string dir = Environment.GetEnvironmentVariable("WRP_STUB_STATE");
-            if (string.IsNullOrEmpty(dir))
-                dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".wrp-stubs");
-            Directory.CreateDirectory(dir);
-            return Path.Combine(dir, file);
-        }
-
         // A state file: one row a line, fields split by tabs; the defaults stand while the file is missing.
         private static List<string[]> Load(string file, params string[] defaults) =>
-            (File.Exists(StatePath(file)) ? File.ReadAllLines(StatePath(file)) : defaults).Where(l => l.Length > 0).Select(l => l.Split('\t')).ToList();
+            (File.Exists(StubState.PathOf(file)) ? File.ReadAllLines(StubState.PathOf(file)) : defaults).Where(l => l.Length > 0).Select(l => l.Split('\t')).ToList();
 
         private static void Save(string file, IEnumerable<string[]> rows) =>
-            File.WriteAllLines(StatePath(file), rows.Select(r => string.Join("\t", r)));
+            File.WriteAllLines(StubState.PathOf(file), rows.Select(r => string.Join("\t", r)));
     }
 }
