@@ -29,10 +29,7 @@ namespace WinRansomProtect
                     "delete backup", "remote injection", "lateral movement",
                     "DLL injection", "format", "disable service"
                 };
-                // The keyword match is case-sensitive, so "Ransomware" with a capital letter does
-                // not count as high risk. Lines 47-51 colour the popup from the lowered text
-                // instead.
-                bool isHighRisk = highRiskKeywords.Any(k => msg.Contains(k));
+                bool isHighRisk = highRiskKeywords.Any(k => msg.IndexOf(k, StringComparison.OrdinalIgnoreCase) >= 0);
                 if (!isHighRisk)
                     return;
             }
@@ -633,7 +630,7 @@ namespace WinRansomProtect
                     var result = MessageBox.Show("Protection is running, confirm exit?", "Confirm",
                         MessageBoxButtons.YesNo, MessageBoxIcon.Question);
                     // Cancelling the close keeps protection running and the window open.
-                    if (result != DialogResult.Yes) { e.Cancel = true; return; }
+                    if (result != DialogResult.Yes) { e.Cancel = true; StartLicenseTimer(); return; }
                     _isRunning = false;
                     // ToList iterates a snapshot, so disposing watchers cannot disturb the list
                     // while it is being enumerated.

@@ -167,7 +167,7 @@ namespace WinRansomProtect
         private void InitAboutPage()
         {
             var lblName = new Label { Text = $"{APP_NAME} {APP_VERSION}", Location = new Point(40, 40), AutoSize = true, Font = new Font("Segoe UI", 18, FontStyle.Bold) };
-            var lblSub = new Label { Text = APP_SUBTITLE, Location = new Point(42, 85), AutoSize = true, Font = new Font("Segoe UI", 11) };
+            var lblSub = new Label { Text = APP_SUBTITLE, UseMnemonic = false, Location = new Point(42, 85), AutoSize = true, Font = new Font("Segoe UI", 11) };
             lblAuthState = new TextBox { Location = new Point(42, 130), Width = 600, ReadOnly = true, BorderStyle = BorderStyle.None, BackColor = COLOR_BG, Font = new Font("Segoe UI", 10) };
             var lblKey = new Label { Text = "License key:", Location = new Point(42, 170), AutoSize = true, Font = new Font("Segoe UI", 10) };
             txtLicenseKey = new TextBox { Location = new Point(42, 195), Width = 600, Font = new Font("Segoe UI", 10) };

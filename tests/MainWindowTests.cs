@@ -183,7 +183,8 @@ namespace WinRansomProtect.Tests
 
         [Theory]
         [InlineData(false, false, "Notice", false)]
-        [InlineData(true, true, "Ransomware behavior blocked", false)]
+        [InlineData(true, true, "Suspicious file blocked", false)]
+        [InlineData(true, true, "Ransomware - Blocked: x.txt (quarantined)", true)]
         [InlineData(true, true, "DLL injection blocked", true)]
         public void AlertSettingsFilterPopups(bool showAlert, bool highRiskOnly, string message, bool shown)
         {
@@ -239,6 +240,7 @@ namespace WinRansomProtect.Tests
             form.Close();
             Assert.True(form.Visible);
             Assert.True(App.Get<bool>(form, "_isRunning"));
+            Assert.True(App.Get<System.Windows.Forms.Timer>(form, "_licenseTimer").Enabled);
 
             App.Answer = DialogResult.Yes;
             form.Close();
