@@ -334,7 +334,9 @@ namespace WinRansomProtect
                     }
                     else
                     {
+                        // The deleting tool may be another than vssadmin (wbadmin, wmic, a shell)
                         KillProcessByName("vssadmin");
+                        KillProcessByCmd(cmd);
                         AddProtectLog("Blocked system backup deletion (by name) | Command: " + cmd, LogLevel.Critical);
                         _todayBlockCount++;
                         _totalBlockCount++;

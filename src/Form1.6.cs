@@ -376,15 +376,16 @@ namespace WinRansomProtect
                                 System.Threading.Thread.Sleep(10);
                             }
 
-                            // The matches are case-sensitive substring tests. A command line that
-                            // spells the cmdlets in different letter case does not match.
+                            // The matches are substring tests that ignore letter case; listing or
+                            // querying tasks (Get-ScheduledTask, Get-ScheduledTaskInfo) is not creation.
                             if (!string.IsNullOrEmpty(processCmdLine))
                             {
+                                var taskCmdLine = processCmdLine.ToLower().Replace("get-scheduledtask", "");
                                 // Check if PowerShell is creating scheduled tasks
-                                if (processCmdLine.Contains("Register-ScheduledTask") ||
-                                    processCmdLine.Contains("New-ScheduledTask") ||
-                                    processCmdLine.Contains("-ScheduledTask") ||
-                                    processCmdLine.Contains("Win32_ScheduledJob"))
+                                if (taskCmdLine.Contains("register-scheduledtask") ||
+                                    taskCmdLine.Contains("new-scheduledtask") ||
+                                    taskCmdLine.Contains("-scheduledtask") ||
+                                    taskCmdLine.Contains("win32_scheduledjob"))
                                 {
                                     // Allow legitimate Windows Update (safeguard)
                                     if (processCmdLine.Contains("Microsoft\\Windows\\UpdateOrchestrator") ||

@@ -29,8 +29,8 @@ namespace WinRansomProtect
                 "conhost", "system", "idle", "dllhost", "fontdrvhost", "edragent"
             };
 
-            // This anchor is advanced on every pass while the time check is enabled. timeDiff
-            // therefore measures one loop iteration, not the time since startup.
+            // This anchor is advanced on every pass, also while the time check is off or skipped.
+            // timeDiff therefore measures one loop iteration, not the time since startup.
             var lastTime = DateTime.Now;
 
             // The baseline for CalculateCorrectTime is taken here, before the startup wait, so the
@@ -122,8 +122,9 @@ namespace WinRansomProtect
                     {
                         // Lightweight mode skips everything below, including the registry
                         // integrity check and the loop's normal sleep, so its own pause sets the
-                        // pace.
+                        // pace. The time anchor follows the clock, so the skipped time is no jump.
                         Thread.Sleep(LOG_AGGREGATION_MS);
+                        lastTime = DateTime.Now;
                         continue;
                     }
 
@@ -243,6 +244,11 @@ namespace WinRansomProtect
                             }
                         }
                     }
+                    else
+                    {
+                        // While the time check is off, the anchor follows the clock
+                        lastTime = DateTime.Now;
+                    }
 
                     // 每隔30秒检查一次新网络驱动器
                     if ((DateTime.Now - _lastNetworkDriveCheck).TotalSeconds >= 30)
@@ -302,12 +308,15 @@ namespace WinRansomProtect
                             if (!string.IsNullOrEmpty(psCmdLine))
                             {
                                 // 【优先级最高】检测显式创建计划任务的命令
+                                // Letter case is ignored, and listing or querying tasks
+                                // (Get-ScheduledTask, Get-ScheduledTaskInfo) is not creation.
+                                var taskCmdLine = psCmdLine.ToLower().Replace("get-scheduledtask", "");
                                 var isExplicitTaskCreation =
-                                    psCmdLine.Contains("Register-ScheduledTask") ||
-                                    psCmdLine.Contains("New-ScheduledTask") ||
-                                    psCmdLine.Contains("-ScheduledTask") ||
-                                    psCmdLine.Contains("Win32_ScheduledJob") ||
-                                    psCmdLine.Contains("ScheduledTask");
+                                    taskCmdLine.Contains("register-scheduledtask") ||
+                                    taskCmdLine.Contains("new-scheduledtask") ||
+                                    taskCmdLine.Contains("-scheduledtask") ||
+                                    taskCmdLine.Contains("win32_scheduledjob") ||
+                                    taskCmdLine.Contains("scheduledtask");
 
                                 if (isExplicitTaskCreation)
                                 {
@@ -794,11 +803,10 @@ namespace WinRansomProtect
                         }
 
                         var cmdLine = GetProcessCommandLine(proc.Id);
-                        // Matching is case-sensitive and substring-based, so "/delete" also
-                        // matches other vssadmin delete commands. Upper-case variants such as
-                        // "Delete Shadows" do not match.
+                        // Matching ignores case and is substring-based, so "/delete" also
+                        // matches other vssadmin delete commands.
                         if (!string.IsNullOrEmpty(cmdLine) &&
-                            (cmdLine.Contains("delete shadows") || cmdLine.Contains("delete shadowstorage") || cmdLine.Contains("/delete")))
+                            (cmdLine.ToLower().Contains("delete shadows") || cmdLine.ToLower().Contains("delete shadowstorage") || cmdLine.ToLower().Contains("/delete")))
                         {
                             // 强行终止进程
                             SafeKillProcess(proc, true);
@@ -866,7 +874,7 @@ namespace WinRansomProtect
 
                                     var cmdLine = GetProcessCommandLine(proc.Id);
                                     if (!string.IsNullOrEmpty(cmdLine) &&
-                                        (cmdLine.Contains("delete shadows") || cmdLine.Contains("delete shadowstorage") || cmdLine.Contains("/delete")))
+                                        (cmdLine.ToLower().Contains("delete shadows") || cmdLine.ToLower().Contains("delete shadowstorage") || cmdLine.ToLower().Contains("/delete")))
                                     {
                                         // 强行终止进程
                                         SafeKillProcess(proc, true);
@@ -912,9 +920,9 @@ namespace WinRansomProtect
         /// </summary>
         private DateTime CalculateCorrectTime()
         {
-            // Both operands are widened to long before subtracting, so the difference is computed
-            // in 64 bits rather than in int.
-            var elapsedMs = (long)Environment.TickCount - (long)_programStartTickCount;
+            // The difference is taken in int and read as unsigned, so it stays right when the tick
+            // count wraps past int.MaxValue (about 24.9 days of uptime).
+            var elapsedMs = (long)(uint)(Environment.TickCount - _programStartTickCount);
             return _programStartTime.AddMilliseconds(elapsedMs);
         }
 

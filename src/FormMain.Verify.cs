@@ -155,7 +155,11 @@ namespace WinRansomProtect
             {
                 string lower = cmd.ToLower();
                 // 检测格式化、卸载、diskpart、fsutil等破坏命令
-                if (lower.Contains("format") || lower.Contains("diskpart") || lower.Contains("fsutil") || lower.Contains("chkdsk"))
+                // format counts as the command run on a drive (or Format-Volume), not as part of a word;
+                // chkdsk counts only with a switch that fixes or dismounts, not as a read-only check
+                if (System.Text.RegularExpressions.Regex.IsMatch(lower, @"\bformat(\.com|\.exe)?""?\s+[a-z]:|\bformat-volume\b") ||
+                    lower.Contains("diskpart") || lower.Contains("fsutil") ||
+                    (lower.Contains("chkdsk") && System.Text.RegularExpressions.Regex.IsMatch(lower, @"\s/[frxb]\b")))
                 {
                     KillProcessByCmd(cmd);
                     AddProtectLog("Blocked disk formatting/unmounting | Command: " + cmd, LogLevel.Critical);
@@ -212,10 +216,12 @@ namespace WinRansomProtect
                 // 锁定系统盘盘符
                 try
                 {
+                    // The root keeps its backslash ("C:" alone would name the current folder of C:),
+                    // and only Everyone's grants are removed, not the deny just added
                     string systemDrive = Path.GetPathRoot(Environment.SystemDirectory);
                     string driveStr = systemDrive.TrimEnd('\\');
-                    RunCmd($@"icacls ""{driveStr}"" /deny Everyone:(W)", 60, true);
-                    RunCmd($@"icacls ""{driveStr}"" /remove Everyone", 60, true);
+                    RunCmd($@"icacls {driveStr}\ /deny Everyone:(W)", 60, true);
+                    RunCmd($@"icacls {driveStr}\ /remove:g Everyone", 60, true);
                 }
                 catch { }
 
@@ -507,7 +513,7 @@ namespace WinRansomProtect
                 {
                     string path = process.MainModule?.FileName?.ToLower() ?? "";
                     string sysDir = Environment.SystemDirectory.ToLower();
-                    if (!string.IsNullOrEmpty(path) && sysDir.Length > 0 && path.StartsWith(sysDir))
+                    if (!string.IsNullOrEmpty(path) && sysDir.Length > 0 && path.StartsWith(sysDir) && IsSystemCoreProcess(processName))
                     {
                         AddProtectLog($"Skipped system process: {processName} (PID:{pid})", LogLevel.Debug);
                         return;
@@ -620,6 +626,10 @@ namespace WinRansomProtect
                         try
                         {
                             var cert = System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(path);
+                            // The certificate must chain up to a trusted root before its issuer counts
+                            using var certificate2 = new System.Security.Cryptography.X509Certificates.X509Certificate2(cert);
+                            using var chain = new System.Security.Cryptography.X509Certificates.X509Chain();
+                            if (!chain.Build(certificate2)) return false;
                             string issuer = cert.Issuer.ToLower();
                             return issuer.Contains("microsoft") || issuer.Contains("microsoft corporation");
                         }
@@ -656,17 +666,22 @@ namespace WinRansomProtect
                 "utorrent", "transmission", "obs64", "obs32", "blender", "davinciresolve",
                 "vscode", "pycharm", "webstorm", "intellij", "androidstudio"
             };
-                    if (trustedVendors.Contains(name)) return true;
+                    // A listed name is trusted only with a valid signature, as a listed issuer is
+                    bool trustedName = trustedVendors.Contains(name);
                     try
                     {
                         var cert = System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(path);
+                        // The certificate must chain up to a trusted root before its issuer counts
+                        using var certificate2 = new System.Security.Cryptography.X509Certificates.X509Certificate2(cert);
+                        using var chain = new System.Security.Cryptography.X509Certificates.X509Chain();
+                        if (!chain.Build(certificate2)) return false;
                         string issuer = cert.Issuer.ToLower();
 
                         // 常见正规发行商
                         string[] trustedIssuers = { "google", "mozilla", "adobe", "oracle", "vmware", "intel",
                 "nvidia", "amd", "github", "jetbrains", "autodesk", "apache", "mysql", "postgresql",
                 "tencent", "alibaba", "baidu", "sogou", "kingsoft" };
-                        return trustedIssuers.Any(i => issuer.Contains(i));
+                        return trustedName || trustedIssuers.Any(i => issuer.Contains(i));
                     }
                     catch
                     {

@@ -72,6 +72,16 @@ namespace WinRansomProtect.Tests
             {
                 var thread = App.Get<Thread>(form, "_processCheckThread");
                 Assert.Equal("ProcessMonitor", thread.Name);
+
+                // Listing tasks and a word holding "format" are left alone; the polling pass that ends a
+                // later formatting command has looked at them first
+                var listing = Tool("powershell", "Get-ScheduledTask -TaskName Updater");
+                var report = Tool("report", "--output information.txt");
+                var offender = Tool("job", "format D: /q /y");
+                Assert.True(App.WaitFor(() => offender.HasExited, 30000));
+                Assert.False(listing.HasExited);
+                Assert.False(report.HasExited);
+
                 App.Get<Button>(form, "btnTopStart").PerformClick();
                 Assert.True(App.WaitFor(() => !thread.IsAlive));
                 Assert.Null(App.Get<object>(form, "_processCreationWatcher"));
@@ -86,9 +96,11 @@ namespace WinRansomProtect.Tests
 
         [Theory]
         [InlineData("vssadmin", "delete shadows /all /quiet", false, "Blocked vssadmin", "Malicious vssadmin blocked")]
+        [InlineData("vssadmin", "Delete Shadows /All /Quiet", false, "Blocked vssadmin", "Malicious vssadmin blocked")]
         [InlineData("wbadmin", "delete catalog -quiet", false, "Blocked system backup deletion", "Malicious backup deletion blocked")]
         [InlineData("powershell", "-nop -w hidden -ep bypass -enc SQBFAFgAIAAoAE4AZQB3AC0ATwBiAGoAZQBjAHQA", false, "Blocked PowerShell/CMD malicious parameters", "PowerShell/CMD malicious command blocked")]
         [InlineData("powershell", "Register-ScheduledTask -TaskName Updater -Action $a", false, "Blocked PowerShell scheduled task creation", "Malicious scheduled task creation blocked")]
+        [InlineData("powershell", "register-scheduledtask -TaskName Updater -Action $a", false, "Blocked PowerShell scheduled task creation", "Malicious scheduled task creation blocked")]
         [InlineData("schtasks", "/create /tn Updater /tr \"powershell -w hidden -c iex\" /sc onlogon", false, "Blocked malicious scheduled task", "Malicious scheduled task blocked")]
         [InlineData("wmic", "/node:10.0.0.5 process call create \"cmd.exe /c whoami\"", false, "Blocked WMIC lateral movement", "WMIC remote execution blocked")]
         [InlineData("regsvr32", "/s /n /u /i:http://evil.example/x.sct scrobj.dll", true, "Blocked DLL injection", "🛡️ Suspicious DLL injection blocked")]
@@ -157,6 +169,18 @@ namespace WinRansomProtect.Tests
                 Assert.True(App.Logged(form, "Time tampering detected! Jumped 9"));
                 var restored = DateTime.Parse(File.ReadAllLines(setTimes).Last());
                 Assert.InRange((DateTime.Now - restored).TotalMinutes, 14, 16);
+
+                // A change made while the rule is off is no tampering once it is back on
+                var rule = App.Get<Dictionary<string, Dictionary<string, bool>>>(form, "ProtectItems")["System Runtime Control"];
+                rule["Prevent malicious system time modification"] = false;
+                SetTimeZone("Asia/Kolkata");
+                for (int pass = 0; pass < 4; pass++)
+                {
+                    int counter = App.Get<int>(form, "_diskCheckCounter");
+                    Assert.True(App.WaitFor(() => App.Get<int>(form, "_diskCheckCounter") != counter, 30000));
+                    rule["Prevent malicious system time modification"] = pass >= 1;
+                }
+                Assert.False(App.Logged(form, "(backward)"));
             }
             finally { SetTimeZone(null); Close(form); }
         }
