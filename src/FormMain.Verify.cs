@@ -499,7 +499,7 @@ namespace WinRansomProtect
                     {
                         try
                         {
-                            var child = System.Diagnostics.Process.GetProcessById(childPid);
+                            using var child = System.Diagnostics.Process.GetProcessById(childPid);
                             if (child != null && !child.HasExited)
                                 SafeKillProcess(child, false);
                         }
