@@ -135,7 +135,7 @@ namespace WinRansomProtect
 
                     foreach (var pattern in ransomwarePatterns)
                     {
-                        if (fileName.Contains(pattern))
+                        if (ContainsKeyword(fileName, pattern))
                         {
                             // High confidence match - block
                             QuarantineFileAsync(path);
@@ -323,7 +323,8 @@ namespace WinRansomProtect
                 int letters = fileName.Count(char.IsLetter);
 
                 // Malware often has mix: hex strings, GUIDs, random chars
-                bool hasHexPattern = Regex.IsMatch(fileName, @"[a-fA-F0-9]{8,}");
+                // A hex run needs a letter, so a run of digits alone (a date such as 20240115) is not one
+                bool hasHexPattern = Regex.IsMatch(fileName, @"(?=[a-fA-F0-9]{8,})[0-9]*[a-fA-F]");
                 bool hasRandomPattern = Regex.IsMatch(fileName, @"[a-zA-Z0-9]{8,}$") &&
                                            digits > 3 && letters > 3;
                 bool noWordBoundaries = !fileName.Contains("-") && !fileName.Contains("_") &&
@@ -342,6 +343,14 @@ namespace WinRansomProtect
             {
                 return false;
             }
+        }
+
+        // Whether the lower-cased text holds the keyword. A keyword of five letters or fewer counts
+        // only where no letter touches it ("hive" in "hive_setup", not in "archive"); longer ones
+        // match anywhere.
+        private static bool ContainsKeyword(string text, string keyword)
+        {
+            return keyword.Length > 5 ? text.Contains(keyword) : Regex.IsMatch(text, "(?<![a-z])" + Regex.Escape(keyword) + "(?![a-z])");
         }
 
         // ==================== IDENTIFY MALICIOUS STRINGS ====================
@@ -535,9 +544,11 @@ namespace WinRansomProtect
                 string fileName = System.IO.Path.GetFileName(path).ToLower();
                 string systemPath = Environment.SystemDirectory.ToLower();
                 string pathLower = System.IO.Path.GetFullPath(path).ToLower();
+                // The genuine Explorer lives in the Windows folder itself, not in System32
+                string windowsExplorer = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Windows), "explorer.exe").ToLower();
 
                 string[] systemProgs = { "svchost.exe", "explorer.exe", "winlogon.exe", "services.exe", "lsass.exe" };
-                if (systemProgs.Any(s => fileName.Equals(s)) && (systemPath == "" || !pathLower.StartsWith(systemPath)))
+                if (systemProgs.Any(s => fileName.Equals(s)) && (systemPath == "" || !pathLower.StartsWith(systemPath)) && pathLower != windowsExplorer)
                 {
                     QuarantineFileAsync(path);
                     AddProtectLog($"Blocked malware disguised as system program | File: {path}", LogLevel.Info);
@@ -638,7 +649,7 @@ namespace WinRansomProtect
                             "activator", "loader", "injector", "bitcoin",
                             "btc", "monero", "xmr", "ethereum", "eth", "wallet",
                             "cryptocurrency", "crypto wallet"
-                        }.Any(k => fileName.Contains(k) || text.Contains(k));
+                        }.Any(k => ContainsKeyword(fileName, k) || ContainsKeyword(text, k));
 
                         // Location checks too (desktop/downloads)
                         string userDir = Environment.GetFolderPath(Environment.SpecialFolder.Desktop).ToLower();

@@ -527,10 +527,10 @@ namespace WinRansomProtect
                                 "keylogger", "infostealer", "payload", "dropper", "downloader"
                             };
                             string fileName = Path.GetFileName(fullPath).ToLower();
-                            // This is a plain substring match on the lower-cased name. For
-                            // example, "summerminer.js" matches "miner", and "hive" matches any
-                            // name that contains it.
-                            bool isRansomFile = hipsRansomKeywords.Any(k => fileName.Contains(k));
+                            // Keywords of five letters or fewer match only where no letter
+                            // touches them, so "hive" and "conti" do not match "archive" or
+                            // "continue"; longer keywords match anywhere in the lower-cased name.
+                            bool isRansomFile = hipsRansomKeywords.Any(k => ContainsKeyword(fileName, k));
 
                             if (isRansomFile)
                             {

@@ -77,8 +77,8 @@ namespace WinRansomProtect
                         return;
                     }
                     // A path already being handled by another event is not processed a second
-                    // time.
-                    if (_processingFiles.Contains(fullPath)) return;
+                    // time; the path is marked here and cleared when its handling ends.
+                    if (!_processingFiles.Add(fullPath)) return;
                 }
                 finally
                 {
@@ -89,16 +89,17 @@ namespace WinRansomProtect
                 {
                     if (IsPathTrusted(fullPath)) return;
                     string fullPathLower = fullPath.ToLower();
-                    var safeDirs = new[] { "Program Files", "Program Files (x86)", "Windows", @"AppData\Local\Programs", @"AppData\Roaming\Microsoft\Windows\Start Menu" };
+                    string profile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                    var safeDirs = new[] { "Program Files", "Program Files (x86)", "Windows", Path.Combine(profile, @"AppData\Local\Programs"), Path.Combine(profile, @"AppData\Roaming\Microsoft\Windows\Start Menu") };
                     bool skipSafe = false;
-                    // Each safe folder is rooted at the system drive, for example "c:\" combined
-                    // with "Program Files" gives "c:\program files", and the comparison is a
-                    // prefix match.
+                    // The first three safe folders are rooted at the system drive, for example
+                    // "c:\" combined with "Program Files" gives "c:\program files"; the AppData ones
+                    // sit in the user profile. The comparison is a prefix match up to a separator.
                     string systemDrive = Environment.SystemDirectory == "" ? "" : Path.GetPathRoot(Environment.SystemDirectory).ToLower();
                     foreach (var dir in safeDirs)
                     {
                         string safeFullPath = Path.Combine(systemDrive, dir).ToLower();
-                        if (fullPathLower.StartsWith(safeFullPath))
+                        if (fullPathLower.StartsWith(safeFullPath + Path.DirectorySeparatorChar))
                         {
                             skipSafe = true;
                             AddProtectLog($"Skipped file in safe directory: {Path.GetFileName(fullPath)}", LogLevel.Info);

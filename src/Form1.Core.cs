@@ -42,26 +42,10 @@ namespace WinRansomProtect
                 string ext = Path.GetExtension(path).ToLower();
                 string[] highRiskExts = { ".ps1", ".vbs", ".js", ".jse", ".vbe", ".wsf", ".wsh", ".hta" };
 
-                // Batch files are not blocked by extension. They go through the content scan, and
-                // only those judged malicious continue to the checks below.
-                if (ext == ".bat" || ext == ".cmd")
-                {
-                    if (!IsBatchFileMalicious(path))
-                    {
-                        AddProtectLog(
-                            $"Skipped benign batch file: {Path.GetFileName(path)}", 
-                            LogLevel.Info
-                        );
-                        return false;
-                    }
-                }
-                else if (!highRiskExts.Contains(ext))
-                {
-                    return false;
-                }
-
                 // This waits for the writer to release the file, up to REGISTRY_CHECK_INTERVAL
                 // tries 100 ms apart. If the file stays locked, the code carries on anyway.
+                // The wait comes before the batch content scan, which would otherwise find the
+                // file still locked and judge it benign.
                 for (int retry = 0; retry < REGISTRY_CHECK_INTERVAL; retry++)
                 {
                     try
@@ -81,10 +65,28 @@ namespace WinRansomProtect
                     }
                 }
 
+                // Batch files are not blocked by extension. They go through the content scan, and
+                // only those judged malicious continue to the checks below.
+                if (ext == ".bat" || ext == ".cmd")
+                {
+                    if (!IsBatchFileMalicious(path))
+                    {
+                        AddProtectLog(
+                            $"Skipped benign batch file: {Path.GetFileName(path)}", 
+                            LogLevel.Info
+                        );
+                        return false;
+                    }
+                }
+                else if (!highRiskExts.Contains(ext))
+                {
+                    return false;
+                }
+
                 FileInfo fileInfo = new FileInfo(path);
-                // Scripts under 50 bytes are skipped as too small to carry any of the patterns
-                // below.
-                if (fileInfo.Length < 50)
+                // Scripts under 3 bytes are skipped as too small to carry any of the patterns
+                // below (the shortest, "iex", has 3).
+                if (fileInfo.Length < 3)
                 {
                     AddProtectLog(
                         $"Skipped tiny script file: {Path.GetFileName(path)}", 
@@ -514,8 +516,8 @@ namespace WinRansomProtect
                             AddProtectLog(log, LogLevel.Critical);
                             // Only actual actions under the Enhanced plan or for unknown writers
                             // raise the day and total block counters and show an alert.
-                            _todayBlockCount++;
-                            _totalBlockCount++;
+                            Interlocked.Increment(ref _todayBlockCount);
+                            Interlocked.Increment(ref _totalBlockCount);
                             UpdateGlobalStatus();
 
                             ShowAlertPopup($"Ransomware behavior blocked: {processName}", false);
@@ -635,8 +637,6 @@ namespace WinRansomProtect
                     // both within 10 seconds of the first lock.
                     int threshold = isDocFile ? 25 : 50;
 
-                    // An entry older than 10 seconds keeps climbing but can no longer trigger,
-                    // because nothing in this method resets it when the window runs out.
                     if (DateTime.Now - firstLock < TimeSpan.FromSeconds(10) && count >= threshold)
                     {
                         AddProtectLog($"Blocked program locking many files | Process: {processName} | Files locked: {count} | Target type: {(isDocFile ? "Documents" : "Other")}", LogLevel.Critical);
@@ -653,6 +653,12 @@ namespace WinRansomProtect
                         // not removed, so the entry stays in the dictionary.
                         _fileLockBehavior[processName] = (0, DateTime.Now);
                         return true;
+                    }
+                    else if (DateTime.Now - firstLock >= TimeSpan.FromSeconds(10))
+                    {
+                        // Once the 10-second window has run out, this lock starts the next window
+                        // with a count of 1.
+                        _fileLockBehavior[processName] = (1, DateTime.Now);
                     }
                 }
             }
@@ -879,8 +885,8 @@ namespace WinRansomProtect
                         return false;
                     }
 
-                    // The value is a per-second rate, not a running total. The delta below
-                    // compares two rate samples.
+                    // The value is a per-second rate, not a running total; each sample is
+                    // compared with the floor below.
                     long currentBytes = (long)currentBytesWritten;
 
                     lock (_processIOMonitor)
@@ -892,17 +898,16 @@ namespace WinRansomProtect
                             return false;
                         }
 
-                        var (blockCount, firstBlock, startBytes) = _processIOMonitor[pid];
-                        long bytesSinceLast = currentBytes - startBytes;
+                        var (blockCount, firstBlock, _) = _processIOMonitor[pid];
 
                         const long MIN_WRITE_BYTES = 10 * 1024 * 1024;
                         const int REQUIRED_WRITES = 5;
                         const int MONITOR_SECONDS = 10;
 
-                        // Only a rise of more than 10 MiB between samples counts. For example,
-                        // going from 2 MiB/s to 15 MiB/s counts as one step. A smaller rise resets
-                        // the run to 1 with a new start time.
-                        if (bytesSinceLast > MIN_WRITE_BYTES)
+                        // Only a sample above 10 MiB/s counts, so a steady heavy writer adds a step
+                        // on every sample. A slower sample resets the run to 1 with a new start
+                        // time.
+                        if (currentBytes > MIN_WRITE_BYTES)
                         {
                             int newCount = blockCount + 1;
                             _processIOMonitor[pid] = (newCount, firstBlock, currentBytes);

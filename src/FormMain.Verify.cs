@@ -92,7 +92,7 @@ namespace WinRansomProtect
                 if (fi.Length < 4096 || fi.Length > 100 * 1024 * 1024) return false;
 
                 // 3. 文件头校验：跳过已知格式及全0/全FF文件
-                using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
+                using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     byte[] header = new byte[8];
                     int r = fs.Read(header, 0, 8);
@@ -110,7 +110,7 @@ namespace WinRansomProtect
                             (header[0] == 0x37 && header[1] == 0x7A && header[2] == 0xBC && header[3] == 0xAF) || // 7Z
                             (header[0] == 0x49 && header[1] == 0x44 && header[2] == 0x33) || // MP3
                             (header[0] == 0x00 && header[1] == 0x00 && header[2] == 0x01 && header[3] == 0xBA) || // MPEG
-                            (header[0] == 0x66 && header[1] == 0x74 && header[2] == 0x79 && header[3] == 0x70);    // MP4
+                            (r >= 8 && header[4] == 0x66 && header[5] == 0x74 && header[6] == 0x79 && header[7] == 0x70);    // MP4 ("ftyp" after the box size)
                         if (validHeader)
                         {
                             AddProtectLog($"Skipped entropy check for known file format: {Path.GetFileName(path)}", LogLevel.Info);
@@ -299,8 +299,8 @@ namespace WinRansomProtect
                 }
 
                 // 拦截计数统计
-                _todayBlockCount++;
-                _totalBlockCount++;
+                System.Threading.Interlocked.Increment(ref _todayBlockCount);
+                System.Threading.Interlocked.Increment(ref _totalBlockCount);
                 UpdateGlobalStatus();
                 SaveStats();
 
