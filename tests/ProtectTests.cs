@@ -17,6 +17,8 @@ namespace WinRansomProtect.Tests
         private static string Home => Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         private static string Desktop => Path.Combine(Home, "Desktop");
         private static string Quarantine => Path.Combine(Home, "Quarantine");
+        // An unsigned PE header that IsSuspiciousPE passes (PE at 0x40, four sections), for files of 50 KB
+        private const string Pe = "MZ                                                          @\0\0\0PE\0\0\0\0\u0004\0";
 
         private static string Folder(params string[] parts)
         {
@@ -68,14 +70,15 @@ namespace WinRansomProtect.Tests
         private static bool InQuarantine(string name) =>
             Directory.Exists(Quarantine) && Directory.GetFiles(Quarantine, "*_" + name).Any();
 
-        // Writes content padded with spaces to size; "RANDOM" writes random bytes
+        // Writes content padded with spaces to size; "...RANDOM" writes random bytes after the text before it
         private static string Write(string dir, string name, string content, int size = 2048)
         {
             string path = Path.Combine(dir, name);
-            if (content == "RANDOM")
+            if (content.EndsWith("RANDOM"))
             {
                 var bytes = new byte[size];
                 new Random(1).NextBytes(bytes);
+                System.Text.Encoding.ASCII.GetBytes(content.Substring(0, content.Length - 6)).CopyTo(bytes, 0);
                 File.WriteAllBytes(path, bytes);
             }
             else File.WriteAllText(path, content.PadRight(size, ' '));
@@ -178,7 +181,8 @@ namespace WinRansomProtect.Tests
             finally { App.Close(form); }
         }
 
-        // Rules reached from a created file (CheckFileBruteforce runs both chains)
+        // Rules reached from a created file (CheckFileBruteforce runs both chains), once for a second event on the same
+        // path; a log other than "Blocked ..." names a harmless file that stays
         [Theory]
         [InlineData("Desktop", "README_RESTORE.txt", "Your files have been encrypted. Pay the ransom to restore your data.", 300, "Blocked ransomware ransom note")]
         [InlineData("Desktop", "notes.dat", "all files encrypted; send bitcoin to decrypt", 2048, "Blocked ransomware malicious signature strings")]
@@ -187,14 +191,22 @@ namespace WinRansomProtect.Tests
         [InlineData("Downloads", "wannacry_setup.exe", "MZ", 2048, "Blocked high-confidence malicious EXE")]
         [InlineData("Downloads", "invoice.zip", "PK\u0003\u0004 payload.exe MZ", 2048, "Blocked malicious archive")]
         [InlineData("Desktop", "photos.dat", "RANDOM", 8192, "Blocked high-entropy encrypted file")]
+        [InlineData("Downloads", "archive_logs.ps1", "Write-Output done", 2048, "Skipped benign script: archive_logs.ps1")]
+        [InlineData("Downloads", "continue_setup.exe", Pe, 51200, "Skipped executable in user directory: continue_setup.exe")]
+        [InlineData("Downloads", "setup_20240115_x64.exe", Pe, 51200, "Skipped executable in user directory: setup_20240115_x64.exe")]
+        [InlineData("Downloads", "photos_backup.zip", "PK\u0003\u0004 method.txt", 2048, "Archive passed (safe) | File: photos_backup.zip")]
+        [InlineData("Desktop", "clip.m4v", "\0\0\0\u0018ftypRANDOM", 8192, "Skipped entropy check for known file format: clip.m4v")]
         public void CreatedFileRuleQuarantines(string folder, string name, string content, int size, string log)
         {
             var form = StartProtected();
             try
             {
+                bool blocked = log.StartsWith("Blocked");
                 string file = Write(Path.Combine(Home, folder), name, content, size);
-                Assert.True(App.WaitFor(() => InQuarantine(name) && !File.Exists(file)));
-                Assert.True(App.Logged(form, log));
+                App.Call(form, "ArchiveFileEvent", form, new FileSystemEventArgs(WatcherChangeTypes.Created, Path.GetDirectoryName(file), name));
+                Assert.Equal(blocked, App.WaitFor(() => InQuarantine(name) && !File.Exists(file), blocked ? 10000 : 2000));
+                Assert.True(App.WaitFor(() => App.Logged(form, log)));
+                Assert.Equal(blocked ? 1 : 0, App.Get<int>(form, "_todayBlockCount"));
             }
             finally { App.Close(form); }
         }
@@ -241,12 +253,15 @@ namespace WinRansomProtect.Tests
         [InlineData("Custom Protection", Cloud, "OneDrive", "f{0}.locky", 2048, "Blocked abnormal batch modification in cloud directory")]
         [InlineData("Custom Protection", DiskWrites, "Desktop", "big{0}.bak", 1 << 20, "Blocked high-frequency disk writes")]
         [InlineData("Custom Protection", Locking, "Desktop", "f{0}.txt", 100, "Blocked program locking many files")]
-        public void BatchRuleIsBlocked(string plan, string rule, string folder, string pattern, int size, string log)
+        [InlineData("Custom Protection", Locking, "Desktop", "f{0}.txt", 100, "Blocked program locking many files", 11000)]
+        public void BatchRuleIsBlocked(string plan, string rule, string folder, string pattern, int size, string log, int pauseAfterOne = 0)
         {
             string dir = Folder(folder);
             var form = rule == null ? StartProtected(plan) : StartProtected(plan, rule);
             try
             {
+                // One file, then a pause past the rule's window: the burst after it must start a new window
+                if (pauseAfterOne > 0) { Write(dir, "first.txt", "data", size); App.Pump(pauseAfterOne); }
                 for (int i = 0; i < 26 && !App.Logged(form, log); i++) Write(dir, string.Format(pattern, i), "data", size);
                 Assert.True(App.WaitFor(() => App.Logged(form, log), 30000));
             }
