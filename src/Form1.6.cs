@@ -704,10 +704,12 @@ namespace WinRansomProtect
                     // non-DWORD value into null. Both fall back to 1.
                     try { using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\LanmanServer\Parameters")) oldSmb1 = key?.GetValue("SMB1", 1) as int? ?? 1; } catch { }
                     try { using (var key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\MrxSmb10")) oldSmb1MrxSmb10 = key?.GetValue("Start", 3) as int? ?? 3; } catch { }
-                    // Write to history
-                    RunCmdWithHistory("sc config lanmanworkstation start= disabled",
-                        "SMBv1_Service", "Disable high-risk SMBv1 protocol (prevent vulnerability attacks)", "ServiceConfig", "auto",
-                        "sc config lanmanworkstation start= auto");
+                    // Write to history. The workstation (SMB client) service stays enabled and
+                    // only drops its dependency on MrxSmb10, as Microsoft documents for
+                    // disabling the SMBv1 client; undo restores the default dependency list.
+                    RunCmdWithHistory("sc config lanmanworkstation depend= bowser/mrxsmb20/nsi",
+                        "SMBv1_Service", "Disable high-risk SMBv1 protocol (prevent vulnerability attacks)", "ServiceConfig", "bowser/mrxsmb10/mrxsmb20/nsi",
+                        "sc config lanmanworkstation depend= bowser/mrxsmb10/mrxsmb20/nsi");
                     // The value is written directly and also recorded through reg add. The direct
                     // write takes effect even if the history command fails. Closing the key writes
                     // it out at once, so it cannot later overwrite what reg add wrote.

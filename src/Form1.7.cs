@@ -211,18 +211,23 @@ namespace WinRansomProtect
                             {
                                 if (record.Commands != null && record.Commands.Count > 0)
                                 {
+                                    bool allSucceeded = true;
                                     foreach (var cmd in record.Commands)
                                     {
                                         if (!string.IsNullOrEmpty(cmd))
                                         {
-                                            RunCmd(cmd, timeoutSeconds: 60, logToHarden: true);
+                                            allSucceeded &= RunCmd(cmd, timeoutSeconds: 60, logToHarden: true);
                                         }
                                     }
+                                    // Every reverse command runs; if any of them failed, timed out or
+                                    // could not start, the record counts as failed below and stays
+                                    // available for a later rollback.
+                                    if (!allSucceeded)
+                                        throw new InvalidOperationException("a reverse command failed (see the log above)");
                                     AddHardenLog($"Rollback successful: {record.ItemName} (Time: {record.Time:HH:mm:ss})", LogLevel.Info);
                                     successCount++;
                                     // A record is marked rolled back only when it had reverse
-                                    // commands. RunCmd swallows command failures, so success here
-                                    // means "commands were run", not "commands succeeded".
+                                    // commands and every one of them succeeded.
                                     record.IsRolledBack = true;
                                 }
                                 else
@@ -486,10 +491,11 @@ namespace WinRansomProtect
 
         /// <summary>
         /// Runs one command through cmd.exe with a window-less, redirected process. Every failure
-        /// is logged and swallowed, so callers never see an exception; logToHarden picks the harden
-        /// log over the protect log.
+        /// is logged and swallowed, so callers never see an exception; the result is true only when
+        /// the command ran and exited with code 0. logToHarden picks the harden log over the
+        /// protect log.
         /// </summary>
-        private void RunCmd(string cmd, int timeoutSeconds = 60, bool logToHarden = true)
+        private bool RunCmd(string cmd, int timeoutSeconds = 60, bool logToHarden = true)
         {
             try
             {
@@ -505,18 +511,12 @@ namespace WinRansomProtect
                     string output = "";
                     string error = "";
 
-                    try
-                    {
-                        // Standard output is read to the end before standard error. A child that
-                        // fills the error pipe first can block here until it exits, and only then
-                        // does the timeout below start counting.
-                        output = proc.StandardOutput.ReadToEnd();
-                        error = proc.StandardError.ReadToEnd();
-                    }
-                    catch { }
+                    // Both streams are read in the background while the wait below runs, so a
+                    // child that fills either pipe cannot block, and the timeout counts from the
+                    // start.
+                    var outputRead = proc.StandardOutput.ReadToEndAsync();
+                    var errorRead = proc.StandardError.ReadToEndAsync();
 
-                    // The timeout covers only the wait after both streams are drained. With 60
-                    // seconds the process gets up to 60000 ms more before it is killed.
                     if (!proc.WaitForExit(timeoutSeconds * 1000))
                     {
                         string warningMsg = $"⚠️ Command timed out after {timeoutSeconds}s: {cmd}";
@@ -531,13 +531,21 @@ namespace WinRansomProtect
                             proc.WaitForExit(1000);
                         }
                         catch { }
+                        return false;
                     }
                     else
                     {
+                        try
+                        {
+                            output = outputRead.Result;
+                            error = errorRead.Result;
+                        }
+                        catch { }
+
                         // A taskkill whose target is already gone is silent only on the protect
                         // path. On the harden path the same case is still logged.
                         if (cmd.Contains("taskkill") && error.Contains("not found") && !logToHarden)
-                            return;
+                            return false;
 
                         if (proc.ExitCode != 0 && !string.IsNullOrEmpty(error))
                         {
@@ -558,6 +566,7 @@ namespace WinRansomProtect
                             else
                                 AddProtectLog(debugMsg, LogLevel.Debug);
                         }
+                        return proc.ExitCode == 0;
                     }
                 }
             }
@@ -568,6 +577,7 @@ namespace WinRansomProtect
                     AddHardenLog(errMsg, LogLevel.Error);
                 else
                     AddProtectLog(errMsg, LogLevel.Error);
+                return false;
             }
         }
 

@@ -97,23 +97,25 @@ namespace WinRansomProtect
 
                     if (IsWindows11())
                     {
-                        // This uses RunCmd rather than RunCmdWithHistory, so the undo record is
-                        // built by hand below. The ContainsKey check keeps the first recorded
-                        // original value when the item runs more than once in a batch, instead of
-                        // replacing it.
-                        RunCmd("sc config RemoteAccess start= disabled", 60, true);
-                        if (!_pendingRecords.ContainsKey("RemoteAccess_Service"))
+                        // Windows 11 also gets the Remote Assistance policy value ("Configure
+                        // Solicited Remote Assistance" disabled); undo deletes it, leaving the
+                        // policy not configured. This uses RunCmd rather than RunCmdWithHistory,
+                        // so the undo record is built by hand below. The ContainsKey check keeps
+                        // the first recorded original value when the item runs more than once in
+                        // a batch, instead of replacing it.
+                        RunCmd(@"reg add ""HKLM\SOFTWARE\Policies\Microsoft\Windows NT\Terminal Services"" /v fAllowToGetHelp /t REG_DWORD /d 0 /f", 60, true);
+                        if (!_pendingRecords.ContainsKey("RemoteAssistance_Policy"))
                         {
                             var record = new HardenRecord
                             {
-                                ItemKey = "RemoteAccess_Service",
+                                ItemKey = "RemoteAssistance_Policy",
                                 ItemName = "Disable Windows Remote Assistance",
-                                ActionType = "ServiceConfig",
-                                OriginalValue = "auto",
+                                ActionType = "RegistryValue",
+                                OriginalValue = "",
                                 Time = _currentBatchTime ?? DateTime.Now,
                             };
-                            record.Commands.Add("sc config RemoteAccess start= auto");
-                            _pendingRecords["RemoteAccess_Service"] = record;
+                            record.Commands.Add(@"reg delete ""HKLM\SOFTWARE\Policies\Microsoft\Windows NT\Terminal Services"" /v fAllowToGetHelp /f");
+                            _pendingRecords["RemoteAssistance_Policy"] = record;
                         }
                     }
 
@@ -177,10 +179,11 @@ namespace WinRansomProtect
                 case "Harden critical registry key permissions":
                     progressForm.UpdateStatus($"Processing {completedItems}/{totalItems}: Hardening registry permissions...");
                     // /inheritance:r removes inherited entries and /grant:r replaces the explicit
-                    // grants, so the previous ACL is not captured. The undo command only
-                    // re-enables inheritance and removes Everyone, so it does not restore the
-                    // exact earlier permissions.
-                    RunCmdWithHistory(@"icacls ""C:\Windows\System32\config"" /inheritance:r /grant:r SYSTEM:(F) Administrators:(F) /deny Everyone:(R)", 
+                    // grants, so only SYSTEM and Administrators keep access; no deny entry is set,
+                    // as a deny for Everyone would also override their grants. The previous ACL is
+                    // not captured. The undo command only re-enables inheritance and removes
+                    // Everyone, so it does not restore the exact earlier permissions.
+                    RunCmdWithHistory(@"icacls ""C:\Windows\System32\config"" /inheritance:r /grant:r SYSTEM:(F) Administrators:(F)", 
                         "HardenRegistry", "Harden critical registry key permissions", "Permission", "", 
                         @"icacls ""C:\Windows\System32\config"" /inheritance:e /remove Everyone");
                     AddHardenLog("Hardened critical registry key permissions", LogLevel.Info);
@@ -214,11 +217,11 @@ namespace WinRansomProtect
 
                 case "Disable USB/CD-ROM AutoRun":
                     progressForm.UpdateStatus($"Processing {completedItems}/{totalItems}: Disabling AutoRun...");
-                    // 255 (0xFF) sets every bit of the drive-type mask. Undo writes 91 (0x5B)
-                    // back, a fixed value that is not read from the machine first.
+                    // 255 (0xFF) sets every bit of the drive-type mask. Undo writes 0x91, the
+                    // system default, back, a fixed value that is not read from the machine first.
                     RunCmdWithHistory(@"reg add ""HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\Explorer"" /v NoDriveTypeAutoRun /t REG_DWORD /d 255 /f", 
-                        "DisableAutoRun", "Disable USB/CD-ROM AutoRun", "RegistryValue", "91", 
-                        @"reg add ""HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\Explorer"" /v NoDriveTypeAutoRun /t REG_DWORD /d 91 /f");
+                        "DisableAutoRun", "Disable USB/CD-ROM AutoRun", "RegistryValue", "0x91", 
+                        @"reg add ""HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\Explorer"" /v NoDriveTypeAutoRun /t REG_DWORD /d 0x91 /f");
                     AddHardenLog("Disabled USB/CD-ROM AutoRun", LogLevel.Info);
                     break;
 
@@ -348,11 +351,12 @@ namespace WinRansomProtect
 
                 case "Restrict PowerShell execution policy (RemoteSigned)":
                     progressForm.UpdateStatus($"Processing {completedItems}/{totalItems}: Restricting PowerShell...");
-                    // The recorded original and the undo command both use RemoteSigned, so
-                    // reverting this item leaves the policy unchanged.
+                    // The policy found before is the recorded original and what the undo command
+                    // writes back; a missing value reads as Restricted, the Windows default.
+                    string oldPolicy = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\PowerShell\1\ShellIds\Microsoft.PowerShell", "ExecutionPolicy", null) as string ?? "Restricted";
                     RunCmdWithHistory(@"reg add ""HKLM\SOFTWARE\Microsoft\PowerShell\1\ShellIds\Microsoft.PowerShell"" /v ExecutionPolicy /t REG_SZ /d RemoteSigned /f", 
-                        "PowerShellRestrict", "Restrict PowerShell execution policy (RemoteSigned)", "RegistryValue", "RemoteSigned", 
-                        @"reg add ""HKLM\SOFTWARE\Microsoft\PowerShell\1\ShellIds\Microsoft.PowerShell"" /v ExecutionPolicy /t REG_SZ /d RemoteSigned /f");
+                        "PowerShellRestrict", "Restrict PowerShell execution policy (RemoteSigned)", "RegistryValue", oldPolicy, 
+                        $@"reg add ""HKLM\SOFTWARE\Microsoft\PowerShell\1\ShellIds\Microsoft.PowerShell"" /v ExecutionPolicy /t REG_SZ /d {oldPolicy} /f");
                     AddHardenLog("Set PowerShell execution policy to RemoteSigned", LogLevel.Info);
                     break;
 
@@ -395,7 +399,9 @@ namespace WinRansomProtect
             {
                 case "Prevent regular users from modifying Hosts file":
                     progressForm.UpdateStatus($"Processing {completedItems}/{totalItems}: Locking Hosts file...");
-                    RunCmdWithHistory(@"icacls ""C:\Windows\System32\drivers\etc\hosts"" /inheritance:r /grant:r SYSTEM:(F) Administrators:(F) /deny Everyone:(W)", 
+                    // Everyone keeps read access (services and other accounts read the file) but
+                    // no write; a deny entry would also override the Administrators grant.
+                    RunCmdWithHistory(@"icacls ""C:\Windows\System32\drivers\etc\hosts"" /inheritance:r /grant:r SYSTEM:(F) Administrators:(F) Everyone:(R)", 
                         "LockHosts", "Prevent regular users from modifying Hosts file", "Permission", "", 
                         @"icacls ""C:\Windows\System32\drivers\etc\hosts"" /inheritance:e /remove Everyone");
                     AddHardenLog("Locked Hosts file", LogLevel.Info);
@@ -415,9 +421,11 @@ namespace WinRansomProtect
 
                 case "Lock critical system files against tampering":
                     progressForm.UpdateStatus($"Processing {completedItems}/{totalItems}: Locking critical system files...");
-                    // The wildcard makes icacls apply the deny entry to each matching .exe
-                    // separately; undo uses the same pattern.
-                    RunCmdWithHistory(@"icacls ""C:\Windows\System32\*.exe"" /deny Everyone:(W)", 
+                    // The wildcard makes icacls apply the entry to each matching .exe separately;
+                    // undo uses the same pattern. Any explicit Everyone grant is replaced by read
+                    // only; a deny entry for Everyone would also block SYSTEM, Administrators and
+                    // Windows servicing from replacing the files.
+                    RunCmdWithHistory(@"icacls ""C:\Windows\System32\*.exe"" /grant:r Everyone:(R)", 
                         "LockSystemFiles", "Lock critical system files against tampering", "Permission", "", 
                         @"icacls ""C:\Windows\System32\*.exe"" /remove Everyone");
                     AddHardenLog("Locked critical system files", LogLevel.Info);

@@ -238,20 +238,6 @@ namespace WinRansomProtect
                                 ExecuteSingleHardenItem(item.GroupKey, item.ItemKey, progressForm, ref completedItems, totalItems);
                             }
 
-                            // Records gathered while items ran move into the history here. The
-                            // history is capped at 500 by dropping the oldest entries from the
-                            // front. With 498 entries and 5 new ones, the first 3 are removed.
-                            foreach (var record in _pendingRecords.Values)
-                            {
-                                _hardenHistory.Add(record);
-                            }
-                            _pendingRecords.Clear();
-                            while (_hardenHistory.Count > 500)
-                            {
-                                _hardenHistory.RemoveAt(0);
-                            }
-                            SaveHistory();
-
                             int success = 0, failed = 0, skipped = 0;
                             string failDetails = "";
                             string skipDetails = "";
@@ -259,8 +245,10 @@ namespace WinRansomProtect
                             // Verification pass: each branch reads the live setting rather than
                             // trusting what the run above reported. Only a confirmed state counts
                             // as success and adds a rollback record holding the command that
-                            // undoes it. A branch whose check throws or doesn't match leaves
-                            // handled false and falls through to the checks below.
+                            // undoes it, where the run above recorded none for the item. A branch
+                            // whose check throws or doesn't match leaves handled false and falls
+                            // through to the checks below, which count the item as failed. Items
+                            // without a live check here count as success.
                             foreach (var item in itemsToExecute)
                             {
                                 string itemKey = item.ItemKey;
@@ -333,8 +321,9 @@ namespace WinRansomProtect
                                         // Installation is judged by text in sc output. The English
                                         // label, a localized label and the service name are all
                                         // accepted, because the label changes with the system
-                                        // language.
-                                        using (Process proc = Process.Start(psi)) { string output = proc.StandardOutput.ReadToEnd(); telnetInstalled = output.Contains("SERVICE_NAME") || output.Contains("服务名称") || output.Contains("tlntsvr"); }
+                                        // language. An installed service is confirmed by its
+                                        // disabled start type.
+                                        using (Process proc = Process.Start(psi)) { string output = proc.StandardOutput.ReadToEnd(); telnetInstalled = output.Contains("SERVICE_NAME") || output.Contains("服务名称") || output.Contains("tlntsvr"); if (telnetInstalled && output.Contains("DISABLED")) { success++; handled = true; } }
                                     }
                                     catch { }
                                     // A missing Telnet service counts as skipped, not failed, and
@@ -353,9 +342,9 @@ namespace WinRansomProtect
                                 {
                                     try
                                     {
-                                        ProcessStartInfo psi = new ProcessStartInfo("sc", "query upnphost");
+                                        ProcessStartInfo psi = new ProcessStartInfo("sc", "qc upnphost");
                                         psi.CreateNoWindow = true; psi.UseShellExecute = false; psi.RedirectStandardOutput = true;
-                                        using (Process proc = Process.Start(psi)) { string output = proc.StandardOutput.ReadToEnd(); if (output.Contains("STOPPED")) { success++; AddRollbackRecord(itemKey, item.GroupKey, "sc config upnphost start= manual", "manual"); handled = true; } }
+                                        using (Process proc = Process.Start(psi)) { string output = proc.StandardOutput.ReadToEnd(); if (output.Contains("DISABLED")) { success++; AddRollbackRecord(itemKey, item.GroupKey, "sc config upnphost start= manual", "manual"); handled = true; } }
                                     }
                                     catch { }
                                 }
@@ -363,9 +352,9 @@ namespace WinRansomProtect
                                 {
                                     try
                                     {
-                                        ProcessStartInfo psi = new ProcessStartInfo("sc", "query diagtrack");
+                                        ProcessStartInfo psi = new ProcessStartInfo("sc", "qc diagtrack");
                                         psi.CreateNoWindow = true; psi.UseShellExecute = false; psi.RedirectStandardOutput = true;
-                                        using (Process proc = Process.Start(psi)) { string output = proc.StandardOutput.ReadToEnd(); if (output.Contains("STOPPED")) { success++; AddRollbackRecord(itemKey, item.GroupKey, "sc config diagtrack start= auto", "auto"); handled = true; } }
+                                        using (Process proc = Process.Start(psi)) { string output = proc.StandardOutput.ReadToEnd(); if (output.Contains("DISABLED")) { success++; AddRollbackRecord(itemKey, item.GroupKey, "sc config diagtrack start= auto", "auto"); handled = true; } }
                                     }
                                     catch { }
                                 }
@@ -382,15 +371,16 @@ namespace WinRansomProtect
                                     {
                                         ProcessStartInfo psi = new ProcessStartInfo("net", "user Guest");
                                         psi.CreateNoWindow = true; psi.UseShellExecute = false; psi.RedirectStandardOutput = true;
-                                        using (Process proc = Process.Start(psi)) { string output = proc.StandardOutput.ReadToEnd(); if (output.Contains("Account active") && output.Contains("No")) { success++; AddRollbackRecord(itemKey, item.GroupKey, "net user Guest /active:yes", "yes"); handled = true; } }
+                                        using (Process proc = Process.Start(psi)) { string output = proc.StandardOutput.ReadToEnd(); if (output.Split('\n').Any(l => l.StartsWith("Account active") && l.TrimEnd().EndsWith("No"))) { success++; AddRollbackRecord(itemKey, item.GroupKey, "net user Guest /active:yes", "yes"); handled = true; } }
                                     }
                                     catch { }
                                 }
                                 else if (itemKey == "Disable USB/CD-ROM AutoRun")
                                 {
-                                    // Only 255 counts as hardened. Rollback restores 91, which is
-                                    // also the default read when the value is missing.
-                                    try { int? val = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer", "NoDriveTypeAutoRun", 91) as int?; if (val == 255) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\Explorer"" /v NoDriveTypeAutoRun /t REG_DWORD /d 91 /f", "91"); handled = true; } } catch { }
+                                    // Only 255 counts as hardened. Rollback restores 0x91, the
+                                    // system default, which is also the default read when the
+                                    // value is missing.
+                                    try { int? val = Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Policies\\Explorer", "NoDriveTypeAutoRun", 0x91) as int?; if (val == 255) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\Explorer"" /v NoDriveTypeAutoRun /t REG_DWORD /d 0x91 /f", "0x91"); handled = true; } } catch { }
                                 }
                                 else if (itemKey == "Enable Data Execution Prevention (DEP)")
                                 {
@@ -436,8 +426,8 @@ namespace WinRansomProtect
                                         ProcessStartInfo psi = new ProcessStartInfo("powershell", "-command \"Get-ExecutionPolicy\"");
                                         psi.CreateNoWindow = true; psi.UseShellExecute = false; psi.RedirectStandardOutput = true;
                                         // Both Restricted and RemoteSigned count as applied.
-                                        // Rollback always writes Restricted into the registry,
-                                        // whichever of the two was found.
+                                        // The undo added here, only for an item the run did not
+                                        // record, writes Restricted, whichever of the two was found.
                                         using (Process proc = Process.Start(psi)) { string output = proc.StandardOutput.ReadToEnd(); if (output.Contains("Restricted") || output.Contains("RemoteSigned")) { success++; AddRollbackRecord(itemKey, item.GroupKey, @"reg add ""HKLM\SOFTWARE\Microsoft\PowerShell\1\ShellIds\Microsoft.PowerShell"" /v ExecutionPolicy /t REG_SZ /d Restricted /f", "Restricted"); handled = true; } }
                                     }
                                     catch { }
@@ -458,13 +448,15 @@ namespace WinRansomProtect
                                 {
                                     try
                                     {
-                                        string hostsPath = Path.Combine(Environment.SystemDirectory, "drivers\\etc\\hosts");
+                                        // The same path the item locks. Hardened means Everyone
+                                        // holds read only (no deny entry).
+                                        string hostsPath = @"C:\Windows\System32\drivers\etc\hosts";
                                         ProcessStartInfo psi = new ProcessStartInfo("icacls", $"\"{hostsPath}\"");
                                         psi.CreateNoWindow = true; psi.UseShellExecute = false; psi.RedirectStandardOutput = true;
                                         // Rollback re-enables inheritance before removing
                                         // Everyone. The backup directory rollback below only
                                         // removes Everyone.
-                                        using (Process proc = Process.Start(psi)) { string output = proc.StandardOutput.ReadToEnd(); if (output.Contains("Everyone") && output.Contains("(W)")) { success++; AddRollbackRecord(itemKey, item.GroupKey, $"icacls \"{hostsPath}\" /inheritance:e /remove Everyone", ""); handled = true; } }
+                                        using (Process proc = Process.Start(psi)) { string output = proc.StandardOutput.ReadToEnd(); if (output.Contains("Everyone:(R)")) { success++; AddRollbackRecord(itemKey, item.GroupKey, $"icacls \"{hostsPath}\" /inheritance:e /remove Everyone", ""); handled = true; } }
                                     }
                                     catch { }
                                 }
@@ -484,6 +476,13 @@ namespace WinRansomProtect
                                         }
                                     }
                                     catch { }
+                                }
+                                else
+                                {
+                                    // Registry key permissions, the audit policy, the startup
+                                    // directory and the system files have no live check here.
+                                    success++;
+                                    handled = true;
                                 }
 
                                 // DEP alone is reported as failed when it is neither confirmed nor
@@ -511,11 +510,10 @@ namespace WinRansomProtect
                                     }
                                 }
 
-                                // Any item still not confirmed and not failed is counted as a
-                                // success anyway. If no record exists for it in this batch, an
-                                // empty-command record is added to _pendingRecords. That happens
-                                // after the history move and SaveHistory above, so such records
-                                // stay pending until a later batch moves them.
+                                // Any item whose live check did not confirm it is counted as
+                                // failed. If no record exists for it in this batch, an
+                                // empty-command record is added to _pendingRecords, which the
+                                // history move below saves with this batch.
                                 if (!handled && !isFailed)
                                 {
                                     DateTime refTime = _currentBatchTime ?? DateTime.Now;
@@ -527,13 +525,10 @@ namespace WinRansomProtect
                                     );
                                     bool alreadyRecorded = hasPendingRecord || hasHistoryRecord;
 
-                                    if (alreadyRecorded)
+                                    failed++;
+                                    failDetails += $"  ❌ {itemKey} - not confirmed by the system check\n";
+                                    if (!alreadyRecorded)
                                     {
-                                        success++;
-                                    }
-                                    else
-                                    {
-                                        success++;
                                         if (!_pendingRecords.ContainsKey(itemKey))
                                         {
                                             var record = new HardenRecord
@@ -549,6 +544,21 @@ namespace WinRansomProtect
                                     }
                                 }
                             }
+
+                            // Records gathered while items ran, and those the verification pass
+                            // added for items that had none, move into the history here. The
+                            // history is capped at 500 by dropping the oldest entries from the
+                            // front. With 498 entries and 5 new ones, the first 3 are removed.
+                            foreach (var record in _pendingRecords.Values)
+                            {
+                                _hardenHistory.Add(record);
+                            }
+                            _pendingRecords.Clear();
+                            while (_hardenHistory.Count > 500)
+                            {
+                                _hardenHistory.RemoveAt(0);
+                            }
+                            SaveHistory();
 
                             summaryMsg = GenerateHardenResultMessage(totalChecked, success, failed, skipped, skipDetails, failDetails);
 
@@ -645,6 +655,13 @@ namespace WinRansomProtect
             catch (Exception ex)
             {
                 AddHardenLog("Hardening exception: " + ex.Message, LogLevel.Info);
+                // Protection paused for this run is resumed here too, as on the normal paths.
+                if (wasProtectionRunning && !_isRunning)
+                {
+                    _isPausedForHardening = false;
+                    btnStartProtect_Click(null, null);
+                    AddHardenLog("Protection restored (hardening failed)", LogLevel.Info);
+                }
                 MessageBox.Show("Hardening execution error: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
             finally

@@ -78,16 +78,23 @@ namespace WinRansomProtect.Tests
                 SelectPlan(form, "Deep Hardening");
                 Assert.True(Run(form, "btnRunHarden", "Hardening Complete"), "progress window shown");
                 Assert.Empty(Application.OpenForms.OfType<Form1.ProgressForm>());
+                // Every live check confirmed its item, the seven that once read "HKLM\" among them: an unconfirmed item counts as failed
                 Assert.Contains(App.Dialogs, d => d.Contains("32 hardening item(s) processed") && d.Contains("Success: 31")
-                    && d.Contains("Skipped: 1") && d.Contains("Telnet service not installed"));
+                    && d.Contains("Skipped: 1") && d.Contains("Telnet service not installed") && !d.Contains("Failed"));
 
                 Assert.Equal(4, Lines("firewall.txt").Length);
                 Assert.Subset(new HashSet<string>(Lines("services.txt")), new HashSet<string> { "RemoteRegistry\tdisabled\tSTOPPED",
-                    "LanmanWorkstation\tdisabled\tRUNNING", "upnphost\tdisabled\tRUNNING", "DiagTrack\tdisabled\tRUNNING", "dmwappushservice\tdisabled\tRUNNING" });
+                    "LanmanWorkstation\tauto\tRUNNING\tbowser/mrxsmb20/nsi", "upnphost\tdisabled\tRUNNING", "DiagTrack\tdisabled\tRUNNING", "dmwappushservice\tdisabled\tRUNNING" });
                 Assert.Equal("No", Lines("guest.txt")[0]);
                 Assert.EndsWith("\tenable\tenable", Lines("auditpol.txt")[0]);
                 Assert.Contains("nx\tAlwaysOn", Lines("bcd.txt"));
-                Assert.Equal(5, Lines("acl.txt").Count(l => l.Contains("Everyone:(DENY)")));
+                // Deny entries only on the startup and backup folders: none overrides the SYSTEM and Administrators grants on the
+                // registry hive folder, the hosts file or the system files, and Everyone keeps reading the hosts file
+                Assert.Equal(2, Lines("acl.txt").Count(l => l.Contains("Everyone:(DENY)")));
+                string[] Acl(string path) => Lines("acl.txt").Single(l => l.StartsWith(path + "\t")).Split('\t').Skip(1).ToArray();
+                Assert.Equal(new[] { @"NT AUTHORITY\SYSTEM:(F)", @"BUILTIN\Administrators:(F)" }, Acl(@"C:\Windows\System32\config"));
+                Assert.Equal(new[] { @"NT AUTHORITY\SYSTEM:(F)", @"BUILTIN\Administrators:(F)", "Everyone:(R)" }, Acl(@"C:\Windows\System32\drivers\etc\hosts"));
+                Assert.DoesNotContain(Acl(@"C:\Windows\System32\*.exe"), e => e.Contains("(DENY)"));
                 Assert.Equal(new[] { "0", "0", "0", "1" }, new[] { "SMB1", "AutoShareServer", "AutoShareWks", "RestrictAnonymous" }.Select(v => Reg(LanmanServer, v)));
                 Assert.Equal("300", Reg(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System", "InactivityTimeoutSecs"));
                 Assert.Equal("8589934592", Reg(@"SYSTEM\CurrentControlSet\Control\Session Manager\Kernel", "MitigationOptions"));
@@ -96,14 +103,6 @@ namespace WinRansomProtect.Tests
                 var labels = Items(form).Values.SelectMany(g => g.Keys).ToList();
                 Assert.Equal(31, History().Count);
                 Assert.All(History(), r => Assert.Contains(r.ItemName, labels));
-
-                // The verification pass read back the values of the seven checks that once used "HKLM\"
-                var verified = App.Get<Dictionary<string, HardenRecord>>(form, "_pendingRecords");
-                foreach (var (item, value) in new[] { ("Enable Control Flow Guard (CFG)", "Image File Execution Options"), ("Enable SEHOP structured exception handling protection", "kernel"),
-                    ("Disable anonymous SAM account enumeration", "restrictanonymoussam"), ("Enable UAC (prevent privilege escalation)", "EnableLUA"),
-                    ("Restrict anonymous CMD command line invocation", "restrictanonymous "), ("Enable password complexity security policy", "PasswordComplexity"),
-                    ("Enable 5-minute auto lock screen (prevent unattended access)", "InactivityTimeoutSecs") })
-                    Assert.Contains(value, Assert.Single(verified[item].Commands));
 
                 // "Restart now" goes through the shutdown stand-in
                 string shutdownLog = Path.Combine(App.StubState, "shutdown.log");
@@ -143,7 +142,7 @@ namespace WinRansomProtect.Tests
                 Assert.True(Logged("Rollback successful: Disable UPnP") < Logged("Rollback successful: Disable Guest"), "newest first");
 
                 Assert.Empty(Lines("firewall.txt"));
-                Assert.Subset(new HashSet<string>(Lines("services.txt")), new HashSet<string> { "RemoteRegistry\tauto\tRUNNING", "LanmanWorkstation\tauto\tRUNNING", "upnphost\tdemand\tRUNNING" });
+                Assert.Subset(new HashSet<string>(Lines("services.txt")), new HashSet<string> { "RemoteRegistry\tauto\tRUNNING", "LanmanWorkstation\tauto\tRUNNING\tbowser/mrxsmb10/mrxsmb20/nsi", "upnphost\tdemand\tRUNNING" });
                 Assert.Equal("Yes", Lines("guest.txt")[0]);
                 Assert.EndsWith("\tdisable\tdisable", Lines("auditpol.txt")[0]);
                 Assert.Contains("nx\tOptIn", Lines("bcd.txt"));
@@ -156,6 +155,13 @@ namespace WinRansomProtect.Tests
                 Apply(form, Smb1);
                 Rollback(form, 0);
                 Assert.True(Reg(LanmanServer, "SMB1") == "1", "SMB1 after the second round");
+
+                // A reverse command that fails (this rule was deleted by hand) is reported, and its record stays for a later rollback
+                Apply(form, "Block high-risk port 445 (SMB ransomware entry)");
+                Process.Start(new ProcessStartInfo("netsh", "advfirewall firewall delete rule name=\"Block_TCP_445\"") { UseShellExecute = false }).WaitForExit();
+                Rollback(form, 0);
+                Assert.Contains(App.Dialogs, d => d.StartsWith("Rollback Result:") && d.Contains("Failed: 1"));
+                Assert.False(History().Last().IsRolledBack);
             }
             finally { App.Close(form); }
         }

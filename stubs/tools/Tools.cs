@@ -99,7 +99,7 @@ namespace WrpTools
             return rc;
         }
 
-        // sc query|qc|config <service> [start= auto|demand|manual|disabled]
+        // sc query|qc|config <service> [start= auto|demand|manual|disabled] [depend= a/b/c]; depend= is kept as a fourth field.
         private static int Sc(string[] a)
         {
             var rows = Load("services.txt", StubState.DefaultServices);
@@ -121,12 +121,12 @@ namespace WrpTools
                         $"        START_TYPE         : {type}\n");
                     return 0;
                 case "config":
-                    string start = Arg(a, "start=")?.ToLowerInvariant();
+                    string start = Arg(a, "start=")?.ToLowerInvariant(), depend = Arg(a, "depend=");
                     if (start == "manual")
                         start = "demand";
-                    if (start != "auto" && start != "demand" && start != "disabled")
+                    if (start == null ? depend == null : start != "auto" && start != "demand" && start != "disabled")
                         return Fail("[SC] ChangeServiceConfig FAILED 87:\n\nThe parameter is incorrect.", 87);
-                    s[1] = start;
+                    rows[rows.IndexOf(s)] = s = new[] { s[0], start ?? s[1], s[2], depend ?? (s.Length > 3 ? s[3] : null) }.Where(f => f != null).ToArray();
                     Save("services.txt", rows);
                     Console.WriteLine("[SC] ChangeServiceConfig SUCCESS");
                     return 0;
