@@ -711,6 +711,7 @@ namespace WinRansomProtect
                         AddHardenLog($"⏳ Waiting for other cmd processes to finish...", LogLevel.Debug);
                         Thread.Sleep(2000);
                     }
+                    foreach (var p in cmdProcesses) p.Dispose();
                 }
                 catch { }
 
