@@ -223,7 +223,7 @@ namespace WinRansomProtect
                                     // could not start, the record counts as failed below and stays
                                     // available for a later rollback.
                                     if (!allSucceeded)
-                                        throw new InvalidOperationException("a reverse command failed (see the log above)");
+                                        throw new InvalidOperationException("a reverse command failed, timed out or could not start");
                                     AddHardenLog($"Rollback successful: {record.ItemName} (Time: {record.Time:HH:mm:ss})", LogLevel.Info);
                                     successCount++;
                                     // A record is marked rolled back only when it had reverse

@@ -352,8 +352,10 @@ namespace WinRansomProtect
                 case "Restrict PowerShell execution policy (RemoteSigned)":
                     progressForm.UpdateStatus($"Processing {completedItems}/{totalItems}: Restricting PowerShell...");
                     // The policy found before is the recorded original and what the undo command
-                    // writes back; a missing value reads as Restricted, the Windows default.
-                    string oldPolicy = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\PowerShell\1\ShellIds\Microsoft.PowerShell", "ExecutionPolicy", null) as string ?? "Restricted";
+                    // writes back. Only a plain policy name goes into that command line; a missing
+                    // or other value reads as Restricted, the Windows default.
+                    string oldPolicy = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\PowerShell\1\ShellIds\Microsoft.PowerShell", "ExecutionPolicy", null) as string;
+                    if (oldPolicy == null || oldPolicy.Length == 0 || !oldPolicy.All(char.IsLetter)) oldPolicy = "Restricted";
                     RunCmdWithHistory(@"reg add ""HKLM\SOFTWARE\Microsoft\PowerShell\1\ShellIds\Microsoft.PowerShell"" /v ExecutionPolicy /t REG_SZ /d RemoteSigned /f", 
                         "PowerShellRestrict", "Restrict PowerShell execution policy (RemoteSigned)", "RegistryValue", oldPolicy, 
                         $@"reg add ""HKLM\SOFTWARE\Microsoft\PowerShell\1\ShellIds\Microsoft.PowerShell"" /v ExecutionPolicy /t REG_SZ /d {oldPolicy} /f");
