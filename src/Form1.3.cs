@@ -676,6 +676,9 @@ namespace WinRansomProtect
                         {
                             if (_isRunning)
                             {
+                                // Putting the box back raises this handler again; that call finds
+                                // the box matching ProtectItems and stops here.
+                                if (chk.Checked == ProtectItems[group.Key][item.Key]) return;
                                 // 保护正在运行，阻止更改
                                 chk.Checked = !chk.Checked; // 立即恢复原状态
                                 MessageBox.Show("Protection is already running, cannot modify protection rules!\nPlease stop protection first.", 

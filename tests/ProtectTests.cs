@@ -149,6 +149,13 @@ namespace WinRansomProtect.Tests
                 Rule(form, Cloud).Checked = true;
                 Assert.True(items["File Encryption Behavior Protection"][Cloud]);
                 Assert.Equal(1, enabled());
+                // While running, a toggle is put back once and refused
+                App.Set(form, "_isRunning", true);
+                Rule(form, Cloud).Checked = false;
+                App.Set(form, "_isRunning", false);
+                Assert.True(Rule(form, Cloud).Checked);
+                Assert.True(items["File Encryption Behavior Protection"][Cloud]);
+                Assert.Single(App.Dialogs, d => d.Contains("Operation Blocked"));
                 var group = App.Controls(App.Get<Panel>(form, "pnlProtect")).OfType<CheckBox>().First(c => (c.Tag as string) == "System Runtime Control");
                 App.Call(group, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
                 Assert.All(items["System Runtime Control"].Values, Assert.True);
