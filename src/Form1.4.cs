@@ -588,8 +588,13 @@ namespace WinRansomProtect
                         {
                             this.BeginInvoke(new Action(() =>
                             {
-                                if (!this.IsDisposed)
+                                if (!this.IsDisposed && !serviceResult)
                                 {
+                                    // The services did not start (already locked, or failed): the
+                                    // button and status go back to the inactive state.
+                                    AddProtectLog("Failed to start protection services", LogLevel.Error);
+                                    _isRunning = false;
+                                    UpdateUIForProtectStop();
                                 }
                             }));
                         }
@@ -919,6 +924,8 @@ namespace WinRansomProtect
             {
                 TraceException(ex, "StartProtectionServicesWithResult");
                 WriteDebugLog($"StartProtectionServicesWithResult exception: {ex.Message}\n{ex.StackTrace}", "StartProtectionServicesWithResult");
+                // A failed start is undone by the caller, so the next start may take the lock again
+                Interlocked.Exchange(ref _serviceStartLock, 0);
                 return false;
             }
         }

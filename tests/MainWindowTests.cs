@@ -63,6 +63,15 @@ namespace WinRansomProtect.Tests
                 Assert.True(App.WaitFor(() => !App.Get<bool>(form, "_isRunning")));
                 App.Pump(1500);
                 Assert.Equal("Protection Status: Inactive", Status(form));
+
+                // The services refuse to start while their lock is held: the status stays inactive
+                App.Set(form, "_serviceStartLock", 1);
+                App.Get<Button>(form, "btnTopStart").PerformClick();
+                Assert.True(App.WaitFor(() => !App.Get<bool>(form, "_isStartingProtect")));
+                App.Pump(300);
+                App.Set(form, "_serviceStartLock", 0);
+                Assert.False(App.Get<bool>(form, "_isRunning"));
+                Assert.Equal("Protection Status: Inactive", Status(form));
             }
             finally { App.Close(form); }
         }
