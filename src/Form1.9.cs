@@ -455,15 +455,21 @@ namespace WinRansomProtect
             {
                 if (MessageBox.Show("Are you sure you want to empty the quarantine?", "Confirm", MessageBoxButtons.YesNo) == DialogResult.Yes)
                 {
+                    int notDeleted = 0;
                     if (Directory.Exists(Config.QuarantinePath))
                     {
                         // Only top-level files are deleted. Subfolders and their contents stay. A
-                        // file that is locked or lacks permission makes File.Delete throw, and
-                        // that stops the loop partway.
+                        // file that is locked or lacks permission is skipped and counted.
                         foreach (var file in Directory.GetFiles(Config.QuarantinePath))
                         {
-                            File.Delete(file);
+                            try { File.Delete(file); }
+                            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { notDeleted++; }
                         }
+                    }
+                    if (notDeleted > 0)
+                    {
+                        MessageBox.Show($"{notDeleted} file(s) could not be deleted (in use or access denied)");
+                        return;
                     }
                     AddProtectLog("✅ Quarantine emptied", LogLevel.Info);
                     MessageBox.Show("Quarantine emptied");
