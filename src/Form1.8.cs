@@ -272,26 +272,34 @@ namespace WinRansomProtect
                     logsToExport = _logEntries.Where(l => l.Category == currentTabCategory).ToList();
                 }
 
-                if (isCsv)
+                // A file that is locked, read-only or in an unwritable folder is reported, not thrown
+                try
                 {
-                    var csvLines = new List<string> { "Timestamp,Level,Category,Message" };
-                    foreach (var log in logsToExport)
+                    if (isCsv)
                     {
-                        // Every field is quoted and inner quotes are doubled, as CSV requires, so
-                        // commas and quotes in messages stay in one field.
-                        csvLines.Add($"\"{log.Timestamp:yyyy-MM-dd HH:mm:ss}\",\"{log.Level}\",\"{log.Category}\",\"{log.Message.Replace("\"", "\"\"")}\"");
+                        var csvLines = new List<string> { "Timestamp,Level,Category,Message" };
+                        foreach (var log in logsToExport)
+                        {
+                            // Every field is quoted and inner quotes are doubled, as CSV requires, so
+                            // commas and quotes in messages stay in one field.
+                            csvLines.Add($"\"{log.Timestamp:yyyy-MM-dd HH:mm:ss}\",\"{log.Level}\",\"{log.Category}\",\"{log.Message.Replace("\"", "\"\"")}\"");
+                        }
+                        File.WriteAllLines(saveDialog.FileName, csvLines, Encoding.UTF8);
                     }
-                    File.WriteAllLines(saveDialog.FileName, csvLines, Encoding.UTF8);
-                }
-                else
-                {
-                    // The text export uses LogEntry.ToString(), the same format written to the log
-                    // files and shown in the boxes.
-                    File.WriteAllLines(saveDialog.FileName, logsToExport.Select(e => e.ToString()), Encoding.UTF8);
-                }
+                    else
+                    {
+                        // The text export uses LogEntry.ToString(), the same format written to the log
+                        // files and shown in the boxes.
+                        File.WriteAllLines(saveDialog.FileName, logsToExport.Select(e => e.ToString()), Encoding.UTF8);
+                    }
 
-                MessageBox.Show($"Export successful:\n{saveDialog.FileName}", "Info",
-                    MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show($"Export successful:\n{saveDialog.FileName}", "Info",
+                        MessageBoxButtons.OK, MessageBoxIcon.Information);
+                }
+                catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+                {
+                    MessageBox.Show($"Export failed: {ex.Message}", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
             }
         }
 

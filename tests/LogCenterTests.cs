@@ -99,6 +99,16 @@ namespace WinRansomProtect.Tests
                 Assert.EndsWith(firstLine, lines[0]);
                 if (csv) Assert.EndsWith("\"Warning\",\"Protect\",\"Copied \"\"a,b\"\"\"", lines[1]);
                 Assert.DoesNotContain(lines, l => l.Contains("Not exported"));
+
+                // A file that cannot be written (immutable, which Linux refuses even to root) is reported
+                Func<string, bool> chattr = flag => { using (var p = System.Diagnostics.Process.Start("chattr", $"{flag} \"{file}\"")) { p.WaitForExit(); return p.ExitCode == 0; } };
+                if (chattr("+i"))
+                    try
+                    {
+                        Dialog.Answering(f => Dialog.File(f, file), () => App.Call(form, "ExportLog", csv));
+                        Assert.Contains(App.Dialogs, d => d.StartsWith("Error: Export failed"));
+                    }
+                    finally { chattr("-i"); }
             }
             finally { App.Close(form); }
         }
