@@ -510,9 +510,10 @@ namespace WinRansomProtect
             // 保存当前滚动位置
             int currentScrollPosition = pnlProtect.VerticalScroll.Value;
 
-            // Clearing pnlProtect drops every card, and the rebuild below creates new CheckBox
-            // objects. Any reference held from before this call points at a detached control,
+            // Clearing pnlProtect disposes every card, and the rebuild below creates new CheckBox
+            // objects. Any reference held from before this call points at a disposed control,
             // which is why _protectChecks is emptied and refilled in step.
+            foreach (Control oldCard in pnlProtect.Controls.Cast<Control>().ToList()) oldCard.Dispose();
             pnlProtect.Controls.Clear();
             _protectChecks.Clear(); // 防护 CheckBox 列表已刷新
 

@@ -166,6 +166,8 @@ namespace WinRansomProtect
             // top.
             int savedScrollPos = pnlHarden.VerticalScroll.Value;
 
+            // The old cards are disposed, not only removed, so their window handles are released.
+            foreach (Control oldCard in pnlHarden.Controls.Cast<Control>().ToList()) oldCard.Dispose();
             pnlHarden.Controls.Clear();
             // _hardenChecks must be emptied together with the panel, or it would keep references
             // to disposed checkboxes from the previous build.

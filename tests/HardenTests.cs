@@ -61,7 +61,9 @@ namespace WinRansomProtect.Tests
 
                 foreach (bool on in new[] { true, false })
                 {
-                    App.Call(GroupCheck(form, "Network Security"), "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 4, 4, 0));
+                    var groupBox = GroupCheck(form, "Network Security");
+                    App.Call(groupBox, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 4, 4, 0));
+                    Assert.True(groupBox.IsDisposed); // the rebuild releases the old cards
                     Assert.All(Items(form)["Network Security"].Values, v => Assert.Equal(on, v));
                     Assert.Equal(on ? CheckState.Checked : CheckState.Unchecked, GroupCheck(form, "Network Security").CheckState);
                 }

@@ -163,6 +163,7 @@ namespace WinRansomProtect.Tests
                 Assert.Single(App.Dialogs, d => d.Contains("Operation Blocked"));
                 var group = App.Controls(App.Get<Panel>(form, "pnlProtect")).OfType<CheckBox>().First(c => (c.Tag as string) == "System Runtime Control");
                 App.Call(group, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+                Assert.True(group.IsDisposed); // the rebuild releases the old cards
                 Assert.All(items["System Runtime Control"].Values, Assert.True);
                 Assert.Equal(11, enabled());
             }
