@@ -434,8 +434,8 @@ namespace WinRansomProtect
             innerPanel.Controls.Add(btnNo);
 
             popup.Controls.Add(borderPanel);
-            // ShowDialog blocks the caller until the user chooses. The form is not disposed here.
-            return popup.ShowDialog();
+            // ShowDialog blocks the caller until the user chooses; the form is disposed after.
+            using (popup) return popup.ShowDialog();
         }
 
         private void InitTray()

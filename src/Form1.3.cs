@@ -602,10 +602,10 @@ namespace WinRansomProtect
                     if (e.Button == MouseButtons.Left)
                     {
                         // 当防护维度复选框被点击时，将所有子项设置为与当前维度相同
-                        bool isChecked = !visibleItems.All(i => i.Value);
-                        // visibleItems is a snapshot list taken when this card was built. The new
-                        // values are written into ProtectItems, and the rebuild below reads them
-                        // back from there.
+                        bool isChecked = !visibleItems.All(i => ProtectItems[group.Key][i.Key]);
+                        // visibleItems is a snapshot list taken when this card was built, so the
+                        // current values are read from, and the new ones written into,
+                        // ProtectItems; the rebuild below reads them back from there.
                         foreach (var item in visibleItems)
                         {
                             ProtectItems[group.Key][item.Key] = isChecked;

@@ -881,7 +881,7 @@ namespace WinRansomProtect
                         {
                             protection();
                         }
-                        catch (Exception) { }
+                        catch (Exception ex) { AddProtectLog($"Protection step {protection.Method.Name} failed: {ex.Message}", LogLevel.Error); }
                     }
                 });
 

@@ -150,14 +150,19 @@ namespace WinRansomProtect
             string logFile = currentCategory == "Protect" ? _protectLogFile : _hardenLogFile;
             try
             {
-                // A failed delete is ignored, so the file can keep its old lines while memory is
-                // already empty.
+                // A failed delete leaves the file with its old lines while memory is already
+                // empty, so the user is told instead of being shown success.
                 if (File.Exists(logFile))
                 {
                     File.Delete(logFile); // 直接删除文件（最彻底）
                 }
             }
-            catch { /* 忽略文件删除失败（程序已占用） */ }
+            catch (Exception ex)
+            {
+                RefreshLogDisplay();
+                MessageBox.Show($"{currentCategory} logs cleared from view, but the log file could not be deleted: {ex.Message}", "Warning");
+                return;
+            }
 
             // 3. 刷新UI界面
             RefreshLogDisplay();
@@ -662,14 +667,15 @@ namespace WinRansomProtect
                             // or if parsing fails, the whole line is the message and the time is
                             // the load time.
                             if (timestampStartIdx == 0 && timestampEndIdx > 0 &&
-                                DateTime.TryParse(line.Substring(1, timestampEndIdx - 1), out entryTime))
+                                DateTime.TryParse(line.Substring(1, timestampEndIdx - 1), out var parsedTime))
                             {
+                                entryTime = parsedTime;
                                 // 提取消息正文：去掉所有时间戳标记，只保留核心内容
                                 int contentStartIdx = timestampEndIdx + 1;
 
                                 // 去掉第二个时间戳（聚合日志格式：[14:28:18] [14:28:18] 内容）
                                 int secondBracketIdx = line.IndexOf(']', contentStartIdx);
-                                if (secondBracketIdx > 0)
+                                if (secondBracketIdx > 0 && line.IndexOf(" [", contentStartIdx, StringComparison.Ordinal) == contentStartIdx)
                                 {
                                     // Adding 2 skips the second ']' and the single space after it.
                                     // For example, "[a] [b] text" starts the content at "text".
