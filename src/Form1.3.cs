@@ -510,9 +510,10 @@ namespace WinRansomProtect
             // 保存当前滚动位置
             int currentScrollPosition = pnlProtect.VerticalScroll.Value;
 
-            // Clearing pnlProtect drops every card, and the rebuild below creates new CheckBox
-            // objects. Any reference held from before this call points at a detached control,
+            // Clearing pnlProtect disposes every card, and the rebuild below creates new CheckBox
+            // objects. Any reference held from before this call points at a disposed control,
             // which is why _protectChecks is emptied and refilled in step.
+            foreach (Control oldCard in pnlProtect.Controls.Cast<Control>().ToList()) oldCard.Dispose();
             pnlProtect.Controls.Clear();
             _protectChecks.Clear(); // 防护 CheckBox 列表已刷新
 
@@ -601,10 +602,10 @@ namespace WinRansomProtect
                     if (e.Button == MouseButtons.Left)
                     {
                         // 当防护维度复选框被点击时，将所有子项设置为与当前维度相同
-                        bool isChecked = !visibleItems.All(i => i.Value);
-                        // visibleItems is a snapshot list taken when this card was built. The new
-                        // values are written into ProtectItems, and the rebuild below reads them
-                        // back from there.
+                        bool isChecked = !visibleItems.All(i => ProtectItems[group.Key][i.Key]);
+                        // visibleItems is a snapshot list taken when this card was built, so the
+                        // current values are read from, and the new ones written into,
+                        // ProtectItems; the rebuild below reads them back from there.
                         foreach (var item in visibleItems)
                         {
                             ProtectItems[group.Key][item.Key] = isChecked;
@@ -676,6 +677,9 @@ namespace WinRansomProtect
                         {
                             if (_isRunning)
                             {
+                                // Putting the box back raises this handler again; that call finds
+                                // the box matching ProtectItems and stops here.
+                                if (chk.Checked == ProtectItems[group.Key][item.Key]) return;
                                 // 保护正在运行，阻止更改
                                 chk.Checked = !chk.Checked; // 立即恢复原状态
                                 MessageBox.Show("Protection is already running, cannot modify protection rules!\nPlease stop protection first.", 

@@ -166,6 +166,8 @@ namespace WinRansomProtect
             // top.
             int savedScrollPos = pnlHarden.VerticalScroll.Value;
 
+            // The old cards are disposed, not only removed, so their window handles are released.
+            foreach (Control oldCard in pnlHarden.Controls.Cast<Control>().ToList()) oldCard.Dispose();
             pnlHarden.Controls.Clear();
             // _hardenChecks must be emptied together with the panel, or it would keep references
             // to disposed checkboxes from the previous build.
@@ -588,8 +590,13 @@ namespace WinRansomProtect
                         {
                             this.BeginInvoke(new Action(() =>
                             {
-                                if (!this.IsDisposed)
+                                if (!this.IsDisposed && !serviceResult)
                                 {
+                                    // The services did not start (already locked, or failed): the
+                                    // button and status go back to the inactive state.
+                                    AddProtectLog("Failed to start protection services", LogLevel.Error);
+                                    _isRunning = false;
+                                    UpdateUIForProtectStop();
                                 }
                             }));
                         }
@@ -874,7 +881,7 @@ namespace WinRansomProtect
                         {
                             protection();
                         }
-                        catch (Exception) { }
+                        catch (Exception ex) { AddProtectLog($"Protection step {protection.Method.Name} failed: {ex.Message}", LogLevel.Error); }
                     }
                 });
 
@@ -919,6 +926,8 @@ namespace WinRansomProtect
             {
                 TraceException(ex, "StartProtectionServicesWithResult");
                 WriteDebugLog($"StartProtectionServicesWithResult exception: {ex.Message}\n{ex.StackTrace}", "StartProtectionServicesWithResult");
+                // A failed start is undone by the caller, so the next start may take the lock again
+                Interlocked.Exchange(ref _serviceStartLock, 0);
                 return false;
             }
         }

@@ -90,6 +90,11 @@ namespace WinRansomProtect.Tests
             using (var p = Process.Start("mv", $"\"{from}\" \"{to}\"")) p.WaitForExit();
         }
 
+        private static bool Chattr(string flag, string path)
+        {
+            using (var p = Process.Start("chattr", $"{flag} \"{path}\"")) { p.WaitForExit(); return p.ExitCode == 0; }
+        }
+
         private static Process StartNamed(string name, string seconds)
         {
             string exe = Path.Combine(Folder("bin-" + name), name);
@@ -152,8 +157,16 @@ namespace WinRansomProtect.Tests
                 Rule(form, Cloud).Checked = true;
                 Assert.True(items["File Encryption Behavior Protection"][Cloud]);
                 Assert.Equal(1, enabled());
+                // While running, a toggle is put back once and refused
+                App.Set(form, "_isRunning", true);
+                Rule(form, Cloud).Checked = false;
+                App.Set(form, "_isRunning", false);
+                Assert.True(Rule(form, Cloud).Checked);
+                Assert.True(items["File Encryption Behavior Protection"][Cloud]);
+                Assert.Single(App.Dialogs, d => d.Contains("Operation Blocked"));
                 var group = App.Controls(App.Get<Panel>(form, "pnlProtect")).OfType<CheckBox>().First(c => (c.Tag as string) == "System Runtime Control");
                 App.Call(group, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0));
+                Assert.True(group.IsDisposed); // the rebuild releases the old cards
                 Assert.All(items["System Runtime Control"].Values, Assert.True);
                 Assert.Equal(11, enabled());
             }
@@ -402,6 +415,17 @@ namespace WinRansomProtect.Tests
                 File.WriteAllText(Path.Combine(chosen, "1_a.locky"), "x");
                 ((Button)Setting(form, "View Quarantine Files")).PerformClick();
                 Assert.True(App.WaitFor(() => File.Exists(Path.Combine(App.StubState, "explorer.log")) && File.ReadAllText(Path.Combine(App.StubState, "explorer.log")).Contains(chosen)));
+                // An immutable file stands for one in use: Linux refuses its delete even to root
+                string locked = Path.Combine(chosen, "2_b.locky");
+                File.WriteAllText(locked, "x");
+                if (Chattr("+i", locked))
+                    try
+                    {
+                        ((Button)Setting(form, "Empty Quarantine")).PerformClick();
+                        Assert.Equal(new[] { locked }, Directory.GetFiles(chosen));
+                        Assert.Contains(App.Dialogs, d => d.Contains("1 file(s) could not be deleted"));
+                    }
+                    finally { Chattr("-i", locked); }
                 ((Button)Setting(form, "Empty Quarantine")).PerformClick();
                 Assert.Empty(Directory.GetFiles(chosen));
                 Assert.Contains(App.Dialogs, d => d.Contains("Quarantine emptied"));
