@@ -90,6 +90,12 @@ namespace WinRansomProtect.Tests
         public static IEnumerable<Control> Controls(Control root) =>
             root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Controls(c)));
 
+        // Sets or clears a file attribute such as +i (immutable, which Linux refuses to change even for root); false where the file system refuses
+        public static bool Chattr(string flag, string path)
+        {
+            using (var p = System.Diagnostics.Process.Start("chattr", $"{flag} \"{path}\"")) { p.WaitForExit(); return p.ExitCode == 0; }
+        }
+
         public static void Pump(int ms = 100)
         {
             var end = DateTime.Now.AddMilliseconds(ms);

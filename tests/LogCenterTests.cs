@@ -101,14 +101,13 @@ namespace WinRansomProtect.Tests
                 Assert.DoesNotContain(lines, l => l.Contains("Not exported"));
 
                 // A file that cannot be written (immutable, which Linux refuses even to root) is reported
-                Func<string, bool> chattr = flag => { using (var p = System.Diagnostics.Process.Start("chattr", $"{flag} \"{file}\"")) { p.WaitForExit(); return p.ExitCode == 0; } };
-                if (chattr("+i"))
+                if (App.Chattr("+i", file))
                     try
                     {
                         Dialog.Answering(f => Dialog.File(f, file), () => App.Call(form, "ExportLog", csv));
                         Assert.Contains(App.Dialogs, d => d.StartsWith("Error: Export failed"));
                     }
-                    finally { chattr("-i"); }
+                    finally { App.Chattr("-i", file); }
             }
             finally { App.Close(form); }
         }

@@ -90,11 +90,6 @@ namespace WinRansomProtect.Tests
             using (var p = Process.Start("mv", $"\"{from}\" \"{to}\"")) p.WaitForExit();
         }
 
-        private static bool Chattr(string flag, string path)
-        {
-            using (var p = Process.Start("chattr", $"{flag} \"{path}\"")) { p.WaitForExit(); return p.ExitCode == 0; }
-        }
-
         private static Process StartNamed(string name, string seconds)
         {
             string exe = Path.Combine(Folder("bin-" + name), name);
@@ -418,14 +413,14 @@ namespace WinRansomProtect.Tests
                 // An immutable file stands for one in use: Linux refuses its delete even to root
                 string locked = Path.Combine(chosen, "2_b.locky");
                 File.WriteAllText(locked, "x");
-                if (Chattr("+i", locked))
+                if (App.Chattr("+i", locked))
                     try
                     {
                         ((Button)Setting(form, "Empty Quarantine")).PerformClick();
                         Assert.Equal(new[] { locked }, Directory.GetFiles(chosen));
                         Assert.Contains(App.Dialogs, d => d.Contains("1 file(s) could not be deleted"));
                     }
-                    finally { Chattr("-i", locked); }
+                    finally { App.Chattr("-i", locked); }
                 ((Button)Setting(form, "Empty Quarantine")).PerformClick();
                 Assert.Empty(Directory.GetFiles(chosen));
                 Assert.Contains(App.Dialogs, d => d.Contains("Quarantine emptied"));
