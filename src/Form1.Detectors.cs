@@ -11,7 +11,7 @@ namespace WinRansomProtect
     public partial class Form1
     {
         // Command-line detectors of the process loop and the WMI start handler, plus the two
-        // start-time protections that open the advanced-protection list (Form1.4.cs).
+        // start-time protections that open the advanced-protection list (Form1.HardenPageAndStart.cs).
 
         /// <summary>
         /// The log, counters, status refresh and popup every detector writes after a block.
