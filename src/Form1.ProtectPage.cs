@@ -576,7 +576,7 @@ namespace WinRansomProtect
 
                 Panel centerAreaPanel = new Panel
                 {
-                    Location = new Point(REGISTRY_CHECK_INTERVAL, 7),
+                    Location = new Point(10, 7),
                     Size = new Size(cardWidth - 20, 36),
                     BackColor = COLOR_SUB_BG
                 };
@@ -623,7 +623,7 @@ namespace WinRansomProtect
                 var lblArrow = new Label
                 {
                     Text = _menuExpandState[group.Key] ? "▼" : "▶",
-                    Location = new Point(chkGroup.Right + REGISTRY_CHECK_INTERVAL, centerY),
+                    Location = new Point(chkGroup.Right + 10, centerY),
                     Size = new Size(24, 24),
                     Font = new Font("Segoe UI", 10, FontStyle.Bold),
                     TextAlign = ContentAlignment.MiddleCenter
@@ -634,7 +634,7 @@ namespace WinRansomProtect
                 var lblGroupTitle = new Label
                 {
                     Text = group.Key,
-                    Location = new Point(lblArrow.Right + REGISTRY_CHECK_INTERVAL, centerY),
+                    Location = new Point(lblArrow.Right + 10, centerY),
                     Size = new Size(centerAreaPanel.Width - lblArrow.Right - 20, 24),
                     Font = new Font("Segoe UI", 10, FontStyle.Bold),
                     TextAlign = ContentAlignment.MiddleLeft
