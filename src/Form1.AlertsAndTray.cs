@@ -499,7 +499,7 @@ namespace WinRansomProtect
             // 启动 / 停止保护
             ToolStripMenuItem protectItem = new ToolStripMenuItem(_isRunning ? "Stop Protection" : "Start Protection");
             protectItem.Font = new Font("Segoe UI", 9f, FontStyle.Bold);
-            protectItem.ForeColor = _isRunning ? Color.FromArgb(220, 80, 80) : Color.FromArgb(30, 180, 140);
+            protectItem.ForeColor = _isRunning ? COLOR_BTN_DANGER : COLOR_BTN_SUCCESS;
             protectItem.Click += (s, e) =>
             {
                 if (_isRunning) btnStopProtect_Click(null, null);

@@ -286,7 +286,7 @@ namespace WinRansomProtect
                 Parent = this,
                 BackColor = COLOR_BG,
                 Height = 60,
-                Location = new Point(200, 70),
+                Location = new Point(NAV_WIDTH, TOP_PANEL_HEIGHT),
                 Width = 800,
                 Visible = false,
                 Name = "pnlProtectTopBar"
