@@ -292,15 +292,15 @@ namespace WinRansomProtect
                 Name = "pnlProtectTopBar"
             };
 
-            var lblPP = new Label { Text = "Protection Plan:", Location = new Point(15, 28), AutoSize = true, Font = new Font("Segoe UI",10,FontStyle.Bold), ForeColor = Color.Black };
-            pnlProtectTopBar.Controls.Add(lblPP);
-            var cboPP = new ComboBox { Name = "cboProtectPlan", Location = new Point(140, 25), Size = new Size(142, 32), Font = new Font("Segoe UI", 9.5f), DropDownStyle = ComboBoxStyle.DropDownList };
-            cboPP.Items.AddRange(new object[] { "Standard Protection", "Enhanced Protection", "Custom Protection" });
+            var lblPlan = new Label { Text = "Protection Plan:", Location = new Point(15, 28), AutoSize = true, Font = new Font("Segoe UI",10,FontStyle.Bold), ForeColor = Color.Black };
+            pnlProtectTopBar.Controls.Add(lblPlan);
+            var cboProtectPlan = new ComboBox { Name = "cboProtectPlan", Location = new Point(140, 25), Size = new Size(142, 32), Font = new Font("Segoe UI", 9.5f), DropDownStyle = ComboBoxStyle.DropDownList };
+            cboProtectPlan.Items.AddRange(new object[] { "Standard Protection", "Enhanced Protection", "Custom Protection" });
             // This is set before SelectedIndexChanged is subscribed, so it does not fire
             // ProtectPlan_Changed.
-            cboPP.SelectedIndex = 0;
-            cboPP.SelectedIndexChanged += ProtectPlan_Changed;
-            pnlProtectTopBar.Controls.Add(cboPP);
+            cboProtectPlan.SelectedIndex = 0;
+            cboProtectPlan.SelectedIndexChanged += ProtectPlan_Changed;
+            pnlProtectTopBar.Controls.Add(cboProtectPlan);
             btnStartProtect = new Button { Text = "▶️ Start Protection", Location = new Point(295, 21), Size = new Size(155, 32), BackColor = COLOR_BTN_SUCCESS, ForeColor = Color.White, Font = new Font("Segoe UI", 9.5f, FontStyle.Bold) };
             btnStartProtect.FlatAppearance.BorderSize = 1;
             btnStartProtect.Click += BtnTopStart_Toggle;
@@ -313,7 +313,7 @@ namespace WinRansomProtect
             // Applying the initial plan once sets ProtectItems and the checkbox enable state to
             // match index 0, because setting SelectedIndex above happened before the handler was
             // attached.
-            ProtectPlan_Changed(cboPP, EventArgs.Empty);
+            ProtectPlan_Changed(cboProtectPlan, EventArgs.Empty);
         }
         private void ProtectPlan_Changed(object sender, EventArgs e)
         {
@@ -530,7 +530,7 @@ namespace WinRansomProtect
             // Rules are editable only on the Custom plan and only while protection is stopped.
             // This reads the combo box, so pnlProtectTopBar must be created before the first
             // refresh.
-            bool IsAllowEdit = (topProtectCombo.Text == "Custom Protection" && !_isRunning);
+            bool allowEdit = (topProtectCombo.Text == "Custom Protection" && !_isRunning);
 
             // 隐藏指定的防护项，及其所在整个维度（我们把要隐藏的标准端子放在字符串数组里统一过滤）
             string[] hiddenItems = new string[0];
@@ -594,7 +594,7 @@ namespace WinRansomProtect
                     Size = new Size(16, 16),
                     Tag = group.Key,
                     Text = "",
-                    Enabled = IsAllowEdit // 防护维度复选框根据当前方案启用/禁用
+                    Enabled = allowEdit // 防护维度复选框根据当前方案启用/禁用
                 };
                 // 只对复选框本身响应防护维度点击事件
                 chkGroup.MouseDown += (s, e) =>
@@ -669,7 +669,7 @@ namespace WinRansomProtect
                             Location = new Point(25, itemY + 8),
                             AutoSize = true,
                             Font = new Font("Segoe UI", 9),
-                            Enabled = IsAllowEdit // 防护项复选框根据当前方案启用/禁用
+                            Enabled = allowEdit // 防护项复选框根据当前方案启用/禁用
                         };
 
                         // 检查保护是否正在运行，阻止防护项的修改
