@@ -462,23 +462,23 @@ namespace WinRansomProtect
                     // This walk assumes four levels of Panel nesting above the checkbox. The rule
                     // checkboxes added directly to cardInnerPanel are reached only through
                     // _protectChecks.
-                    foreach (Control groupContainer in pnlProtect.Controls)
+                    foreach (Control cardContainer in pnlProtect.Controls)
                     {
-                        if (groupContainer != null && groupContainer is Panel)
+                        if (cardContainer != null && cardContainer is Panel)
                         {
-                            foreach (Control groupPanel in groupContainer.Controls)
+                            foreach (Control cardBorder in cardContainer.Controls)
                             {
-                                if (groupPanel != null && groupPanel is Panel)
+                                if (cardBorder != null && cardBorder is Panel)
                                 {
-                                    foreach (Control centerAreaPanel in groupPanel.Controls)
+                                    foreach (Control cardInnerPanel in cardBorder.Controls)
                                     {
-                                        if (centerAreaPanel != null && centerAreaPanel is Panel)
+                                        if (cardInnerPanel != null && cardInnerPanel is Panel)
                                         {
-                                            foreach (Control child in centerAreaPanel.Controls)
+                                            foreach (Control centerAreaPanel in cardInnerPanel.Controls)
                                             {
-                                                if (child != null && child is Panel)
+                                                if (centerAreaPanel != null && centerAreaPanel is Panel)
                                                 {
-                                                    foreach (Control chkItem in child.Controls)
+                                                    foreach (Control chkItem in centerAreaPanel.Controls)
                                                     {
                                                         if (chkItem != null)
                                                         {
