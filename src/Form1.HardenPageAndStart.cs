@@ -125,24 +125,24 @@ namespace WinRansomProtect
             // _hardenChecks. This walk reaches the checkboxes in the header panel.
             foreach (Control ctrl in pnlHarden.Controls)
             {
-                if (ctrl is Panel leftBorder)
+                if (ctrl is Panel cardPanel)
                 {
-                    foreach (Control mainPanelCtrl in leftBorder.Controls)
+                    foreach (Control cardPanelCtrl in cardPanel.Controls)
                     {
-                        if (mainPanelCtrl is Panel mainPanel)
+                        if (cardPanelCtrl is Panel borderPanel)
                         {
-                            foreach (Control panelCtrl in mainPanel.Controls)
+                            foreach (Control borderPanelCtrl in borderPanel.Controls)
                             {
-                                if (panelCtrl is Panel headerPanel)
+                                if (borderPanelCtrl is Panel mainCardPanel)
                                 {
-                                    foreach (Control headerCtrl in headerPanel.Controls)
+                                    foreach (Control cardCtrl in mainCardPanel.Controls)
                                     {
-                                        if (headerCtrl is Panel groupPanel)
+                                        if (cardCtrl is Panel groupHeaderPanel)
                                         {
-                                            foreach (var child in groupPanel.Controls)
+                                            foreach (var child in groupHeaderPanel.Controls)
                                             {
-                                                if (child is CheckBox itemCb)
-                                                    itemCb.Enabled = isEnable;
+                                                if (child is CheckBox cbGroup)
+                                                    cbGroup.Enabled = isEnable;
                                             }
                                         }
                                     }
@@ -383,17 +383,17 @@ namespace WinRansomProtect
             // matched through their Tag, which holds the group name.
             foreach (Control top in pnlHarden.Controls)
             {
-                if (top is Panel pnlLeftBorder)
+                if (top is Panel cardPanel)
                 {
-                    foreach (Control mainPanelCtrl in pnlLeftBorder.Controls)
+                    foreach (Control cardPanelCtrl in cardPanel.Controls)
                     {
-                        if (mainPanelCtrl is Panel pnlMainPanel)
+                        if (cardPanelCtrl is Panel borderPanel)
                         {
-                            foreach (Control pnlPanelCtrl in pnlMainPanel.Controls)
+                            foreach (Control borderPanelCtrl in borderPanel.Controls)
                             {
-                                if (pnlPanelCtrl is Panel pnlCardPanel)
+                                if (borderPanelCtrl is Panel mainCardPanel)
                                 {
-                                    foreach (Control cardCtrl in pnlCardPanel.Controls)
+                                    foreach (Control cardCtrl in mainCardPanel.Controls)
                                     {
                                         if (cardCtrl is Panel groupHeaderPanel)
                                         {
