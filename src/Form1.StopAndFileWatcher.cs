@@ -761,10 +761,10 @@ namespace WinRansomProtect
 
                 // 白名单：仅允许在用户目录下的用户文档文件（排除程序安装目录等）
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-                // This variable holds the user profile, not the Documents folder; it is used only
-                // to build the Downloads path.
-                string documents = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-                string downloads = Path.Combine(documents, "Downloads");
+                // The user profile is used only to build the Downloads path; the Documents folder
+                // is not checked.
+                string userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                string downloads = Path.Combine(userProfile, "Downloads");
 
                 // 判断是否在用户桌面、下载等个人目录中（不包括程序安装目录）
                 bool isInUserDir = dir.StartsWith(desktop, StringComparison.OrdinalIgnoreCase) ||
