@@ -62,11 +62,11 @@ namespace WinRansomProtect
 
                 // 停止进程监视线程
                 Interlocked.Exchange(ref _serviceStartLock, 0);
-                // The process-check thread polls _serviceStartLock; this pause gives it a chance
-                // to see the reset before the join loop below starts waiting on it.
+                // The process-check thread polls _isRunning, cleared above; this pause gives it a
+                // chance to see that before the join loop below starts waiting on it.
                 await Task.Delay(500);
 
-                // 强制终止后台线程
+                // 等待后台线程结束（不强制终止）
                 if (_processCheckThread != null && _processCheckThread.IsAlive)
                 {
                     // 等待线程结束，最多等3秒
