@@ -655,7 +655,7 @@ namespace WinRansomProtect
                 if (!File.Exists(fullPath)) return;
                 string ext = Path.GetExtension(fullPath).ToLower();
 
-                // 批量重命名防护 (2.5)
+                // 批量重命名防护
                 if (ProtectItems["File Encryption Behavior Protection"]["Block batch rename and batch delete of documents"])
                 {
                     try
@@ -673,7 +673,7 @@ namespace WinRansomProtect
                     }
                 }
 
-                // 伪装系统程序文件 (3.21)
+                // 伪装系统程序文件
                 if (ProtectItems["Ransomware Signature Detection"]["Identify malware disguised as system programs"])
                 {
                     try
@@ -684,7 +684,7 @@ namespace WinRansomProtect
                     catch { }
                 }
 
-                // 脚本/批处理文件检测 (3.5)
+                // 脚本/批处理文件检测
                 if (new[] { ".ps1", ".vbs", ".js", ".jse", ".vbe", ".wsf", ".wsh", ".hta", ".cmd", ".bat" }.Contains(ext) &&
                     ProtectItems["Ransomware Signature Detection"]["Block high-risk malicious scripts (PS1/VBS/JS)"])
                 {
