@@ -271,7 +271,6 @@ namespace WinRansomProtect
                 // the header except the checkbox expands or collapses the group.
                 Action toggleExpand = () =>
                 {
-                    int scrollPos = pnlHarden.VerticalScroll.Value;
                     string groupName = group.Key;
                     _menuExpandState[groupName] = !_menuExpandState[groupName];
 

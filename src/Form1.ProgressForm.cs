@@ -499,8 +499,7 @@ namespace WinRansomProtect
         /// </summary>
         private async void Watcher_Created(object sender, FileSystemEventArgs e)
         {
-            string filePath = e.FullPath;
-            string fullPath = Path.GetFullPath(filePath);
+            string fullPath = Path.GetFullPath(e.FullPath);
             string ext = Path.GetExtension(fullPath).ToLower();
 
             // .docx files are excluded from all real-time checks, including the name, extension
