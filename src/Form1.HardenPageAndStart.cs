@@ -470,7 +470,7 @@ namespace WinRansomProtect
                 if (_isStopping)
                 {
                     int waitCount = 0;
-                    while (_isStopping && waitCount < NETWORK_DRIVE_CHECK_INTERVAL_SECONDS)
+                    while (_isStopping && waitCount < 30)
                     {
                         await Task.Delay(100);
                         waitCount++;
@@ -485,7 +485,7 @@ namespace WinRansomProtect
                 // a new ProcessCheckLoop thread can be created.
                 if (_processCheckThread != null && _processCheckThread.IsAlive)
                 {
-                    for (int i = 0; i < REGISTRY_CHECK_INTERVAL && _processCheckThread.IsAlive; i++)
+                    for (int i = 0; i < 10 && _processCheckThread.IsAlive; i++)
                     {
                         await Task.Delay(100);
                         if (token.IsCancellationRequested)

@@ -86,7 +86,7 @@ namespace WinRansomProtect
                 Label lblShield = new Label
                 {
                     Text = "🛡️",
-                    Location = new Point(0, NETWORK_DRIVE_CHECK_INTERVAL_SECONDS),
+                    Location = new Point(0, 30),
                     Size = new Size(44, 44),
                     Font = new Font("Segoe UI", 26f),
                     TextAlign = ContentAlignment.MiddleCenter,
@@ -204,7 +204,7 @@ namespace WinRansomProtect
                 Panel actionPanel = new Panel
                 {
                     Dock = DockStyle.Fill,
-                    Height = ITEM_HEIGHT,
+                    Height = 40,
                     BackColor = Color.Transparent
                 };
 
@@ -214,7 +214,7 @@ namespace WinRansomProtect
                     Location = new Point(0, 12),
                     Size = new Size(350, 24),
                     Font = new Font("Segoe UI", 10f),
-                    ForeColor = Color.FromArgb(60, TOP_PANEL_HEIGHT, 80),
+                    ForeColor = Color.FromArgb(60, 70, 80),
                     TextAlign = ContentAlignment.MiddleLeft
                 };
                 actionPanel.Controls.Add(lblStatus);
@@ -222,7 +222,7 @@ namespace WinRansomProtect
                 btnCancel = new Button
                 {
                     Text = "Cancel",
-                    Location = new Point(380, REGISTRY_CHECK_INTERVAL),
+                    Location = new Point(380, 10),
                     Size = new Size(75, 32),
                     FlatStyle = FlatStyle.Flat,
                     BackColor = Color.FromArgb(236, 240, 241),
@@ -274,7 +274,7 @@ namespace WinRansomProtect
                 this.Controls.Add(mainLayout);
 
                 _marqueeTimer = new System.Windows.Forms.Timer();
-                _marqueeTimer.Interval = CARD_HEIGHT;
+                _marqueeTimer.Interval = 50;
                 _marqueeTimer.Tick += MarqueeTimer_Tick;
                 _marqueeTimer.Start();
 
@@ -283,7 +283,7 @@ namespace WinRansomProtect
                 this.Paint += (s, e) =>
                 {
                     var rect = new Rectangle(0, 0, Width - 1, Height - 1);
-                    var radius = REGISTRY_CHECK_INTERVAL;
+                    var radius = 10;
                     // Region copies the path, so the path can be disposed as soon as the region is
                     // built.
                     using (var path = GetRoundedRectangle(rect, radius))

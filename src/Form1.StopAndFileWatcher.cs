@@ -70,7 +70,7 @@ namespace WinRansomProtect
                 if (_processCheckThread != null && _processCheckThread.IsAlive)
                 {
                     // 等待线程结束，最多等3秒
-                    for (int i = 0; i < NETWORK_DRIVE_CHECK_INTERVAL_SECONDS && _processCheckThread.IsAlive; i++)
+                    for (int i = 0; i < 30 && _processCheckThread.IsAlive; i++)
                     {
                         await Task.Delay(100);
                     }
