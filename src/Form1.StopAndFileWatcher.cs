@@ -62,15 +62,15 @@ namespace WinRansomProtect
 
                 // 停止进程监视线程
                 Interlocked.Exchange(ref _serviceStartLock, 0);
-                // The process-check thread polls _serviceStartLock; this pause gives it a chance
-                // to see the reset before the join loop below starts waiting on it.
+                // The process-check thread polls _isRunning, cleared above; this pause gives it a
+                // chance to see that before the join loop below starts waiting on it.
                 await Task.Delay(500);
 
-                // 强制终止后台线程
+                // 等待后台线程结束（不强制终止）
                 if (_processCheckThread != null && _processCheckThread.IsAlive)
                 {
                     // 等待线程结束，最多等3秒
-                    for (int i = 0; i < NETWORK_DRIVE_CHECK_INTERVAL_SECONDS && _processCheckThread.IsAlive; i++)
+                    for (int i = 0; i < 30 && _processCheckThread.IsAlive; i++)
                     {
                         await Task.Delay(100);
                     }
@@ -655,7 +655,7 @@ namespace WinRansomProtect
                 if (!File.Exists(fullPath)) return;
                 string ext = Path.GetExtension(fullPath).ToLower();
 
-                // 批量重命名防护 (2.5)
+                // 批量重命名防护
                 if (ProtectItems["File Encryption Behavior Protection"]["Block batch rename and batch delete of documents"])
                 {
                     try
@@ -673,7 +673,7 @@ namespace WinRansomProtect
                     }
                 }
 
-                // 伪装系统程序文件 (3.21)
+                // 伪装系统程序文件
                 if (ProtectItems["Ransomware Signature Detection"]["Identify malware disguised as system programs"])
                 {
                     try
@@ -684,7 +684,7 @@ namespace WinRansomProtect
                     catch { }
                 }
 
-                // 脚本/批处理文件检测 (3.5)
+                // 脚本/批处理文件检测
                 if (new[] { ".ps1", ".vbs", ".js", ".jse", ".vbe", ".wsf", ".wsh", ".hta", ".cmd", ".bat" }.Contains(ext) &&
                     ProtectItems["Ransomware Signature Detection"]["Block high-risk malicious scripts (PS1/VBS/JS)"])
                 {
@@ -761,10 +761,10 @@ namespace WinRansomProtect
 
                 // 白名单：仅允许在用户目录下的用户文档文件（排除程序安装目录等）
                 string desktop = Environment.GetFolderPath(Environment.SpecialFolder.Desktop);
-                // This variable holds the user profile, not the Documents folder; it is used only
-                // to build the Downloads path.
-                string documents = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-                string downloads = Path.Combine(documents, "Downloads");
+                // The user profile is used only to build the Downloads path; the Documents folder
+                // is not checked.
+                string userProfile = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+                string downloads = Path.Combine(userProfile, "Downloads");
 
                 // 判断是否在用户桌面、下载等个人目录中（不包括程序安装目录）
                 bool isInUserDir = dir.StartsWith(desktop, StringComparison.OrdinalIgnoreCase) ||
