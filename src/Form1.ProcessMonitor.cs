@@ -83,7 +83,7 @@ namespace WinRansomProtect
                         // Fast normalization (avoid repeated string operations)
                         string processBase = processName.ToLower().Replace(".exe", "");
 
-                        // [WMI-33] Special handling: wmic process creation events are used to detect command line, as LOLBin homograph skips all wmic
+                        // Special handling: wmic process creation events are used to detect command line, as LOLBin homograph skips all wmic
                         if (processBase == "wmic")
                         {
                             WriteDebugLog($"[WMI-33] 检测到 wmic 进程创建 | PID: {processId}");
@@ -168,7 +168,7 @@ namespace WinRansomProtect
                             }
                         }
 
-                        // [WMI-46] Instant interception of disk formatting/unmounting tools (prevent ransomware wiper)
+                        // Instant interception of disk formatting/unmounting tools (prevent ransomware wiper)
                         string[] diskTools = { "format", "diskpart", "fsutil", "chkdsk" };
                         // This line strips ".com" as well as ".exe", unlike processBase, so
                         // format.com and chkdsk.exe both match the list.
@@ -215,7 +215,7 @@ namespace WinRansomProtect
                             return; // Disk tool has been blocked
                         }
 
-                        // [WMI-47] Instant interception of system service management tools (prevent ransomware disabling security services)
+                        // Instant interception of system service management tools (prevent ransomware disabling security services)
                         if (processBase == "sc" || processBase == "net")
                         {
                             WriteDebugLog($"[WMI-47] 检测到服务管理进程: {processBase} (PID={processId})");
