@@ -48,9 +48,7 @@ namespace WinRansomProtect
                     // caught below as a ManagementException.
                     string processCreationQuery = "SELECT * FROM Win32_ProcessStartTrace";
 
-                    var processCreationQ = new WqlEventQuery(processCreationQuery);
-
-                    _processCreationWatcher = new ManagementEventWatcher(processCreationQ);
+                    _processCreationWatcher = new ManagementEventWatcher(new WqlEventQuery(processCreationQuery));
 
                     // The handler runs on a WMI delivery thread, not the UI thread. Every branch
                     // ends in return once it has handled the process, so at most one detection
@@ -538,7 +536,7 @@ namespace WinRansomProtect
                 {
                     // A null CommandLine, returned when access is denied, is treated like an empty
                     // one, so the next solution is tried.
-                    foreach (System.Management.ManagementObject obj in searcher.Get().Cast<System.Management.ManagementObject>())
+                    foreach (System.Management.ManagementObject obj in searcher.Get())
                     {
                         string cmdLine = obj["CommandLine"]?.ToString() ?? "";
                         if (!string.IsNullOrEmpty(cmdLine))
