@@ -248,7 +248,7 @@ namespace WinRansomProtect
                         // Scheduled Task Malicious Detection (Real-time)
                         if (processBase == "schtasks")
                         {
-                            // Unlike bcdedit and wevtutil, a schtasks.exe whose path cannot be
+                            // As with bcdedit and wevtutil, a schtasks.exe whose path cannot be
                             // read, for example because of access denial or an early exit, is
                             // treated as outside the system folder and blocked.
                             bool isSchtasksInSystemDir = false;
