@@ -593,7 +593,7 @@ namespace WinRansomProtect
                 if (!string.IsNullOrEmpty(reverseCmd))
                 {
                     // This check is case-sensitive, while the wait check below lowercases the
-                    // command. "DISM" would get 120 s here but still the dism wait.
+                    // command. "DISM" would get 60 s here but still the dism wait.
                     if (reverseCmd.Contains("dism") || reverseCmd.Contains("icacls") || reverseCmd.Contains("bcdedit"))
                     {
                         RunCmd(reverseCmd, timeoutSeconds: 120, logToHarden: true);
