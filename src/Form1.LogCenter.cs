@@ -338,7 +338,7 @@ namespace WinRansomProtect
                     // A repeat within 5000 ms of the first occurrence only raises the count and
                     // returns, so a burst of identical messages becomes one entry stamped with the
                     // first time.
-                    if ((DateTime.Now - cached.FirstOccurrence).TotalMilliseconds < 5000)
+                    if ((DateTime.Now - cached.FirstOccurrence).TotalMilliseconds < LOG_AGGREGATION_MS)
                     {
                         _logAggregationCache[aggregateKey] = (cached.Count + 1, cached.FirstOccurrence, cached.Level);
                         return;
