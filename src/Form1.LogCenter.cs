@@ -756,10 +756,10 @@ namespace WinRansomProtect
                 {
                     // The profile folder name can differ from Environment.UserName. This replace
                     // is also a plain substring match anywhere in the message.
-                    string userName2 = Path.GetFileName(userProfile);
-                    if (!string.IsNullOrEmpty(userName2))
+                    string profileFolderName = Path.GetFileName(userProfile);
+                    if (!string.IsNullOrEmpty(profileFolderName))
                     {
-                        message = message.Replace(userName2, "***USERNAME***");
+                        message = message.Replace(profileFolderName, "***USERNAME***");
                     }
                 }
 
