@@ -628,9 +628,9 @@ namespace WinRansomProtect
 
                         // 判断是否为独立时间戳行（如[14:28:18]）
                         int lastBracketIdx = trimmedLine.LastIndexOf(']');
-                        // A line ending in ']' with nothing after it, such as "[14:28:18]",
-                        // becomes an entry with an empty message and the load time as its
-                        // timestamp.
+                        // A line ending in ']', such as "[14:28:18]", fails the bound check,
+                        // and the line is trimmed, so text after the last ']' is never blank:
+                        // the empty-message entry below is never added.
                         if (lastBracketIdx > 0 && lastBracketIdx < trimmedLine.Length - 1)
                         {
                             // 检查]后是否只有空格（判定为独立时间戳行）
