@@ -338,7 +338,7 @@ namespace WinRansomProtect
                     // A repeat within 5000 ms of the first occurrence only raises the count and
                     // returns, so a burst of identical messages becomes one entry stamped with the
                     // first time.
-                    if ((DateTime.Now - cached.FirstOccurrence).TotalMilliseconds < 5000)
+                    if ((DateTime.Now - cached.FirstOccurrence).TotalMilliseconds < LOG_AGGREGATION_MS)
                     {
                         _logAggregationCache[aggregateKey] = (cached.Count + 1, cached.FirstOccurrence, cached.Level);
                         return;
@@ -628,9 +628,9 @@ namespace WinRansomProtect
 
                         // 判断是否为独立时间戳行（如[14:28:18]）
                         int lastBracketIdx = trimmedLine.LastIndexOf(']');
-                        // A line ending in ']' with nothing after it, such as "[14:28:18]",
-                        // becomes an entry with an empty message and the load time as its
-                        // timestamp.
+                        // A line ending in ']', such as "[14:28:18]", fails the bound check,
+                        // and the line is trimmed, so text after the last ']' is never blank:
+                        // the empty-message entry below is never added.
                         if (lastBracketIdx > 0 && lastBracketIdx < trimmedLine.Length - 1)
                         {
                             // 检查]后是否只有空格（判定为独立时间戳行）
@@ -756,10 +756,10 @@ namespace WinRansomProtect
                 {
                     // The profile folder name can differ from Environment.UserName. This replace
                     // is also a plain substring match anywhere in the message.
-                    string userName2 = Path.GetFileName(userProfile);
-                    if (!string.IsNullOrEmpty(userName2))
+                    string profileFolderName = Path.GetFileName(userProfile);
+                    if (!string.IsNullOrEmpty(profileFolderName))
                     {
-                        message = message.Replace(userName2, "***USERNAME***");
+                        message = message.Replace(profileFolderName, "***USERNAME***");
                     }
                 }
 

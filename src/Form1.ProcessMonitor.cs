@@ -48,9 +48,7 @@ namespace WinRansomProtect
                     // caught below as a ManagementException.
                     string processCreationQuery = "SELECT * FROM Win32_ProcessStartTrace";
 
-                    var processCreationQ = new WqlEventQuery(processCreationQuery);
-
-                    _processCreationWatcher = new ManagementEventWatcher(processCreationQ);
+                    _processCreationWatcher = new ManagementEventWatcher(new WqlEventQuery(processCreationQuery));
 
                     // The handler runs on a WMI delivery thread, not the UI thread. Every branch
                     // ends in return once it has handled the process, so at most one detection
@@ -83,7 +81,7 @@ namespace WinRansomProtect
                         // Fast normalization (avoid repeated string operations)
                         string processBase = processName.ToLower().Replace(".exe", "");
 
-                        // [WMI-33] Special handling: wmic process creation events are used to detect command line, as LOLBin homograph skips all wmic
+                        // Special handling: wmic process creation events are used to detect command line, as LOLBin homograph skips all wmic
                         if (processBase == "wmic")
                         {
                             WriteDebugLog($"[WMI-33] 检测到 wmic 进程创建 | PID: {processId}");
@@ -168,7 +166,7 @@ namespace WinRansomProtect
                             }
                         }
 
-                        // [WMI-46] Instant interception of disk formatting/unmounting tools (prevent ransomware wiper)
+                        // Instant interception of disk formatting/unmounting tools (prevent ransomware wiper)
                         string[] diskTools = { "format", "diskpart", "fsutil", "chkdsk" };
                         // This line strips ".com" as well as ".exe", unlike processBase, so
                         // format.com and chkdsk.exe both match the list.
@@ -215,7 +213,7 @@ namespace WinRansomProtect
                             return; // Disk tool has been blocked
                         }
 
-                        // [WMI-47] Instant interception of system service management tools (prevent ransomware disabling security services)
+                        // Instant interception of system service management tools (prevent ransomware disabling security services)
                         if (processBase == "sc" || processBase == "net")
                         {
                             WriteDebugLog($"[WMI-47] 检测到服务管理进程: {processBase} (PID={processId})");
@@ -250,7 +248,7 @@ namespace WinRansomProtect
                         // Scheduled Task Malicious Detection (Real-time)
                         if (processBase == "schtasks")
                         {
-                            // Unlike bcdedit and wevtutil, a schtasks.exe whose path cannot be
+                            // As with bcdedit and wevtutil, a schtasks.exe whose path cannot be
                             // read, for example because of access denial or an early exit, is
                             // treated as outside the system folder and blocked.
                             bool isSchtasksInSystemDir = false;
@@ -538,7 +536,7 @@ namespace WinRansomProtect
                 {
                     // A null CommandLine, returned when access is denied, is treated like an empty
                     // one, so the next solution is tried.
-                    foreach (System.Management.ManagementObject obj in searcher.Get().Cast<System.Management.ManagementObject>())
+                    foreach (System.Management.ManagementObject obj in searcher.Get())
                     {
                         string cmdLine = obj["CommandLine"]?.ToString() ?? "";
                         if (!string.IsNullOrEmpty(cmdLine))
