@@ -111,7 +111,7 @@ namespace WinRansomProtect
                     // The wait applies only to newly created files. The existence and trust checks
                     // that follow run after it because the file may have been deleted or become
                     // trusted during the wait.
-                    if (e.ChangeType == WatcherChangeTypes.Created) await Task.Delay(CARD_HEIGHT);
+                    if (e.ChangeType == WatcherChangeTypes.Created) await Task.Delay(50);
                     if (!File.Exists(fullPath)) { lock (_fileProcessLock) { _processingFiles.Remove(fullPath); } return; }
                     if (IsPathTrusted(fullPath)) { lock (_fileProcessLock) { _processingFiles.Remove(fullPath); } return; }
 
@@ -179,10 +179,10 @@ namespace WinRansomProtect
                     {
                         try
                         {
-                            // The archive is tried up to CONTENT_PADDING times, with a 100 ms
+                            // The archive is tried up to 15 times, with a 100 ms
                             // pause after each failed open, until a read-shared open succeeds. The
                             // detection call below runs even if every attempt failed.
-                            for (int r = 0; r < CONTENT_PADDING; r++)
+                            for (int r = 0; r < 15; r++)
                             {
                                 try
                                 {

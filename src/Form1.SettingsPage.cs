@@ -31,7 +31,7 @@ namespace WinRansomProtect
             {
                 Dock = DockStyle.Top,
                 Height = 510, // 增大间距，解决遮挡
-                Padding = new Padding(REGISTRY_CHECK_INTERVAL, CONTENT_PADDING, 25, 0) // 上下左右内边距舒适
+                Padding = new Padding(10, CONTENT_PADDING, 25, 0) // 上下左右内边距舒适
             };
 
             // 2列表格：左右各占50%
@@ -496,11 +496,8 @@ namespace WinRansomProtect
                 btnViewQuarantine, btnClearQuarantine
             });
 
-            // Row index comes from REGISTRY_CHECK_INTERVAL, not a literal. The quarantine panel
-            // needs the last row (index 10, sized 130). If that constant changes, the panel moves
-            // to another row or goes past RowCount. The same constant also sets the left padding
-            // of pnlMainLayout.
-            tableBasicInner.Controls.Add(panelQuarantine, 0, REGISTRY_CHECK_INTERVAL);
+            // The quarantine panel takes the last row (index 10, sized 130).
+            tableBasicInner.Controls.Add(panelQuarantine, 0, 10);
             tableBasicInner.SetColumnSpan(panelQuarantine, 2);
 
             gbBasic.Controls.Add(tableBasicInner);
@@ -541,13 +538,13 @@ namespace WinRansomProtect
             tableWhitelist.SetColumnSpan(lstWhitelist, 2);
 
             // Button bar with even spacing
-            btnAddDir = new Button { Text = "Add Directory", Size = new Size(88, NETWORK_DRIVE_CHECK_INTERVAL_SECONDS), Font = new Font("Segoe UI", 9), Margin = new Padding(4) };
+            btnAddDir = new Button { Text = "Add Directory", Size = new Size(88, 30), Font = new Font("Segoe UI", 9), Margin = new Padding(4) };
             btnAddDir.Click += new EventHandler(BtnAddDir_Click);
-            btnAddFile = new Button { Text = "Add File", Size = new Size(82, NETWORK_DRIVE_CHECK_INTERVAL_SECONDS), Font = new Font("Segoe UI", 9), Margin = new Padding(4) };
+            btnAddFile = new Button { Text = "Add File", Size = new Size(82, 30), Font = new Font("Segoe UI", 9), Margin = new Padding(4) };
             btnAddFile.Click += new EventHandler(BtnAddFile_Click);
-            btnAddProcess = new Button { Text = "Add Process", Size = new Size(82, NETWORK_DRIVE_CHECK_INTERVAL_SECONDS), Font = new Font("Segoe UI", 9), Margin = new Padding(4) };
+            btnAddProcess = new Button { Text = "Add Process", Size = new Size(82, 30), Font = new Font("Segoe UI", 9), Margin = new Padding(4) };
             btnAddProcess.Click += new EventHandler(BtnAddProcess_Click);
-            btnDeleteWhitelist = new Button { Text = "Delete Selected", Size = new Size(95, NETWORK_DRIVE_CHECK_INTERVAL_SECONDS), Font = new Font("Segoe UI", 9), Margin = new Padding(4) };
+            btnDeleteWhitelist = new Button { Text = "Delete Selected", Size = new Size(95, 30), Font = new Font("Segoe UI", 9), Margin = new Padding(4) };
             btnDeleteWhitelist.Click += (s, e) => DeleteSelectedWhitelistItems();
 
             Panel panelButtons = new Panel
