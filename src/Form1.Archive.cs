@@ -39,17 +39,17 @@ namespace WinRansomProtect
 
                 // The path is lowercased so the folder substring tests below match regardless of
                 // case.
-                string oldPathLower = e.FullPath.ToLower();
+                string pathLower = e.FullPath.ToLower();
 
-                if (oldPathLower.Contains(@"\temp\") || oldPathLower.Contains(@"\appdata\local\temp"))
+                if (pathLower.Contains(@"\temp\") || pathLower.Contains(@"\appdata\local\temp"))
                     return;
 
                 // Under AppData, a newly created file is examined only if its extension is an
                 // executable or script type. Other AppData files return here.
-                if (oldPathLower.Contains(@"\temp\") ||
-                    oldPathLower.Contains(@"\appdata\local\temp") ||
-                    oldPathLower.Contains(@"\appdata\roaming") ||
-                    oldPathLower.Contains(@"\appdata\local"))
+                if (pathLower.Contains(@"\temp\") ||
+                    pathLower.Contains(@"\appdata\local\temp") ||
+                    pathLower.Contains(@"\appdata\roaming") ||
+                    pathLower.Contains(@"\appdata\local"))
                 {
                     string ext = Path.GetExtension(e.FullPath).ToLower();
                     var execExts = new[] { ".exe", ".dll", ".ps1", ".vbs", ".js", ".jse", ".vbe", ".wsf", ".hta", ".cmd", ".bat", ".scr", ".com" };
@@ -138,7 +138,7 @@ namespace WinRansomProtect
                                     return;
                                 }
                             }
-                            catch (Exception ex249) { AddProtectLog($"2.8 detection error: {ex249.Message}", LogLevel.Error); }
+                            catch (Exception ex28) { AddProtectLog($"2.8 detection error: {ex28.Message}", LogLevel.Error); }
                         }
                     }
 
