@@ -116,10 +116,10 @@ namespace WinRansomProtect
                 }
 
                 // Check if user directory or Downloads
-                string userDir = Environment.GetFolderPath(Environment.SpecialFolder.Desktop).ToLower();
+                string desktopDir = Environment.GetFolderPath(Environment.SpecialFolder.Desktop).ToLower();
                 string downloadsDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads").ToLower();
 
-                if (pathLower.StartsWith(userDir) || pathLower.StartsWith(downloadsDir))
+                if (pathLower.StartsWith(desktopDir) || pathLower.StartsWith(downloadsDir))
                 {
                     // STRICT: Only detect known ransomware patterns in user directories
 
@@ -652,9 +652,9 @@ namespace WinRansomProtect
                         }.Any(k => ContainsKeyword(fileName, k) || ContainsKeyword(text, k));
 
                         // Location checks too (desktop/downloads)
-                        string userDir = Environment.GetFolderPath(Environment.SpecialFolder.Desktop).ToLower();
+                        string desktopDir = Environment.GetFolderPath(Environment.SpecialFolder.Desktop).ToLower();
                         string downloadsDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads").ToLower();
-                        bool inDownload = pathLower.StartsWith(userDir) || pathLower.StartsWith(downloadsDir);
+                        bool inUserLocation = pathLower.StartsWith(desktopDir) || pathLower.StartsWith(downloadsDir);
 
                         // Internet zone check (mark of the web)
                         bool fromInternet = false;
@@ -674,7 +674,7 @@ namespace WinRansomProtect
                         if (containsDisguisedExe) confidence += 40;
                         if (hasRansomKeyword) confidence += 50;
                         confidence += mzCount * 8; // Each MZ adds score
-                        if (inDownload) confidence += 10;
+                        if (inUserLocation) confidence += 10;
                         if (fromInternet) confidence += 15;
 
                         // Many dotted/slashed segments in the archive content
@@ -682,7 +682,7 @@ namespace WinRansomProtect
                             confidence += 10;
 
                         // Reduce confidence for legitimate software distributions
-                        if (inDownload && mzCount <= 1 && !containsDisguisedExe && !hasRansomKeyword)
+                        if (inUserLocation && mzCount <= 1 && !containsDisguisedExe && !hasRansomKeyword)
                             confidence -= 35; // Downloaded EXE only = likely legitimate installer
 
                         // Check if filename contains legitimate software names
@@ -710,7 +710,7 @@ namespace WinRansomProtect
                         // Log for debugging
                         AddProtectLog($"📊 Archive scan: {System.IO.Path.GetFileName(path)} | Score: {confidence} | " +
                             $"MZ:{mzCount} EXE:{exeCount} Disguised:{containsDisguisedExe} Ransom:{hasRansomKeyword} " +
-                            $"UserLoc:{inDownload} Internet:{fromInternet}", LogLevel.Debug);
+                            $"UserLoc:{inUserLocation} Internet:{fromInternet}", LogLevel.Debug);
 
                         // BLOCK threshold: confidence >= 60 = HIGH risk (block immediately)
                         if (confidence >= 60)
