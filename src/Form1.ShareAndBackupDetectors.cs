@@ -417,7 +417,7 @@ namespace WinRansomProtect
                     return false;
                 }
 
-                bool syscallWhitelist = false;
+                bool parentTrusted = false;
 
                 if (pid > 0)
                 {
@@ -430,12 +430,12 @@ namespace WinRansomProtect
                             string parentName = parentProc.ProcessName.ToLower();
                             if (parentName == "explorer" || parentName == "svchost" || parentName == "services")
                             {
-                                syscallWhitelist = true;
+                                parentTrusted = true;
                             }
 
                             if (IsProcessTrusted(parentName))
                             {
-                                syscallWhitelist = true;
+                                parentTrusted = true;
                             }
                         }
                         catch { }
@@ -484,7 +484,7 @@ namespace WinRansomProtect
                     if (dllName.Length > 16 && Regex.IsMatch(dllName, @"[a-fA-F0-9]{8,}")) suspicionScore += 20;
                 }
 
-                if (syscallWhitelist) suspicionScore -= 20;
+                if (parentTrusted) suspicionScore -= 20;
                 if (new[] { "debug", "monitor", "injector" }.Any(t => processName.Contains(t))) suspicionScore -= 30;
 
                 WriteDebugLog($"[3.7] Score: {suspicionScore}, Process: {processName}, Target: {target}, DLL: {dllPath}", "DetectRemoteInjection");
