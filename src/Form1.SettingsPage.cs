@@ -730,20 +730,20 @@ namespace WinRansomProtect
         // Add trusted file
         private void BtnAddFile_Click(object sender, EventArgs e)
         {
-            using (OpenFileDialog openFileDialog1 = new OpenFileDialog
+            using (OpenFileDialog openFileDialog = new OpenFileDialog
             {
                 Filter = "All files|*.*",
                 Title = "Select whitelist files (multiple selection allowed)",
                 Multiselect = true
             })
             {
-                if (openFileDialog1.ShowDialog() != DialogResult.OK) return;
+                if (openFileDialog.ShowDialog() != DialogResult.OK) return;
 
                 int addedCount = 0;
                 int skippedCount = 0;
 
                 // Process each selected file
-                foreach (string filePath in openFileDialog1.FileNames)
+                foreach (string filePath in openFileDialog.FileNames)
                 {
                     try
                     {
