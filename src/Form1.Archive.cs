@@ -213,7 +213,7 @@ namespace WinRansomProtect
                                 // The 500 ms wait before clearing the path keeps repeat events for
                                 // the same file, arriving right after a detection, out of this
                                 // path.
-                                await Task.Delay(500);
+                                await Task.Delay(FileDebounceMs);
                                 lock (_fileProcessLock) { _processingFiles.Remove(fullPath); }
                                 return;
                             }
@@ -228,7 +228,7 @@ namespace WinRansomProtect
                         {
                             if (DetectProtectedDirectories(fullPath))
                             {
-                                await Task.Delay(500);
+                                await Task.Delay(FileDebounceMs);
                                 lock (_fileProcessLock) { _processingFiles.Remove(fullPath); }
                                 return;
                             }
@@ -243,7 +243,7 @@ namespace WinRansomProtect
                         {
                             if (DetectSharedDirectoryEncryption(fullPath))
                             {
-                                await Task.Delay(500);
+                                await Task.Delay(FileDebounceMs);
                                 lock (_fileProcessLock) { _processingFiles.Remove(fullPath); }
                                 return;
                             }
@@ -264,7 +264,7 @@ namespace WinRansomProtect
                     // This finally block runs on every exit from the inner try, including the
                     // early returns above. Each path therefore ends with the 500 ms wait and the
                     // removal from _processingFiles.
-                    await Task.Delay(500);
+                    await Task.Delay(FileDebounceMs);
                     lock (_fileProcessLock) { _processingFiles.Remove(fullPath); }
                 }
             }
