@@ -39,17 +39,17 @@ namespace WinRansomProtect
 
                 // The path is lowercased so the folder substring tests below match regardless of
                 // case.
-                string oldPathLower = e.FullPath.ToLower();
+                string pathLower = e.FullPath.ToLower();
 
-                if (oldPathLower.Contains(@"\temp\") || oldPathLower.Contains(@"\appdata\local\temp"))
+                if (pathLower.Contains(@"\temp\") || pathLower.Contains(@"\appdata\local\temp"))
                     return;
 
                 // Under AppData, a newly created file is examined only if its extension is an
                 // executable or script type. Other AppData files return here.
-                if (oldPathLower.Contains(@"\temp\") ||
-                    oldPathLower.Contains(@"\appdata\local\temp") ||
-                    oldPathLower.Contains(@"\appdata\roaming") ||
-                    oldPathLower.Contains(@"\appdata\local"))
+                if (pathLower.Contains(@"\temp\") ||
+                    pathLower.Contains(@"\appdata\local\temp") ||
+                    pathLower.Contains(@"\appdata\roaming") ||
+                    pathLower.Contains(@"\appdata\local"))
                 {
                     string ext = Path.GetExtension(e.FullPath).ToLower();
                     var execExts = new[] { ".exe", ".dll", ".ps1", ".vbs", ".js", ".jse", ".vbe", ".wsf", ".hta", ".cmd", ".bat", ".scr", ".com" };
@@ -111,7 +111,7 @@ namespace WinRansomProtect
                     // The wait applies only to newly created files. The existence and trust checks
                     // that follow run after it because the file may have been deleted or become
                     // trusted during the wait.
-                    if (e.ChangeType == WatcherChangeTypes.Created) await Task.Delay(CARD_HEIGHT);
+                    if (e.ChangeType == WatcherChangeTypes.Created) await Task.Delay(50);
                     if (!File.Exists(fullPath)) { lock (_fileProcessLock) { _processingFiles.Remove(fullPath); } return; }
                     if (IsPathTrusted(fullPath)) { lock (_fileProcessLock) { _processingFiles.Remove(fullPath); } return; }
 
@@ -138,7 +138,7 @@ namespace WinRansomProtect
                                     return;
                                 }
                             }
-                            catch (Exception ex249) { AddProtectLog($"2.8 detection error: {ex249.Message}", LogLevel.Error); }
+                            catch (Exception ex28) { AddProtectLog($"2.8 detection error: {ex28.Message}", LogLevel.Error); }
                         }
                     }
 
@@ -179,10 +179,10 @@ namespace WinRansomProtect
                     {
                         try
                         {
-                            // The archive is tried up to CONTENT_PADDING times, with a 100 ms
+                            // The archive is tried up to 15 times, with a 100 ms
                             // pause after each failed open, until a read-shared open succeeds. The
                             // detection call below runs even if every attempt failed.
-                            for (int r = 0; r < CONTENT_PADDING; r++)
+                            for (int r = 0; r < 15; r++)
                             {
                                 try
                                 {
@@ -213,7 +213,7 @@ namespace WinRansomProtect
                                 // The 500 ms wait before clearing the path keeps repeat events for
                                 // the same file, arriving right after a detection, out of this
                                 // path.
-                                await Task.Delay(500);
+                                await Task.Delay(FileDebounceMs);
                                 lock (_fileProcessLock) { _processingFiles.Remove(fullPath); }
                                 return;
                             }
@@ -228,7 +228,7 @@ namespace WinRansomProtect
                         {
                             if (DetectProtectedDirectories(fullPath))
                             {
-                                await Task.Delay(500);
+                                await Task.Delay(FileDebounceMs);
                                 lock (_fileProcessLock) { _processingFiles.Remove(fullPath); }
                                 return;
                             }
@@ -243,7 +243,7 @@ namespace WinRansomProtect
                         {
                             if (DetectSharedDirectoryEncryption(fullPath))
                             {
-                                await Task.Delay(500);
+                                await Task.Delay(FileDebounceMs);
                                 lock (_fileProcessLock) { _processingFiles.Remove(fullPath); }
                                 return;
                             }
@@ -264,7 +264,7 @@ namespace WinRansomProtect
                     // This finally block runs on every exit from the inner try, including the
                     // early returns above. Each path therefore ends with the 500 ms wait and the
                     // removal from _processingFiles.
-                    await Task.Delay(500);
+                    await Task.Delay(FileDebounceMs);
                     lock (_fileProcessLock) { _processingFiles.Remove(fullPath); }
                 }
             }
