@@ -42,11 +42,11 @@ namespace WinRansomProtect
                 string ext = Path.GetExtension(path).ToLower();
                 string[] highRiskExts = { ".ps1", ".vbs", ".js", ".jse", ".vbe", ".wsf", ".wsh", ".hta" };
 
-                // This waits for the writer to release the file, up to REGISTRY_CHECK_INTERVAL
-                // tries 100 ms apart. If the file stays locked, the code carries on anyway.
+                // This waits for the writer to release the file, up to 10 tries 100 ms apart.
+                // If the file stays locked, the code carries on anyway.
                 // The wait comes before the batch content scan, which would otherwise find the
                 // file still locked and judge it benign.
-                for (int retry = 0; retry < REGISTRY_CHECK_INTERVAL; retry++)
+                for (int retry = 0; retry < 10; retry++)
                 {
                     try
                     {
@@ -410,12 +410,12 @@ namespace WinRansomProtect
                 bool isEnhancedPlan = GetCurrentProtectPlanSafe() == "Enhanced Protection";
 
                 // Enhanced protection lowers the count to 60 percent, rounded down by the cast.
-                // For example, 25 becomes 15 and 35 becomes 21. The result is then held at
-                // REGISTRY_CHECK_INTERVAL or above.
+                // For example, 25 becomes 15 and 35 becomes 21. The result is then held at 10 or
+                // above.
                 if (isEnhancedPlan)
                 {
                     thresholdCount = (int)(thresholdCount * 0.6);
-                    if (thresholdCount < REGISTRY_CHECK_INTERVAL) thresholdCount = REGISTRY_CHECK_INTERVAL;
+                    if (thresholdCount < 10) thresholdCount = 10;
                 }
 
                 // The "_protected" suffix keeps this counter apart from other per-process entries
@@ -702,15 +702,15 @@ namespace WinRansomProtect
                     TimeSpan elapsed = DateTime.Now - firstRename;
 
                     // Progress is logged every fifth event, and on every event once the count
-                    // reaches REGISTRY_CHECK_INTERVAL.
-                    if (count % 5 == 0 || count >= REGISTRY_CHECK_INTERVAL)
+                    // reaches 10.
+                    if (count % 5 == 0 || count >= 10)
                     {
                         AddProtectLog($"Rename progress: {count} files in {elapsed.TotalSeconds:F1}s | Dir: {Path.GetFileName(dir)}", LogLevel.Debug);
                     }
 
                     // Rename hits are only logged and return true. This method does not touch the
                     // block counters or show an alert.
-                    if (elapsed < TimeSpan.FromSeconds(10) && count >= CONTENT_PADDING)
+                    if (elapsed < TimeSpan.FromSeconds(10) && count >= 15)
                     {
                         AddProtectLog($"Blocked batch document rename/delete | Directory: {Path.GetFileName(dir)} | " +
                                      $"Files affected: {count} in {elapsed.TotalSeconds:F1}s | Process: {processName}", LogLevel.Critical);
@@ -770,7 +770,7 @@ namespace WinRansomProtect
                     count++;
                     _fileHiddenBehavior[dir] = (count, firstHidden);
 
-                    if (DateTime.Now - firstHidden < TimeSpan.FromSeconds(10) && count >= CONTENT_PADDING)
+                    if (DateTime.Now - firstHidden < TimeSpan.FromSeconds(10) && count >= 15)
                     {
                         AddProtectLog($"Blocked batch hidden file generation | Directory: {Path.GetFileName(dir)} | Hidden files: {count}", LogLevel.Critical);
                         _todayBlockCount++;
@@ -870,7 +870,7 @@ namespace WinRansomProtect
                         }
                         catch (InvalidOperationException)
                         {
-                            Thread.Sleep(NAV_WIDTH);
+                            Thread.Sleep(200);
                         }
                         catch (UnauthorizedAccessException)
                         {
@@ -981,8 +981,8 @@ namespace WinRansomProtect
                     long minFileSize;
 
                     // Unidentified writers are held to a stricter rule: 5 files of at least 1 MiB
-                    // within 5 seconds. Named processes need files of at least 10 MiB within
-                    // REGISTRY_CHECK_INTERVAL seconds.
+                    // within 5 seconds. Named processes need files of at least 10 MiB within 10
+                    // seconds.
                     if (isUnknownProcess)
                     {
                         requiredWrites = 5;
@@ -992,7 +992,7 @@ namespace WinRansomProtect
                     else
                     {
                         requiredWrites = 5;
-                        monitorSeconds = REGISTRY_CHECK_INTERVAL;
+                        monitorSeconds = 10;
                         minFileSize = 10 * 1024 * 1024;
                     }
 

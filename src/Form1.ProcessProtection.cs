@@ -43,7 +43,7 @@ namespace WinRansomProtect
             // the wait early instead of blocking thread shutdown.
             for (var j = 0; j < 10 && _isRunning; j++)
             {
-                Thread.Sleep(REGISTRY_CHECK_INTERVAL * 2);
+                Thread.Sleep(20);
             }
 
             // If the program stopped during the startup delay, no check below runs at all.
@@ -123,7 +123,7 @@ namespace WinRansomProtect
                         // Lightweight mode skips everything below, including the registry
                         // integrity check and the loop's normal sleep, so its own pause sets the
                         // pace. The time anchor follows the clock, so the skipped time is no jump.
-                        Thread.Sleep(LOG_AGGREGATION_MS);
+                        Thread.Sleep(5000);
                         lastTime = DateTime.Now;
                         continue;
                     }
@@ -260,7 +260,7 @@ namespace WinRansomProtect
                     // 磁盘监控减少频率
                     _diskCheckCounter++;
                     // Disk write checks run on one pass in five. The counter is reset below, after
-                    // the enumeration, once it reaches REGISTRY_CHECK_INTERVAL.
+                    // the enumeration, once it reaches 10.
                     var shouldCheckDiskWrites = (_diskCheckCounter % 5 == 0);
 
                     // 枚举所有进程
@@ -544,7 +544,7 @@ namespace WinRansomProtect
                                                 cmdLine = GetProcessCommandLine(processId);
                                                 if (!string.IsNullOrEmpty(cmdLine))
                                                     break;
-                                                Thread.Sleep(REGISTRY_CHECK_INTERVAL);
+                                                Thread.Sleep(10);
                                             }
                                         }
 
@@ -722,15 +722,15 @@ namespace WinRansomProtect
                     }
 
                     // 磁盘计数器重置
-                    if (_diskCheckCounter >= REGISTRY_CHECK_INTERVAL)
+                    if (_diskCheckCounter >= 10)
                         _diskCheckCounter = 0;
                 }
                 catch (UnauthorizedAccessException)
                 {
-                    // An access error waits for the FORM_WIDTH interval before the next pass; any
+                    // An access error waits one second before the next pass; any
                     // other error waits about half a second in steps that respond to a stop
                     // request.
-                    Thread.Sleep(FORM_WIDTH);
+                    Thread.Sleep(1000);
                 }
                 catch (Exception)
                 {
@@ -906,7 +906,7 @@ namespace WinRansomProtect
                 }
 
                 // 睡眠200ms
-                Thread.Sleep(NAV_WIDTH);
+                Thread.Sleep(200);
             }
 
             WriteDebugLog("QuickVssadminCheckLoop stopped", "QuickVssadminCheckLoop");
