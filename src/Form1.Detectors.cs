@@ -209,7 +209,7 @@ namespace WinRansomProtect
         /// </summary>
         private void CheckForAbnormalFileAccess(int processId)
         {
-            if (_diskCheckCounter % 5 != 0) return;
+            if (_diskCheckCounter % DISK_CHECK_INTERVAL != 0) return;
             try
             {
                 if (!ProtectItems["File Encryption Behavior Protection"]["Monitor high-frequency continuous disk writes (may cause false positives, enable cautiously)"])

@@ -251,7 +251,7 @@ namespace WinRansomProtect
                     }
 
                     // 每隔30秒检查一次新网络驱动器
-                    if ((DateTime.Now - _lastNetworkDriveCheck).TotalSeconds >= 30)
+                    if ((DateTime.Now - _lastNetworkDriveCheck).TotalSeconds >= NETWORK_DRIVE_CHECK_INTERVAL_SECONDS)
                     {
                         CheckForNewNetworkDrives();
                         _lastNetworkDriveCheck = DateTime.Now;
@@ -261,7 +261,7 @@ namespace WinRansomProtect
                     _diskCheckCounter++;
                     // Disk write checks run on one pass in five. The counter is reset below, after
                     // the enumeration, once it reaches 10.
-                    var shouldCheckDiskWrites = (_diskCheckCounter % 5 == 0);
+                    var shouldCheckDiskWrites = (_diskCheckCounter % DISK_CHECK_INTERVAL == 0);
 
                     // 枚举所有进程
                     using var searcher = new ManagementObjectSearcher("SELECT ProcessId, Name, CommandLine FROM Win32_Process");
