@@ -898,7 +898,7 @@ namespace WinRansomProtect
                             return false;
                         }
 
-                        var (blockCount, firstBlock, _) = _processIOMonitor[pid];
+                        var (writeCount, firstWrite, _) = _processIOMonitor[pid];
 
                         const long MIN_WRITE_BYTES = 10 * 1024 * 1024;
                         const int REQUIRED_WRITES = 5;
@@ -909,12 +909,12 @@ namespace WinRansomProtect
                         // time.
                         if (currentBytes > MIN_WRITE_BYTES)
                         {
-                            int newCount = blockCount + 1;
-                            _processIOMonitor[pid] = (newCount, firstBlock, currentBytes);
+                            int newCount = writeCount + 1;
+                            _processIOMonitor[pid] = (newCount, firstWrite, currentBytes);
 
                             // Five qualifying rises within 10 seconds of the first sample end the
                             // process.
-                            if (DateTime.Now - firstBlock < TimeSpan.FromSeconds(MONITOR_SECONDS) && newCount >= REQUIRED_WRITES)
+                            if (DateTime.Now - firstWrite < TimeSpan.FromSeconds(MONITOR_SECONDS) && newCount >= REQUIRED_WRITES)
                             {
                                 KillProcessByCmd(p.ProcessName);
                                 AddProtectLog($"Blocked high-frequency continuous disk writes | Process: {p.ProcessName} (PID:{pid}) | Write count: {newCount}/{REQUIRED_WRITES} in {MONITOR_SECONDS}s", LogLevel.Info);
@@ -929,7 +929,7 @@ namespace WinRansomProtect
 
                         // Entries that have run longer than 30 seconds are dropped so that slow
                         // growth cannot build up.
-                        if (DateTime.Now - firstBlock > TimeSpan.FromSeconds(30))
+                        if (DateTime.Now - firstWrite > TimeSpan.FromSeconds(30))
                         {
                             _processIOMonitor.Remove(pid);
                         }

@@ -371,10 +371,10 @@ namespace WinRansomProtect
                             var isSystemPath = false;
                             try
                             {
-                                var procPath = Process.GetProcessById(processId);
-                                if (procPath != null && !procPath.HasExited)
+                                var toolProcess = Process.GetProcessById(processId);
+                                if (toolProcess != null && !toolProcess.HasExited)
                                 {
-                                    var exePath = procPath.MainModule?.FileName?.ToLower() ?? "";
+                                    var exePath = toolProcess.MainModule?.FileName?.ToLower() ?? "";
                                     // The prefix test uses Environment.SystemDirectory, so on
                                     // 64-bit Windows only the System32 copy qualifies, not the
                                     // SysWOW64 one.
@@ -473,10 +473,10 @@ namespace WinRansomProtect
                                     // 【强制第一步】验证是否是系统 WMIC.exe
                                     try
                                     {
-                                        var wmicPath = Process.GetProcessById(processId);
-                                        if (wmicPath != null && !wmicPath.HasExited)
+                                        var wmicProcess = Process.GetProcessById(processId);
+                                        if (wmicProcess != null && !wmicProcess.HasExited)
                                         {
-                                            var processPath = wmicPath.MainModule?.FileName?.ToLower() ?? "";
+                                            var processPath = wmicProcess.MainModule?.FileName?.ToLower() ?? "";
                                             // The same system-path exemption as the early wmic
                                             // pass. A wmic process can reach here in the same
                                             // iteration even after being examined above.
