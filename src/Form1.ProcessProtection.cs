@@ -60,7 +60,7 @@ namespace WinRansomProtect
             {
                 try
                 {
-                    // 【白名单过滤】将 wmic 检查移到最前面 - 在任何其他逻辑之前
+                    // 【白名单过滤】wmic 检查放在最前面 - 在任何其他逻辑之前
                     try
                     {
                         // This wmic pass runs before the lightweight-mode check, so it still runs
@@ -238,7 +238,7 @@ namespace WinRansomProtect
                             }
                             else
                             {
-                                // 系统自动调整，静默处理（改为Debug级别，不显示红色）
+                                // 系统自动调整，静默处理（Debug级别，不显示红色）
                                 AddProtectLog($"Time adjusted ({timeDiff.TotalSeconds:F1}s) - normal synchronization", LogLevel.Debug);
                                 lastTime = currentTime;
                             }
