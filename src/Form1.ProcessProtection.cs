@@ -43,7 +43,7 @@ namespace WinRansomProtect
             // the wait early instead of blocking thread shutdown.
             for (var j = 0; j < 10 && _isRunning; j++)
             {
-                Thread.Sleep(REGISTRY_CHECK_INTERVAL * 2);
+                Thread.Sleep(20);
             }
 
             // If the program stopped during the startup delay, no check below runs at all.
@@ -60,7 +60,7 @@ namespace WinRansomProtect
             {
                 try
                 {
-                    // 【白名单过滤】将 wmic 检查移到最前面 - 在任何其他逻辑之前
+                    // 【白名单过滤】wmic 检查放在最前面 - 在任何其他逻辑之前
                     try
                     {
                         // This wmic pass runs before the lightweight-mode check, so it still runs
@@ -123,7 +123,7 @@ namespace WinRansomProtect
                         // Lightweight mode skips everything below, including the registry
                         // integrity check and the loop's normal sleep, so its own pause sets the
                         // pace. The time anchor follows the clock, so the skipped time is no jump.
-                        Thread.Sleep(LOG_AGGREGATION_MS);
+                        Thread.Sleep(5000);
                         lastTime = DateTime.Now;
                         continue;
                     }
@@ -238,7 +238,7 @@ namespace WinRansomProtect
                             }
                             else
                             {
-                                // 系统自动调整，静默处理（改为Debug级别，不显示红色）
+                                // 系统自动调整，静默处理（Debug级别，不显示红色）
                                 AddProtectLog($"Time adjusted ({timeDiff.TotalSeconds:F1}s) - normal synchronization", LogLevel.Debug);
                                 lastTime = currentTime;
                             }
@@ -251,7 +251,7 @@ namespace WinRansomProtect
                     }
 
                     // 每隔30秒检查一次新网络驱动器
-                    if ((DateTime.Now - _lastNetworkDriveCheck).TotalSeconds >= 30)
+                    if ((DateTime.Now - _lastNetworkDriveCheck).TotalSeconds >= NETWORK_DRIVE_CHECK_INTERVAL_SECONDS)
                     {
                         CheckForNewNetworkDrives();
                         _lastNetworkDriveCheck = DateTime.Now;
@@ -260,8 +260,8 @@ namespace WinRansomProtect
                     // 磁盘监控减少频率
                     _diskCheckCounter++;
                     // Disk write checks run on one pass in five. The counter is reset below, after
-                    // the enumeration, once it reaches REGISTRY_CHECK_INTERVAL.
-                    var shouldCheckDiskWrites = (_diskCheckCounter % 5 == 0);
+                    // the enumeration, once it reaches 10.
+                    var shouldCheckDiskWrites = (_diskCheckCounter % DISK_CHECK_INTERVAL == 0);
 
                     // 枚举所有进程
                     using var searcher = new ManagementObjectSearcher("SELECT ProcessId, Name, CommandLine FROM Win32_Process");
@@ -371,10 +371,10 @@ namespace WinRansomProtect
                             var isSystemPath = false;
                             try
                             {
-                                var procPath = Process.GetProcessById(processId);
-                                if (procPath != null && !procPath.HasExited)
+                                var toolProcess = Process.GetProcessById(processId);
+                                if (toolProcess != null && !toolProcess.HasExited)
                                 {
-                                    var exePath = procPath.MainModule?.FileName?.ToLower() ?? "";
+                                    var exePath = toolProcess.MainModule?.FileName?.ToLower() ?? "";
                                     // The prefix test uses Environment.SystemDirectory, so on
                                     // 64-bit Windows only the System32 copy qualifies, not the
                                     // SysWOW64 one.
@@ -473,10 +473,10 @@ namespace WinRansomProtect
                                     // 【强制第一步】验证是否是系统 WMIC.exe
                                     try
                                     {
-                                        var wmicPath = Process.GetProcessById(processId);
-                                        if (wmicPath != null && !wmicPath.HasExited)
+                                        var wmicProcess = Process.GetProcessById(processId);
+                                        if (wmicProcess != null && !wmicProcess.HasExited)
                                         {
-                                            var processPath = wmicPath.MainModule?.FileName?.ToLower() ?? "";
+                                            var processPath = wmicProcess.MainModule?.FileName?.ToLower() ?? "";
                                             // The same system-path exemption as the early wmic
                                             // pass. A wmic process can reach here in the same
                                             // iteration even after being examined above.
@@ -544,7 +544,7 @@ namespace WinRansomProtect
                                                 cmdLine = GetProcessCommandLine(processId);
                                                 if (!string.IsNullOrEmpty(cmdLine))
                                                     break;
-                                                Thread.Sleep(REGISTRY_CHECK_INTERVAL);
+                                                Thread.Sleep(10);
                                             }
                                         }
 
@@ -722,15 +722,15 @@ namespace WinRansomProtect
                     }
 
                     // 磁盘计数器重置
-                    if (_diskCheckCounter >= REGISTRY_CHECK_INTERVAL)
+                    if (_diskCheckCounter >= 10)
                         _diskCheckCounter = 0;
                 }
                 catch (UnauthorizedAccessException)
                 {
-                    // An access error waits for the FORM_WIDTH interval before the next pass; any
+                    // An access error waits one second before the next pass; any
                     // other error waits about half a second in steps that respond to a stop
                     // request.
-                    Thread.Sleep(FORM_WIDTH);
+                    Thread.Sleep(1000);
                 }
                 catch (Exception)
                 {
@@ -906,7 +906,7 @@ namespace WinRansomProtect
                 }
 
                 // 睡眠200ms
-                Thread.Sleep(NAV_WIDTH);
+                Thread.Sleep(200);
             }
 
             WriteDebugLog("QuickVssadminCheckLoop stopped", "QuickVssadminCheckLoop");
