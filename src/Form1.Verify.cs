@@ -29,7 +29,7 @@ namespace WinRansomProtect
         private void ProtectHostsFileTampering()
         {
             /* 
-             * 3.1 恶意篡改 (35)：防止篡改hosts
+             * 恶意篡改：防止篡改hosts
              * 作用：只读+系统+锁定权限
              */
             if (!ProtectItems["System Runtime Control"]["Prevent malicious Hosts file tampering"]) return;
@@ -694,7 +694,7 @@ namespace WinRansomProtect
         private void CheckForSuspiciousChildProcess(int parentPid)
         {
             /* 
-             * 3.1 恶意篡改 (17)：监控进程
+             * 恶意篡改：监控进程
              * 作用：检查指定进程的子进程，若派生出 cmd/powershell/wscript 等可疑进程则终止并计数。
              */
             try
