@@ -95,8 +95,8 @@ namespace WinRansomProtect
                 using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                 {
                     byte[] header = new byte[8];
-                    int r = fs.Read(header, 0, 8);
-                    if (r >= 4)
+                    int headerLength = fs.Read(header, 0, 8);
+                    if (headerLength >= 4)
                     {
                         // PNG/JPG/GIF/BMP/PDF/ZIP/RAR/Office/MP3/MP4 合法头
                         bool validHeader =
@@ -110,7 +110,7 @@ namespace WinRansomProtect
                             (header[0] == 0x37 && header[1] == 0x7A && header[2] == 0xBC && header[3] == 0xAF) || // 7Z
                             (header[0] == 0x49 && header[1] == 0x44 && header[2] == 0x33) || // MP3
                             (header[0] == 0x00 && header[1] == 0x00 && header[2] == 0x01 && header[3] == 0xBA) || // MPEG
-                            (r >= 8 && header[4] == 0x66 && header[5] == 0x74 && header[6] == 0x79 && header[7] == 0x70);    // MP4 ("ftyp" after the box size)
+                            (headerLength >= 8 && header[4] == 0x66 && header[5] == 0x74 && header[6] == 0x79 && header[7] == 0x70);    // MP4 ("ftyp" after the box size)
                         if (validHeader)
                         {
                             AddProtectLog($"Skipped entropy check for known file format: {Path.GetFileName(path)}", LogLevel.Info);
@@ -118,10 +118,10 @@ namespace WinRansomProtect
                         }
                         // 跳过全0/全FF的空文件/填充文件
                         bool allZero = true;
-                        for (int i = 0; i < r; i++) if (header[i] != 0x00) { allZero = false; break; }
+                        for (int i = 0; i < headerLength; i++) if (header[i] != 0x00) { allZero = false; break; }
                         if (allZero) return false;
                         bool allFF = true;
-                        for (int i = 0; i < r; i++) if (header[i] != 0xFF) { allFF = false; break; }
+                        for (int i = 0; i < headerLength; i++) if (header[i] != 0xFF) { allFF = false; break; }
                         if (allFF) return false;
                     }
                 }
@@ -467,9 +467,9 @@ namespace WinRansomProtect
                         if (new[] { "explorer", "svchost", "services", "lsass", "winlogon", "csrss", "dwm", "spoolsv", "ctfmon", "sogouime", "taskmgr", "notepad", "mspaint", "calc", "conhost" }.Contains(name))
                             continue;
 
-                        string acmd = GetProcessCommandLine(p.Id);
+                        string commandLine = GetProcessCommandLine(p.Id);
                         // 如果进程命令行包含触发检测的关键命令，则杀死
-                        if (!string.IsNullOrEmpty(acmd) && acmd.Contains(cmd))
+                        if (!string.IsNullOrEmpty(commandLine) && commandLine.Contains(cmd))
                         {
                             // 传入true，递归杀死进程树
                             SafeKillProcess(p, killTree: true);
@@ -582,10 +582,10 @@ namespace WinRansomProtect
             var childPids = new List<int>();
             try
             {
-                using (var s = new System.Management.ManagementObjectSearcher(
+                using (var searcher = new System.Management.ManagementObjectSearcher(
                     $"SELECT ProcessId FROM Win32_Process WHERE ParentProcessId={parentPid}"))
                 {
-                    foreach (System.Management.ManagementObject obj in s.Get())
+                    foreach (System.Management.ManagementObject obj in searcher.Get())
                     {
                         int pid = Convert.ToInt32(obj["ProcessId"]);
                         childPids.Add(pid);
