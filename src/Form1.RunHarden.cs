@@ -220,7 +220,7 @@ namespace WinRansomProtect
 
                     // The work runs off the UI thread. progressForm and the log methods are called
                     // from that worker thread.
-                    Task executeTask = Task.Run(() =>
+                    await Task.Run(() =>
                     {
                         try
                         {
@@ -575,8 +575,6 @@ namespace WinRansomProtect
                             throw;
                         }
                     });
-
-                    await executeTask;
                     progressForm.Complete();
                 }
 
