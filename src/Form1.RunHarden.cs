@@ -119,10 +119,8 @@ namespace WinRansomProtect
                 
                 if (_processCheckThread != null && _processCheckThread.IsAlive)
                 {
-                    // Polls every 100 ms for at most NETWORK_DRIVE_CHECK_INTERVAL_SECONDS rounds,
-                    // so the total wait is that constant times 100 ms, not that many seconds. A
-                    // value of 30 gives about 3 seconds.
-                    for (int i = 0; i < NETWORK_DRIVE_CHECK_INTERVAL_SECONDS && _processCheckThread.IsAlive; i++)
+                    // Polls every 100 ms for at most 30 rounds, about 3 seconds.
+                    for (int i = 0; i < 30 && _processCheckThread.IsAlive; i++)
                     {
                         await Task.Delay(100);
                     }
