@@ -36,35 +36,35 @@ namespace WrpTools
             }
         }
 
-        private static int Run(string tool, string[] a)
+        private static int Run(string tool, string[] args)
         {
             switch (tool.ToLowerInvariant())
             {
-                case "cmd": return Cmd(a);
-                case "del": return Del(a);
-                case "sc": return Sc(a);
-                case "net": return Net(a);
-                case "netsh": return Netsh(a);
-                case "icacls": return Icacls(a);
-                case "auditpol": return Auditpol(a);
-                case "reg": return Reg(a);
-                case "bcdedit": return Bcdedit(a);
-                case "powershell": return Powershell(a);
-                case "wmic": return Wmic(a);
-                case "shutdown": return Shutdown(a);
-                case "taskkill": return Taskkill(a);
-                case "explorer": return Explorer(a);
+                case "cmd": return Cmd(args);
+                case "del": return Del(args);
+                case "sc": return Sc(args);
+                case "net": return Net(args);
+                case "netsh": return Netsh(args);
+                case "icacls": return Icacls(args);
+                case "auditpol": return Auditpol(args);
+                case "reg": return Reg(args);
+                case "bcdedit": return Bcdedit(args);
+                case "powershell": return Powershell(args);
+                case "wmic": return Wmic(args);
+                case "shutdown": return Shutdown(args);
+                case "taskkill": return Taskkill(args);
+                case "explorer": return Explorer(args);
                 default: return Fail($"'{tool}' is not recognized as an internal or external command,\noperable program or batch file.", 1);
             }
         }
 
         // cmd.exe /c <command line>: %VAR% expanded, "2>nul" / ">nul" honoured, the command run in-process.
-        private static int Cmd(string[] a)
+        private static int Cmd(string[] args)
         {
-            if (a.Length < 2 || !a[0].Equals("/c", Nocase))
+            if (args.Length < 2 || !args[0].Equals("/c", Nocase))
                 return Fail("cmd stand-in: only /c <command line> is supported", 1);
             var words = new List<string>();
-            foreach (string w in a.Skip(1))
+            foreach (string w in args.Skip(1))
             {
                 if (w.EndsWith(">nul", Nocase))
                 {
@@ -81,10 +81,10 @@ namespace WrpTools
             return Run(Path.GetFileNameWithoutExtension(words[0].Split('\\').Last()), words.Skip(1).ToArray());
         }
 
-        private static int Del(string[] a)
+        private static int Del(string[] args)
         {
             int rc = 0;
-            foreach (string file in a.Where(w => !Regex.IsMatch(w, "^/[a-z]$", RegexOptions.IgnoreCase)))
+            foreach (string file in args.Where(w => !Regex.IsMatch(w, "^/[a-z]$", RegexOptions.IgnoreCase)))
             {
                 if (File.Exists(file))
                 {
@@ -100,16 +100,16 @@ namespace WrpTools
         }
 
         // sc query|qc|config <service> [start= auto|demand|manual|disabled] [depend= a/b/c]; depend= is kept as a fourth field.
-        private static int Sc(string[] a)
+        private static int Sc(string[] args)
         {
             var rows = Load("services.txt", StubState.DefaultServices);
-            string[] s = a.Length > 1 ? rows.FirstOrDefault(r => r[0].Equals(a[1], Nocase)) : null;
+            string[] s = args.Length > 1 ? rows.FirstOrDefault(r => r[0].Equals(args[1], Nocase)) : null;
             if (s == null)
             {
                 Console.WriteLine("[SC] OpenService FAILED 1060:\n\nThe specified service does not exist as an installed service.\n");
                 return 1;
             }
-            switch (a[0].ToLowerInvariant())
+            switch (args[0].ToLowerInvariant())
             {
                 case "query":
                     Console.WriteLine($"\nSERVICE_NAME: {s[0]}\n        TYPE               : 20  WIN32_SHARE_PROCESS\n" +
@@ -121,7 +121,7 @@ namespace WrpTools
                         $"        START_TYPE         : {type}\n");
                     return 0;
                 case "config":
-                    string start = Arg(a, "start=")?.ToLowerInvariant(), depend = Arg(a, "depend=");
+                    string start = Arg(args, "start=")?.ToLowerInvariant(), depend = Arg(args, "depend=");
                     if (start == "manual")
                         start = "demand";
                     if (start == null ? depend == null : start != "auto" && start != "demand" && start != "disabled")
@@ -131,20 +131,20 @@ namespace WrpTools
                     Console.WriteLine("[SC] ChangeServiceConfig SUCCESS");
                     return 0;
                 default:
-                    return Fail("sc stand-in: unsupported command " + a[0], 1);
+                    return Fail("sc stand-in: unsupported command " + args[0], 1);
             }
         }
 
         // net stop <service> [/y] | net start <service> | net user Guest [/active:yes|no]
-        private static int Net(string[] a)
+        private static int Net(string[] args)
         {
-            string verb = a.Length > 1 ? a[0].ToLowerInvariant() : "";
+            string verb = args.Length > 1 ? args[0].ToLowerInvariant() : "";
             if (verb == "user")
-                return NetUser(a);
+                return NetUser(args);
             if (verb != "start" && verb != "stop")
                 return Fail("The syntax of this command is:\n\nNET\n    [ START | STOP | USER ]", 1);
             var rows = Load("services.txt", StubState.DefaultServices);
-            string[] s = rows.FirstOrDefault(r => r[0].Equals(a[1], Nocase));
+            string[] s = rows.FirstOrDefault(r => r[0].Equals(args[1], Nocase));
             bool start = verb == "start";
             if (s == null)
                 return Fail("The service name is invalid.\n\nMore help is available by typing NET HELPMSG 2185.", 2);
@@ -160,13 +160,13 @@ namespace WrpTools
         }
 
         // guest.txt: Yes or No.
-        private static int NetUser(string[] a)
+        private static int NetUser(string[] args)
         {
-            if (!a[1].Equals("Guest", Nocase))
+            if (!args[1].Equals("Guest", Nocase))
                 return Fail("The user name could not be found.\n\nMore help is available by typing NET HELPMSG 2221.", 2);
-            if (a.Length > 2)
+            if (args.Length > 2)
             {
-                string active = a[2].ToLowerInvariant();
+                string active = args[2].ToLowerInvariant();
                 if (active != "/active:no" && active != "/active:yes" && active != "/active")
                     return Fail("The syntax of this command is:\n\nNET USER\n[username [password | *] [options]]", 1);
                 Save("guest.txt", new[] { new[] { active == "/active:no" ? "No" : "Yes" } });
@@ -180,19 +180,19 @@ namespace WrpTools
         }
 
         // netsh advfirewall firewall add|delete|show rule name=<name> [key=value ...]; firewall.txt: one rule a line, its key=value words.
-        private static int Netsh(string[] a)
+        private static int Netsh(string[] args)
         {
-            if (a.Length < 5 || !string.Join(" ", a[0], a[1], a[3]).Equals("advfirewall firewall rule", Nocase) || Arg(a, "name=") == null)
+            if (args.Length < 5 || !string.Join(" ", args[0], args[1], args[3]).Equals("advfirewall firewall rule", Nocase) || Arg(args, "name=") == null)
             {
-                Console.WriteLine("The following command was not found: " + string.Join(" ", a) + ".");
+                Console.WriteLine("The following command was not found: " + string.Join(" ", args) + ".");
                 return 1;
             }
             var rules = Load("firewall.txt");
-            var matches = rules.Where(r => Arg(r, "name=").Equals(Arg(a, "name="), Nocase)).ToList();
-            string verb = a[2].ToLowerInvariant();
+            var matches = rules.Where(r => Arg(r, "name=").Equals(Arg(args, "name="), Nocase)).ToList();
+            string verb = args[2].ToLowerInvariant();
             if (verb == "add")
             {
-                rules.Add(a.Skip(4).ToArray());
+                rules.Add(args.Skip(4).ToArray());
                 Save("firewall.txt", rules);
             }
             else if (matches.Count == 0)
@@ -220,7 +220,7 @@ namespace WrpTools
             }
             else
             {
-                return Fail("netsh stand-in: unsupported command " + a[2], 1);
+                return Fail("netsh stand-in: unsupported command " + args[2], 1);
             }
             Console.WriteLine("Ok.\n");
             return 0;
@@ -228,21 +228,21 @@ namespace WrpTools
 
         // icacls <path> [/inheritance:r|e] [/grant[:r] who:(perm) ...] [/deny who:(perm) ...] [/remove who ...]
         // acl.txt: the path (matched regardless of case, as on Windows), then its entries; real file permissions are never changed.
-        private static int Icacls(string[] a)
+        private static int Icacls(string[] args)
         {
-            if (a.Length == 0)
+            if (args.Length == 0)
                 return Fail("ERROR: Invalid parameter.", 87);
             var rows = Load("acl.txt");
-            string[] row = rows.FirstOrDefault(r => r[0].Equals(a[0], Nocase));
+            string[] row = rows.FirstOrDefault(r => r[0].Equals(args[0], Nocase));
             var acl = row == null ? DefaultAcl.ToList() : row.Skip(1).ToList();
-            if (a.Length == 1)
+            if (args.Length == 1)
             {
-                Console.WriteLine(a[0] + " " + string.Join("\n" + new string(' ', a[0].Length + 1), acl) +
+                Console.WriteLine(args[0] + " " + string.Join("\n" + new string(' ', args[0].Length + 1), acl) +
                     "\n\nSuccessfully processed 1 files; Failed processing 0 files");
                 return 0;
             }
             string option = "";
-            foreach (string w in a.Skip(1))
+            foreach (string w in args.Skip(1))
             {
                 string[] p = w.Split(new[] { ':' }, 2);
                 string who = Trustees.TryGetValue(p[0], out string name) ? name : p[0];
@@ -271,70 +271,70 @@ namespace WrpTools
                 }
             }
             rows.Remove(row);
-            rows.Add(new[] { a[0] }.Concat(acl.OrderBy(e => e.Contains("(DENY)") ? 0 : e.Contains("(I)") ? 2 : 1)).ToArray());
+            rows.Add(new[] { args[0] }.Concat(acl.OrderBy(e => e.Contains("(DENY)") ? 0 : e.Contains("(I)") ? 2 : 1)).ToArray());
             Save("acl.txt", rows);
-            Console.WriteLine($"processed file: {a[0]}\nSuccessfully processed 1 files; Failed processing 0 files");
+            Console.WriteLine($"processed file: {args[0]}\nSuccessfully processed 1 files; Failed processing 0 files");
             return 0;
         }
 
         // auditpol /set /subcategory:{guid} [/success:enable|disable] [/failure:enable|disable]; auditpol.txt: guid, success, failure.
-        private static int Auditpol(string[] a)
+        private static int Auditpol(string[] args)
         {
-            string guid = Arg(a, "/subcategory:");
-            if (a.Length == 0 || !a[0].Equals("/set", Nocase) || guid == null)
+            string guid = Arg(args, "/subcategory:");
+            if (args.Length == 0 || !args[0].Equals("/set", Nocase) || guid == null)
                 return Fail("Error 0x00000057 occurred:\nThe parameter is incorrect.", 87);
             var rows = Load("auditpol.txt");
             string[] row = rows.FirstOrDefault(r => r[0].Equals(guid, Nocase));
             if (row == null)
                 rows.Add(row = new[] { guid, "disable", "disable" });
-            row[1] = Arg(a, "/success:") ?? row[1];
-            row[2] = Arg(a, "/failure:") ?? row[2];
+            row[1] = Arg(args, "/success:") ?? row[1];
+            row[2] = Arg(args, "/failure:") ?? row[2];
             Save("auditpol.txt", rows);
             Console.WriteLine("The command was successfully executed.");
             return 0;
         }
 
         // reg add <HKLM|HKCU\key> /v name /t REG_DWORD|REG_QWORD|REG_SZ /d data /f, written into Mono's registry store.
-        private static int Reg(string[] a)
+        private static int Reg(string[] args)
         {
-            if (a.Length < 2 || !a[0].Equals("add", Nocase))
+            if (args.Length < 2 || !args[0].Equals("add", Nocase))
                 return Fail("ERROR: Invalid syntax.\nType \"REG /?\" for usage.", 1);
-            string root = a[1].Split('\\')[0].ToUpperInvariant();
+            string root = args[1].Split('\\')[0].ToUpperInvariant();
             RegistryKey hive = root == "HKLM" || root == "HKEY_LOCAL_MACHINE" ? Registry.LocalMachine
                 : root == "HKCU" || root == "HKEY_CURRENT_USER" ? Registry.CurrentUser : null;
             if (hive == null)
                 return Fail("ERROR: Invalid key name.\nType \"REG ADD /?\" for usage.", 1);
-            string data = Arg(a, "/d") ?? "";
+            string data = Arg(args, "/d") ?? "";
             object value;
             RegistryValueKind kind;
-            switch ((Arg(a, "/t") ?? "REG_SZ").ToUpperInvariant())
+            switch ((Arg(args, "/t") ?? "REG_SZ").ToUpperInvariant())
             {
                 case "REG_DWORD": value = unchecked((int)Number(data)); kind = RegistryValueKind.DWord; break;
                 case "REG_QWORD": value = Number(data); kind = RegistryValueKind.QWord; break;
                 case "REG_SZ": value = data; kind = RegistryValueKind.String; break;
                 default: return Fail("ERROR: Invalid syntax.\nType \"REG ADD /?\" for usage.", 1);
             }
-            using (RegistryKey key = hive.CreateSubKey(a[1].Substring(a[1].IndexOf('\\') + 1)))
+            using (RegistryKey key = hive.CreateSubKey(args[1].Substring(args[1].IndexOf('\\') + 1)))
             {
-                key.SetValue(Arg(a, "/v") ?? "", value, kind);
+                key.SetValue(Arg(args, "/v") ?? "", value, kind);
             }
             Console.WriteLine("The operation completed successfully.\n");
             return 0;
         }
 
         // bcdedit /set <option> <value> | /enum; bcd.txt: option, value of the current boot entry.
-        private static int Bcdedit(string[] a)
+        private static int Bcdedit(string[] args)
         {
             var rows = Load("bcd.txt", "nx\tOptIn");
-            if (a.Length == 3 && a[0].Equals("/set", Nocase))
+            if (args.Length == 3 && args[0].Equals("/set", Nocase))
             {
-                rows.RemoveAll(r => r[0].Equals(a[1], Nocase));
-                rows.Add(new[] { a[1], a[2] });
+                rows.RemoveAll(r => r[0].Equals(args[1], Nocase));
+                rows.Add(new[] { args[1], args[2] });
                 Save("bcd.txt", rows);
                 Console.WriteLine("The operation completed successfully.");
                 return 0;
             }
-            if (a.Length != 1 || !a[0].Equals("/enum", Nocase))
+            if (args.Length != 1 || !args[0].Equals("/enum", Nocase))
                 return Fail("The parameter is incorrect.\nRun \"bcdedit /?\" for command line assistance.", 1);
             Console.WriteLine("\nWindows Boot Loader\n-------------------\nidentifier              {current}\ndescription             Windows 10");
             foreach (string[] r in rows)
@@ -343,10 +343,10 @@ namespace WrpTools
         }
 
         // powershell [-NoProfile] -Command "Get-ExecutionPolicy" | "Get-CimInstance ... 'ProcessId=N' | Select-Object -ExpandProperty CommandLine"
-        private static int Powershell(string[] a)
+        private static int Powershell(string[] args)
         {
-            int i = Array.FindIndex(a, w => w.Equals("-command", Nocase));
-            string script = string.Join(" ", a.Skip(i + 1)).Trim();
+            int i = Array.FindIndex(args, w => w.Equals("-command", Nocase));
+            string script = string.Join(" ", args.Skip(i + 1)).Trim();
             if (i >= 0 && script.Equals("Get-ExecutionPolicy", Nocase))
             {
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\PowerShell\1\ShellIds\Microsoft.PowerShell"))
@@ -357,7 +357,7 @@ namespace WrpTools
             }
             var m = Regex.Match(script, @"^Get-CimInstance -ClassName Win32_Process -Filter 'ProcessId=(\d+)' \| Select-Object -ExpandProperty CommandLine$", RegexOptions.IgnoreCase);
             if (i < 0 || !m.Success)
-                return Fail("powershell stand-in: unsupported command: " + string.Join(" ", a), 1);
+                return Fail("powershell stand-in: unsupported command: " + string.Join(" ", args), 1);
             string line = CommandLineOf(m.Groups[1].Value);
             if (!string.IsNullOrEmpty(line))
                 Console.WriteLine(line);
@@ -365,9 +365,9 @@ namespace WrpTools
         }
 
         // wmic process where processid=N get commandline /format:list
-        private static int Wmic(string[] a)
+        private static int Wmic(string[] args)
         {
-            var m = Regex.Match(string.Join(" ", a), @"^process where processid=(\d+) get commandline /format:list$", RegexOptions.IgnoreCase);
+            var m = Regex.Match(string.Join(" ", args), @"^process where processid=(\d+) get commandline /format:list$", RegexOptions.IgnoreCase);
             if (!m.Success)
                 return Fail("ERROR:\nDescription = Invalid query", 1);
             string line = CommandLineOf(m.Groups[1].Value);
@@ -378,18 +378,18 @@ namespace WrpTools
         }
 
         // shutdown /r /t N /c "...": logged in shutdown.log; boot.txt gets the new boot time. Nothing is shut down.
-        private static int Shutdown(string[] a)
+        private static int Shutdown(string[] args)
         {
-            File.AppendAllText(StubState.PathOf("shutdown.log"), DateTime.Now.ToString("o") + " shutdown " + string.Join(" ", a) + "\n");
-            if (a.Any(w => w.Equals("/r", Nocase)))
-                File.WriteAllText(StubState.PathOf("boot.txt"), DateTime.Now.AddSeconds(int.Parse(Arg(a, "/t") ?? "30")).ToString("o"));
+            File.AppendAllText(StubState.PathOf("shutdown.log"), DateTime.Now.ToString("o") + " shutdown " + string.Join(" ", args) + "\n");
+            if (args.Any(w => w.Equals("/r", Nocase)))
+                File.WriteAllText(StubState.PathOf("boot.txt"), DateTime.Now.AddSeconds(int.Parse(Arg(args, "/t") ?? "30")).ToString("o"));
             return 0;
         }
 
         // taskkill [/f] /pid N | /im name[.exe]: kills the Linux process (by /proc/<pid>/comm for /im).
-        private static int Taskkill(string[] a)
+        private static int Taskkill(string[] args)
         {
-            string pid = Arg(a, "/pid"), image = Arg(a, "/im");
+            string pid = Arg(args, "/pid"), image = Arg(args, "/im");
             if (pid == null && image == null)
                 return Fail("ERROR: Invalid syntax. Neither /FI nor /PID nor /IM were specified.", 1);
             var pids = pid != null ? new List<string> { pid } : Directory.GetDirectories("/proc").Select(Path.GetFileName)
@@ -413,9 +413,9 @@ namespace WrpTools
         }
 
         // explorer <folder>: the folder is logged in explorer.log.
-        private static int Explorer(string[] a)
+        private static int Explorer(string[] args)
         {
-            File.AppendAllText(StubState.PathOf("explorer.log"), string.Join(" ", a) + "\n");
+            File.AppendAllText(StubState.PathOf("explorer.log"), string.Join(" ", args) + "\n");
             return 0;
         }
 
@@ -426,12 +426,12 @@ namespace WrpTools
         }
 
         // The word after a flag ("/v"), or the rest of a word that starts with a prefix ("name=").
-        private static string Arg(string[] a, string flag)
+        private static string Arg(string[] words, string flag)
         {
-            int i = Array.FindIndex(a, w => w.StartsWith(flag, Nocase));
+            int i = Array.FindIndex(words, w => w.StartsWith(flag, Nocase));
             if (i < 0)
                 return null;
-            return a[i].Length > flag.Length ? a[i].Substring(flag.Length) : i + 1 < a.Length ? a[i + 1] : null;
+            return words[i].Length > flag.Length ? words[i].Substring(flag.Length) : i + 1 < words.Length ? words[i + 1] : null;
         }
 
         private static long Number(string s) => s.StartsWith("0x", Nocase) ? Convert.ToInt64(s.Substring(2), 16) : long.Parse(s);
