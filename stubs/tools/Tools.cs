@@ -103,8 +103,8 @@ namespace WrpTools
         private static int Sc(string[] args)
         {
             var rows = Load("services.txt", StubState.DefaultServices);
-            string[] s = args.Length > 1 ? rows.FirstOrDefault(r => r[0].Equals(args[1], Nocase)) : null;
-            if (s == null)
+            string[] service = args.Length > 1 ? rows.FirstOrDefault(r => r[0].Equals(args[1], Nocase)) : null;
+            if (service == null)
             {
                 Console.WriteLine("[SC] OpenService FAILED 1060:\n\nThe specified service does not exist as an installed service.\n");
                 return 1;
@@ -112,12 +112,12 @@ namespace WrpTools
             switch (args[0].ToLowerInvariant())
             {
                 case "query":
-                    Console.WriteLine($"\nSERVICE_NAME: {s[0]}\n        TYPE               : 20  WIN32_SHARE_PROCESS\n" +
-                        $"        STATE              : {(s[2] == "RUNNING" ? 4 : 1)}  {s[2]}\n");
+                    Console.WriteLine($"\nSERVICE_NAME: {service[0]}\n        TYPE               : 20  WIN32_SHARE_PROCESS\n" +
+                        $"        STATE              : {(service[2] == "RUNNING" ? 4 : 1)}  {service[2]}\n");
                     return 0;
                 case "qc":
-                    string type = s[1] == "auto" ? "2   AUTO_START" : s[1] == "demand" ? "3   DEMAND_START" : "4   DISABLED";
-                    Console.WriteLine($"[SC] QueryServiceConfig SUCCESS\n\nSERVICE_NAME: {s[0]}\n        TYPE               : 20  WIN32_SHARE_PROCESS\n" +
+                    string type = service[1] == "auto" ? "2   AUTO_START" : service[1] == "demand" ? "3   DEMAND_START" : "4   DISABLED";
+                    Console.WriteLine($"[SC] QueryServiceConfig SUCCESS\n\nSERVICE_NAME: {service[0]}\n        TYPE               : 20  WIN32_SHARE_PROCESS\n" +
                         $"        START_TYPE         : {type}\n");
                     return 0;
                 case "config":
@@ -126,7 +126,7 @@ namespace WrpTools
                         start = "demand";
                     if (start == null ? depend == null : start != "auto" && start != "demand" && start != "disabled")
                         return Fail("[SC] ChangeServiceConfig FAILED 87:\n\nThe parameter is incorrect.", 87);
-                    rows[rows.IndexOf(s)] = s = new[] { s[0], start ?? s[1], s[2], depend ?? (s.Length > 3 ? s[3] : null) }.Where(f => f != null).ToArray();
+                    rows[rows.IndexOf(service)] = service = new[] { service[0], start ?? service[1], service[2], depend ?? (service.Length > 3 ? service[3] : null) }.Where(f => f != null).ToArray();
                     Save("services.txt", rows);
                     Console.WriteLine("[SC] ChangeServiceConfig SUCCESS");
                     return 0;
@@ -144,18 +144,18 @@ namespace WrpTools
             if (verb != "start" && verb != "stop")
                 return Fail("The syntax of this command is:\n\nNET\n    [ START | STOP | USER ]", 1);
             var rows = Load("services.txt", StubState.DefaultServices);
-            string[] s = rows.FirstOrDefault(r => r[0].Equals(args[1], Nocase));
+            string[] service = rows.FirstOrDefault(r => r[0].Equals(args[1], Nocase));
             bool start = verb == "start";
-            if (s == null)
+            if (service == null)
                 return Fail("The service name is invalid.\n\nMore help is available by typing NET HELPMSG 2185.", 2);
-            if (start && s[1] == "disabled")
+            if (start && service[1] == "disabled")
                 return Fail("System error 1058 has occurred.\n\nThe service cannot be started, either because it is disabled or because it has no enabled devices associated with it.", 2);
-            if (s[2] == (start ? "RUNNING" : "STOPPED"))
+            if (service[2] == (start ? "RUNNING" : "STOPPED"))
                 return Fail(start ? "The requested service has already been started.\n\nMore help is available by typing NET HELPMSG 2182."
-                    : $"The {s[0]} service is not started.\n\nMore help is available by typing NET HELPMSG 3521.", 2);
-            s[2] = start ? "RUNNING" : "STOPPED";
+                    : $"The {service[0]} service is not started.\n\nMore help is available by typing NET HELPMSG 3521.", 2);
+            service[2] = start ? "RUNNING" : "STOPPED";
             Save("services.txt", rows);
-            Console.WriteLine($"The {s[0]} service is {verb}{(start ? "ing" : "ping")}.\nThe {s[0]} service was {verb}{(start ? "ed" : "ped")} successfully.\n");
+            Console.WriteLine($"The {service[0]} service is {verb}{(start ? "ing" : "ping")}.\nThe {service[0]} service was {verb}{(start ? "ed" : "ped")} successfully.\n");
             return 0;
         }
 
